@@ -1,0 +1,3 @@
+namespace Fotobox.App.Camera;
+
+public sealed record SonyUsbDevice(string Id, string Model, SonyUsbKind Kind);

@@ -1,0 +1,9 @@
+using Fotobox.Core;
+
+namespace Fotobox.App;
+
+/// <summary>Plays rendered WAV data.</summary>
+public interface ISoundOutput
+{
+    void Play(GuestSound sound, byte[] wav);
+}

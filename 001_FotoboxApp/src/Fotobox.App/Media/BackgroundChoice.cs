@@ -1,0 +1,3 @@
+namespace Fotobox.App.Media;
+
+public sealed record BackgroundChoice(string Id, string Name);

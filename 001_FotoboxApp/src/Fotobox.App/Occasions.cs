@@ -1,0 +1,5 @@
+using Fotobox.Core;
+
+namespace Fotobox.App;
+
+public sealed record OccasionOption(string Key, string Label);

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace Fotobox.App.Views;
+
+public partial class CrashProtectionView : UserControl
+{
+    public CrashProtectionView() => InitializeComponent();
+}

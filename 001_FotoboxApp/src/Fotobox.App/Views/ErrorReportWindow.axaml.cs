@@ -1,0 +1,5 @@
+namespace Fotobox.App.Views;
+
+public class ErrorReportWindow : Avalonia.Controls.Window
+{
+}

@@ -1,0 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Fotobox.App.ViewModels;
+
+public sealed record HandoverDrive(string Path, string Label);

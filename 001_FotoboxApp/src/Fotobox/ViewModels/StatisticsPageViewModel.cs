@@ -1,0 +1,3 @@
+namespace Fotobox.App.ViewModels;
+
+public sealed record StatisticLine(string Label, string Value);
