@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Fotobox.Core.Cameras;
 using Fotobox.Core.Layouts;
 using Fotobox.Core.Media;
 using Fotobox.Core.StartScreen;

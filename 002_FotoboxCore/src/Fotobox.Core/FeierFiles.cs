@@ -77,7 +77,7 @@ public static class FeierFiles
                 reader.GetInt64(0),
                 reader.GetString(1),
                 reader.GetString(2),
-                Enum.TryParse<ResultKind>(reader.GetString(3), out var kind) ? kind : ResultKind.Nichts,
+                Enum.TryParse<ResultKind>(reader.GetString(3), out var kind) ? kind : ResultKind.Photo,
                 reader.GetInt64(4) != 0,
                 reader.GetInt64(5) != 0,
                 DateTime.TryParseExact(reader.GetString(6), TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time) ? time : DateTime.MinValue,

@@ -76,187 +76,187 @@ public static class PrinterModels
             : $"Achtung: Laut Hersteller druckt der {model.Name} kein {format.ShortLabel}, nur {model.FormatList}.";
 
     public static readonly PrinterModel Ds620 = new(
-        Name: "DNP DS620", DriverHint: "DP-DS620",
+        Name: "DNP DS620", QueueName: "DP-DS620",
         Pattern: Words(@"\bDS-?620A?\b"),
-        Formats: ["10x15", "13x18", "15x20", "15x23"],
+        FormatIds: ["10x15", "13x18", "15x20", "15x23"],
         FormatNotes: new Dictionary<string, string> {
             ["13x18"] = "eigene 5-Zoll-Rolle",
             ["15x23"] = "6×9-Rolle, ältere Geräte brauchen ein Firmware-Update",
         },
-        Supported: true, StripNote: ViaQueue, StripAdvanced: false);
+        CutsStrips: true, StripNote: ViaQueue, StripsViaPaper: false);
 
     public static readonly PrinterModel DsRx1 = new(
-        Name: "DNP DS-RX1 HS", DriverHint: "DS-RX1",
+        Name: "DNP DS-RX1 HS", QueueName: "DS-RX1",
         Pattern: Words(@"\bDS-?RX1\w*|\bRX1\s?HS\b"),
-        Formats: ["10x15", "13x18", "15x20"],
+        FormatIds: ["10x15", "13x18", "15x20"],
         FormatNotes: new Dictionary<string, string> { ["13x18"] = "eigene 5-Zoll-Rolle" },
-        Supported: true,
+        CutsStrips: true,
         StripNote: ViaQueue + ", ab Drucker-Firmware 1.10 und Treiber 1.1.0.0",
-        StripAdvanced: false);
+        StripsViaPaper: false);
 
     public static readonly PrinterModel CitizenCx02 = new(
-        Name: "Citizen CX-02", DriverHint: "CITIZEN CX-02",
+        Name: "Citizen CX-02", QueueName: "CITIZEN CX-02",
         Pattern: Words(@"\bCX-?02\b(?!W)"),
-        Formats: ["10x15", "13x18", "15x20", "15x23"],
+        FormatIds: ["10x15", "13x18", "15x20", "15x23"],
         FormatNotes: new Dictionary<string, string> {
             ["13x18"] = "5-Zoll-Rolle mit Distanzstück, nicht beim CX-02 (S)",
             ["15x23"] = "6×9-Rolle, nicht beim CX-02 (S)",
         },
-        Supported: true, StripNote: ViaQueue, StripAdvanced: false);
+        CutsStrips: true, StripNote: ViaQueue, StripsViaPaper: false);
 
     public static readonly PrinterModel CitizenCy02 = new(
-        Name: "Citizen CY-02", DriverHint: "CY",
+        Name: "Citizen CY-02", QueueName: "CY",
         Pattern: Words(@"\bCY-?02\b|^CY\b(?!-)|\bCITIZEN\s+(SYSTEMS\s+)?CY\b"),
-        Formats: ["10x15", "13x18", "15x20"],
+        FormatIds: ["10x15", "13x18", "15x20"],
         FormatNotes: new Dictionary<string, string> {
             ["13x18"] = "5-Zoll-Rolle mit Distanzstück, das laut Händler bei EU-Geräten fehlen kann",
         },
-        Supported: true,
+        CutsStrips: true,
         StripNote: ViaQueue + "; bietet der Treiber nur „Disable“, braucht der Drucker neuere Firmware",
-        StripAdvanced: false);
+        StripsViaPaper: false);
 
     // CZ-01: ein 4-Zoll-Drucker; sein 2-Zoll-Schnitt teilt die Seite quer in drei Stücke 4 × 2 Zoll.
     public static readonly PrinterModel CitizenCz01 = new(
-        Name: "Citizen CZ-01", DriverHint: "CITIZEN CZ-01",
+        Name: "Citizen CZ-01", QueueName: "CITIZEN CZ-01",
         Pattern: Words(@"\bCZ-?01\b"),
-        Formats: ["10x15"],
+        FormatIds: ["10x15"],
         FormatNotes: new Dictionary<string, string>(),
-        Supported: false,
+        CutsStrips: false,
         StripNote: "Fotostreifen 2 × 6 schneidet der CZ-01 nicht: Er ist ein 4-Zoll-Drucker, sein 2-Zoll-Schnitt "
             + "teilt das Blatt quer in drei Stücke 4 × 2 Zoll. Den Bogen von Hand in der Mitte schneiden",
-        StripAdvanced: false);
+        StripsViaPaper: false);
 
     // DS40: bietet der Treiber für den 2-Zoll-Schnitt nur „Disable“, fehlen neuere Firmware oder die Schneidführung.
     public static readonly PrinterModel Ds40 = new(
-        Name: "DNP DS40", DriverHint: "DS40",
+        Name: "DNP DS40", QueueName: "DS40",
         Pattern: Words(@"\bDS-?40\b"),
-        Formats: ["10x15", "13x18", "15x20", "15x23"],
+        FormatIds: ["10x15", "13x18", "15x20", "15x23"],
         FormatNotes: new Dictionary<string, string> {
             ["13x18"] = "eigene 5×7-Rolle",
             ["15x23"] = "6×9-Rolle",
         },
-        Supported: true,
+        CutsStrips: true,
         StripNote: ViaQueue + "; bietet der Treiber nur „Disable“, braucht der Drucker neuere Firmware und die "
             + "Schneidführung (Cutter Guide)",
-        StripAdvanced: false);
+        StripsViaPaper: false);
 
     public static readonly PrinterModel DnpQw410 = new(
-        Name: "DNP QW410", DriverHint: "DP-QW410",
+        Name: "DNP QW410", QueueName: "DP-QW410",
         Pattern: Words(@"\bQW-?410\b"),
-        Formats: ["10x15"],
+        FormatIds: ["10x15"],
         FormatNotes: new Dictionary<string, string>(),
-        Supported: false,
+        CutsStrips: false,
         StripNote: "Fotostreifen 2 × 6 schneidet der QW410 nicht: Er ist ein 4-Zoll-Drucker, sein 2-Zoll-Schnitt "
             + "teilt das Blatt quer in drei Stücke 4 × 2 Zoll. Den Bogen von Hand in der Mitte schneiden",
-        StripAdvanced: false);
+        StripsViaPaper: false);
 
     public static readonly PrinterModel SinfoniaCs2 = new(
-        Name: "Sinfonia CS2", DriverHint: "Sinfonia CHC-S6145",
+        Name: "Sinfonia CS2", QueueName: "Sinfonia CHC-S6145",
         Pattern: Words(@"\bS6145\b(?!-?5)|\bSinfonia\b.*\bCS-?2\b(?!-?c)|\bColou?r\s?Stream\s?CS-?2\b(?!-?c)"),
-        Formats: ["10x15", "13x18", "15x20"],
+        FormatIds: ["10x15", "13x18", "15x20"],
         FormatNotes: new Dictionary<string, string> { ["13x18"] = "5-Zoll-Rolle mit Distanzstücken" },
-        Supported: true,
+        CutsStrips: true,
         StripNote: "Fotostreifen 2 × 6 schneidet er über das Papier „4x6 in (split)“ seines Treibers, das die "
             + "Fotobox selbst wählt. Laut Sinfonia braucht der Treiber ab 3.1 Build 360 die Drucker-Firmware 7.37",
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     // Mitsubishi: der 2-Zoll-Schnitt braucht das Medium „Type 1“.
     public static readonly PrinterModel MitsubishiD90 = new(
-        Name: "Mitsubishi CP-D90DW", DriverHint: "MITSUBISHI CPD90D",
+        Name: "Mitsubishi CP-D90DW", QueueName: "MITSUBISHI CPD90D",
         Pattern: Words(@"\bCP-?D90\w*"),
-        Formats: ["10x15", "13x18", "15x20", "15x23"],
+        FormatIds: ["10x15", "13x18", "15x20", "15x23"],
         FormatNotes: new Dictionary<string, string> {
             ["13x18"] = "eigenes 5-Zoll-Medium",
             ["15x23"] = "6×9-Medium"
         },
-        Supported: true,
+        CutsStrips: true,
         StripNote: MitsubishiStrip,
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     public static readonly PrinterModel MitsubishiD80 = new(
-        Name: "Mitsubishi CP-D80DW", DriverHint: "CPD80D",
+        Name: "Mitsubishi CP-D80DW", QueueName: "CPD80D",
         Pattern: Words(@"\bCP-?D80\w*"),
-        Formats: ["10x15", "13x18", "15x20"],
+        FormatIds: ["10x15", "13x18", "15x20"],
         FormatNotes: new Dictionary<string, string> { ["13x18"] = $"5-Zoll-Medium CK-D757, Papierführung umstellen" },
-        Supported: true,
+        CutsStrips: true,
         StripNote: MitsubishiStrip,
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     public static readonly PrinterModel MitsubishiD70 = new(
-        Name: "Mitsubishi CP-D70DW/CP-D707DW", DriverHint: "CP70D Series(USB)",
+        Name: "Mitsubishi CP-D70DW/CP-D707DW", QueueName: "CP70D Series(USB)",
         Pattern: Words(@"\bCP-?D70\w*|\bCP70D\b"),
-        Formats: ["10x15", "13x18", "15x20", "15x23"],
+        FormatIds: ["10x15", "13x18", "15x20", "15x23"],
         FormatNotes: new Dictionary<string, string> {
             ["13x18"] = "5-Zoll-Medium, Papierführung umstellen",
             ["15x23"] = "6×9-Medium CK-D769"
         },
-        Supported: true,
+        CutsStrips: true,
         StripNote: "Fotostreifen 2 × 6 schneidet er nur mit dem Firmware- und Treiber-Update für 2×6, dann über "
             + "eine 2×6-Papiergröße des Treibers in 10 × 15 („Type 1“), die die Fotobox selbst wählt",
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     // Kodak 305: Treiber 7.0 braucht Drucker-Firmware 3.02 oder neuer.
     public static readonly PrinterModel Kodak305 = new(
-        Name: "Kodak 305", DriverHint: "KODAK 305 Photo Printer",
+        Name: "Kodak 305", QueueName: "KODAK 305 Photo Printer",
         Pattern: Words(@"\bKODAK\s+305\b|\b305\s+Photo\s+Printer\b"),
-        Formats: ["10x15", "13x18", "15x20"],
+        FormatIds: ["10x15", "13x18", "15x20"],
         FormatNotes: new Dictionary<string, string> { ["13x18"] = "5R-Umrüstsatz mit 5×7-Medium" },
-        Supported: true,
+        CutsStrips: true,
         StripNote: "Fotostreifen 2 × 6 schneidet er über das Papier „2 x 6 in. x 2 Type 1“ seines Treibers, "
             + "das die Fotobox selbst wählt; Treiber 7.0 braucht Drucker-Firmware 3.02 oder neuer",
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     // 6800/6850: den 2×6-Schnitt gibt es erst mit neuerer Firmware und Treiber 3.4.0.2.
     public static readonly PrinterModel Kodak6800 = new(
-        Name: "Kodak 6800/6850", DriverHint: "KODAK Photo Printer 6800",
+        Name: "Kodak 6800/6850", QueueName: "KODAK Photo Printer 6800",
         Pattern: Words(@"\bKODAK\s+(Photo\s+Printer\s+)?68[05]0\b|\b68[05]0\s+Photo\s+Printer\b"),
-        Formats: ["10x15", "15x20"],
+        FormatIds: ["10x15", "15x20"],
         FormatNotes: new Dictionary<string, string>(),
-        Supported: true,
+        CutsStrips: true,
         StripNote: "Fotostreifen 2 × 6 gibt es laut Kodak erst mit neuerer Firmware und Treiber 3.4.0.2 "
             + "oder neuer. Die Fotobox nimmt dann die 2×6-Papiergröße des Treibers in 10 × 15 (Name im "
             + "Handbuch nicht genannt), sonst kommt der Bogen ungeschnitten",
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     // 6900/6950: Treiber 1.6 braucht beim 6900 Firmware 3.14 oder neuer.
     public static readonly PrinterModel Kodak6900 = new(
-        Name: "Kodak 6900/6950", DriverHint: "KODAK 6900 Photo Printer",
+        Name: "Kodak 6900/6950", QueueName: "KODAK 6900 Photo Printer",
         Pattern: Words(@"\bKODAK\s+(Moments\s+)?69[05]0\b|\b69[05]0\s+Photo\s+Printer\b"),
-        Formats: ["10x15", "13x18", "15x20"],
+        FormatIds: ["10x15", "13x18", "15x20"],
         FormatNotes: new Dictionary<string, string> { ["13x18"] = "beim 6900 mit 5R-Umrüstsatz" },
-        Supported: true,
+        CutsStrips: true,
         StripNote: "Fotostreifen 2 × 6 druckt er laut Kodak randlos; die Fotobox nimmt die 2×6-Papiergröße des "
             + "Treibers in 10 × 15, falls er eine hat (im Handbuch nicht genannt), sonst kommt der Bogen "
             + "ungeschnitten. Treiber 1.6 braucht beim 6900 Firmware 3.14 oder neuer",
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     public static readonly PrinterModel SelphyCp1300 = new(
-        Name: "Canon SELPHY CP1300", DriverHint: "Canon SELPHY CP1300",
+        Name: "Canon SELPHY CP1300", QueueName: "Canon SELPHY CP1300",
         Pattern: Words(@"\bSELPHY\s*CP-?1300\b"),
-        Formats: ["10x15"],
+        FormatIds: ["10x15"],
         FormatNotes: new Dictionary<string, string> { ["10x15"] = "Postkarte 100 × 148 mm, das Bild wird minimal beschnitten" },
-        Supported: false, StripNote: SelphyStrip, StripAdvanced: false);
+        CutsStrips: false, StripNote: SelphyStrip, StripsViaPaper: false);
 
     public static readonly PrinterModel SelphyCp1500 = new(
-        Name: "Canon SELPHY CP1500", DriverHint: "Canon SELPHY CP1500",
+        Name: "Canon SELPHY CP1500", QueueName: "Canon SELPHY CP1500",
         Pattern: Words(@"\bSELPHY\s*CP-?1500\b"),
-        Formats: ["10x15"],
+        FormatIds: ["10x15"],
         FormatNotes: new Dictionary<string, string> { ["10x15"] = "Postkarte 100 × 148 mm über den Windows-Mopria-Treiber, das Bild wird minimal beschnitten" },
-        Supported: false, StripNote: SelphyStrip, StripAdvanced: false);
+        CutsStrips: false, StripNote: SelphyStrip, StripsViaPaper: false);
 
     // HiTi P525L: den Streifen schneidet er von der 4×6-Rolle.
     public static readonly PrinterModel HitiP525 = new(
-        Name: "HiTi P525L", DriverHint: "HiTi P525L",
+        Name: "HiTi P525L", QueueName: "HiTi P525L",
         Pattern: Words(@"\bP525L?\b"),
-        Formats: ["10x15", "13x18", "15x20"],
+        FormatIds: ["10x15", "13x18", "15x20"],
         FormatNotes: new Dictionary<string, string> {
             ["13x18"] = "eigene 5×7-Rolle, laut HiTi nicht im selben Drucker wie 4×6 und 6×8",
             ["15x20"] = "6×8-Rolle" },
-        Supported: true,
+        CutsStrips: true,
         StripNote: "Fotostreifen 2 × 6 schneidet er laut HiTi von der 4×6-Rolle. Die Fotobox nimmt die "
             + "2×6-Papiergröße des Treibers in 10 × 15 (Name im Handbuch nicht genannt), sonst kommt "
             + "der Bogen ungeschnitten",
-        StripAdvanced: true);
+        StripsViaPaper: true);
 
     public static IReadOnlyList<PrinterModel> All { get; } =
     [

@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Fotobox.Core;
 
-public enum ResultKind { Print, Delete, Twins }
+public enum ResultKind { Photo, Gif, Boomerang }
 
 public sealed record ResultEntry(long Id, string PrintPath, string ShownPath, ResultKind Kind, bool Composed, bool Strip, DateTime Created, bool Hidden = false);
 
@@ -80,7 +80,7 @@ public sealed class ResultLog
         while (reader.Read())
         {
             var entry = new ResultEntry(reader.GetInt64(0), reader.GetString(1), reader.GetString(2),
-                Enum.TryParse<ResultKind>(reader.GetString(3), out var kind) ? kind : ResultKind.Print,
+                Enum.TryParse<ResultKind>(reader.GetString(3), out var kind) ? kind : ResultKind.Photo,
                 reader.GetInt64(4) != 0, reader.GetInt64(5) != 0,
                 DateTime.ParseExact(reader.GetString(6), TimeFormat, CultureInfo.InvariantCulture),
                 reader.GetInt64(7) != 0);

@@ -14,4 +14,8 @@ public sealed record PhotoTask(
     bool Custom);
 
 /// <summary>Welche Aufgaben vorgeschlagen werden.</summary>
-public sealed record TaskFilter(string Occasion = "allgemein", bool HideCheeky = false, bool HideProps = false);
+public sealed record TaskFilter(string Occasion = "allgemein", bool HideCheeky = false, bool HideProps = false)
+{
+    /// <summary>Der Anlass für neutrale Aufgaben, die zu jeder Feier passen.</summary>
+    public const string GeneralOccasion = "allgemein";
+}

@@ -69,7 +69,7 @@ public sealed partial class ShareService : IDisposable
         {
             Error = $"Port {settings.SharePort} ist belegt oder gesperrt ({ex.SocketErrorCode}). Unter Teilen einen anderen wählen.";
             App.LogError(ex,
-                FehlerBereich.Teilen, FehlerSchwere.Problem,
+                FehlerBereich.Teilen, FehlerSchwere.Warnung,
                 "Teilen-Server startet nicht: " + Error + " Gäste können keine QR-Codes abrufen.");
         }
     }
@@ -173,7 +173,7 @@ public sealed partial class ShareService : IDisposable
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             App.LogError(ex,
-                FehlerBereich.Teilen, FehlerSchwere.Storung,
+                FehlerBereich.Teilen, FehlerSchwere.Warnung,
                 "Firewall-Freigabe für Teilen ließ sich nicht starten: " + ex.Message);
             return "Die Firewall-Einstellung ließ sich nicht starten: " + ex.Message;
         }

@@ -44,7 +44,7 @@ public static partial class CameraRetry
                 // Wer jetzt weiter probiert, löst ein zweites Foto aus.
                 if (IsCompleteJpeg(path))
                 {
-                    Report(FehlerSchwere.Info, "Kamera meldete einen Fehler, das Foto kam trotzdem an",
+                    Report(FehlerSchwere.Hinweis, "Kamera meldete einen Fehler, das Foto kam trotzdem an",
                         string.Join(Environment.NewLine, events), attempt, behoben: true);
                     return path;
                 }
@@ -52,7 +52,7 @@ public static partial class CameraRetry
                 if (attempt >= MaxCaptureAttempts || wallClock.Elapsed > CaptureBudget
                     || quick.Elapsed > QuickFailure || token.IsCancellationRequested)
                 {
-                    Fehlerspeicher.Current?.Report(new FehlerMeldung(FehlerBereich.Kamera, FehlerSchwere.Error,
+                    Fehlerspeicher.Current?.Report(new FehlerMeldung(FehlerBereich.Kamera, FehlerSchwere.Fehler,
                         $"Auslösen fehlgeschlagen nach {attempt} {(attempt == 1 ? "Versuch" : "Versuchen")}: {ex.Message}")
                     {
                         Details = string.Join(Environment.NewLine, events) + Environment.NewLine + Fehlerspeicher.Kurzfassung(ex, 12),
@@ -127,7 +127,7 @@ public static partial class CameraRetry
                     $"Verbindung zur Kamera hergestellt um {DateTime.Now:HH:mm:ss} Uhr"
                     + (attempt > 1 ? $" (beim {attempt}. Versuch)" : ""), attempt > 1 ? attempt : null);
                 if (attempt > 1)
-                    Report(FehlerSchwere.Info, $"Kamera verbunden beim {attempt}. Versuch",
+                    Report(FehlerSchwere.Hinweis, $"Kamera verbunden beim {attempt}. Versuch",
                         string.Join(Environment.NewLine, events), attempt, behoben: true);
                 return;
             }
@@ -136,7 +136,7 @@ public static partial class CameraRetry
                 events.Add($"Versuch {attempt}: {ex.Message}");
                 if (attempt >= MaxConnectAttempts || quick.Elapsed > QuickFailure || token.IsCancellationRequested)
                 {
-                    Fehlerspeicher.Current?.Report(new FehlerMeldung(FehlerBereich.Kamera, FehlerSchwere.Error,
+                    Fehlerspeicher.Current?.Report(new FehlerMeldung(FehlerBereich.Kamera, FehlerSchwere.Fehler,
                         $"Keine Verbindung zur Kamera: {ex.Message}")
                     {
                         Details = string.Join(Environment.NewLine, events) + Environment.NewLine + Fehlerspeicher.Kurzfassung(ex, 12),

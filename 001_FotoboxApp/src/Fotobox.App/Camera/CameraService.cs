@@ -77,7 +77,7 @@ public sealed class CameraService : IDisposable
         if (text == _lastExposureNotes)
             return;
         _lastExposureNotes = text;
-        App.LogError(new CameraException("Belichtung: " + text), FehlerBereich.Kamera, FehlerSchwere.Info,
+        App.LogError(new CameraException("Belichtung: " + text), FehlerBereich.Kamera, FehlerSchwere.Hinweis,
             "Belichtung aus der Software: " + text);
     }
 

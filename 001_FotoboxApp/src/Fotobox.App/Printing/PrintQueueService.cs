@@ -101,7 +101,7 @@ public sealed class PrintQueueService : IDisposable
                     $"Zustand gewechselt um {Now():HH:mm:ss} Uhr: {status.Headline}");
 
             Report(
-                FehlerSchwere.Stoerung,
+                FehlerSchwere.Warnung,
                 name + ": " + status.Headline + (status.Detail is null ? "" : " (" + status.Detail + ")"),
                 $"{status.Advice}{Environment.NewLine}{status.Jobs} Aufträge in der Windows-Warteschlange.",
                 $"druckerzustand:{status.State}");
@@ -175,7 +175,7 @@ public sealed class PrintQueueService : IDisposable
                 var waiting = Enqueue(result, granted, reason);
                 if (waiting is not null)
                     Report(
-                        FehlerSchwere.Stoerung,
+                        FehlerSchwere.Warnung,
                         $"Druck wartet: Drucker nicht bereit ({reason})",
                         $"{Path.GetFileName(result.PrintPath)} · {Copies(granted)} · wird von selbst gedruckt, sobald der Drucker bereit ist.",
                         Key(waiting.Id),
@@ -198,7 +198,7 @@ public sealed class PrintQueueService : IDisposable
                 if (waiting is not null)
                     // Report the failed send, so the waiting entry is visible to the staff.
                     Report(
-                        FehlerSchwere.Stoerung,
+                        FehlerSchwere.Warnung,
                         "Senden an den Drucker fehlgeschlagen, der Auftrag wartet",
                         $"{Path.GetFileName(result.PrintPath)} · {Copies(granted)}{Environment.NewLine}{send.Message}",
                         Key(waiting.Id),
@@ -213,7 +213,7 @@ public sealed class PrintQueueService : IDisposable
             // Without any printer the print is dropped; report it so the staff notice.
             if (send.NoPrinter)
                 Report(
-                    FehlerSchwere.Stoerung,
+                    FehlerSchwere.Warnung,
                     "Kein Drucker gefunden, der Druck entfällt (das Foto ist gespeichert)",
                     send.Message);
             return send;
@@ -350,7 +350,7 @@ public sealed class PrintQueueService : IDisposable
                     attempt);
             else
             {
-                var schwere = FehlerSchwere.Stoerung;
+                var schwere = FehlerSchwere.Warnung;
                 Report(
                     schwere,
                     $"{(automatic ? "Automatischer" : "Manueller")} Druckversuch {attempt} von höchstens {MaxAutoAttempts} fehlgeschlagen",

@@ -195,7 +195,7 @@ public partial class HandoverViewModel : ViewModelBase
                  FeierFiles.Classify(folder.Value, FeierFiles.LoggedResults(DatabaseOf(), folder.Value))));
             if (run != _statsRun) return;
             Current = statistics;
-            Statistics = statistics.Lines().Select(l => new StatisticLine(l.Label, l.Value)).ToList();
+            Statistics = statistics.Lines().Select(l => new StatisticLine(l.Name, l.Value)).ToList();
             var results = SizeOf(contents.Results);
             var extra = SizeOf(contents.Singles);
             var extraText = Count(contents.Singles.Count, "Einzelfoto", "Einzelfotos") + " (" + PhotoHandover.Size(extra) + ")";

@@ -67,7 +67,7 @@ public sealed class AppServices : IDisposable
         SessionFolder = PrepareSessionFolder(Settings.Load());
         if (SessionFolder.Warning is { } warning)
         {
-            Fehler.Report(FehlerBereich.Fotoablage, FehlerSchwere.Warnung, warning, null, "fotoordner");
+            Fehler.Report(FehlerBereich.Speichern, FehlerSchwere.Warnung, warning, null, "fotoordner");
         }
 
         CheckFreeSpace();
@@ -207,7 +207,7 @@ public sealed class AppServices : IDisposable
             var free = new DriveInfo(root).AvailableFreeSpace;
             if (free < LowSpaceBytes)
             {
-                Fehler.Report(FehlerBereich.Fotoablage, FehlerSchwere.Warnung,
+                Fehler.Report(FehlerBereich.Speichern, FehlerSchwere.Warnung,
                     $"Wenig Platz für Fotos: nur noch {free / 1024d / 1024 / 1024:0.0} GB frei auf {root}",
                     "Fotoordner: " + SessionFolder.Path);
             }
@@ -287,8 +287,8 @@ public sealed class AppServices : IDisposable
         {
             var gone = SessionFolder.Path;
             SessionFolder = PrepareSessionFolder(Settings.Load());
-            Fehler.Report(FehlerBereich.Fotoablage,
-                SessionFolder.Warning is null ? FehlerSchwere.Information : FehlerSchwere.Warnung,
+            Fehler.Report(FehlerBereich.Speichern,
+                SessionFolder.Warning is null ? FehlerSchwere.Hinweis : FehlerSchwere.Warnung,
                 SessionFolder.Warning ?? "Der Tagesordner war weg (gelöscht, verschoben oder USB-Stick abgezogen) und wurde neu angelegt.",
                 $"Vorher: {gone}{Environment.NewLine}Jetzt: {SessionFolder.Path}");
         }

@@ -45,7 +45,7 @@ public sealed partial class UpdateService : ObservableObject
                 try { _manager = new UpdateManager(_url); }
                 catch (Exception e)
                 {
-                    App.LogError(e, FehlerBereich.Programmlauf, FehlerSchwere.Meldung,
+                    App.LogError(e, FehlerBereich.Update, FehlerSchwere.Hinweis,
                         "Updates nicht verfügbar (nicht über den Installer eingerichtet?): " + e.Message);
                 }
             return _manager;
@@ -65,7 +65,7 @@ public sealed partial class UpdateService : ObservableObject
         }
         catch (Exception e)
         {
-            App.LogError(e, FehlerBereich.Programmlauf, FehlerSchwere.Meldung,
+            App.LogError(e, FehlerBereich.Update, FehlerSchwere.Hinweis,
                 "Update-Prüfung: keine Verbindung zum Update-Server (" + e.Message + ")");
             return new UpdateCheck("Keine Verbindung zum Update-Server: " + e.Message, null);
         }
@@ -102,7 +102,7 @@ public sealed partial class UpdateService : ObservableObject
         }
         catch (Exception e)
         {
-            App.LogError(e, FehlerBereich.Programmlauf, FehlerSchwere.Schwerwiegend,
+            App.LogError(e, FehlerBereich.Update, FehlerSchwere.Fehler,
                 "Update fehlgeschlagen, die bisherige Version bleibt: " + e.Message);
             return "Update fehlgeschlagen: " + e.Message;
         }

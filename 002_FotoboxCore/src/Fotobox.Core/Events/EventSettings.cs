@@ -205,7 +205,7 @@ public static class EventSettings
         {
             return "Eigenes Layout";
         }
-        if (path.StartsWith(nameof(AppSettings.GreenScreen), StringComparison.Ordinal))
+        if (path.StartsWith("GreenScreen", StringComparison.Ordinal))
         {
             return "Green-Screen-Hintergrund";
         }

@@ -239,13 +239,13 @@ public sealed class CustomLayout
     public LayoutTemplate ToTemplate() => new(
         Id, Label, Label, Portrait,
         Fields.Select(f => f.ToRect()).ToList(),
-        Design: null,
-        FullFrame: UsesStrip,
-        IsFrame: false,
-        FrameFile: File,
-        PhotoSlots: SlotPhotos(),
-        Format: Format,
-        Layers: IsClassic ? null : Layers());
+        TextArea: null,
+        Strip: UsesStrip,
+        FullBleedSingle: false,
+        DesignFile: File,
+        SlotPhotos: SlotPhotos(),
+        FormatId: Format,
+        Graphics: IsClassic ? null : Layers());
 
     public IReadOnlyList<LayoutGraphic>? Layers()
     {

@@ -195,7 +195,7 @@ public static class LicenseKey
         return s.Trim().Trim('"', '\'', '„', '“', '”', '‚', '‘', '’', '«', '»', '‹', '›', '<', '>', '(', ')', '[', ']', '.', ',', ';', ':', '-', ' ');
     }
 
-    private static string Format(string base32) =>
+    internal static string Format(string base32) =>
         // Groups of 5: "FOTOBOX-XXXXX-XXXXX-…".
         Prefix + "-" + string.Join("-", base32.Chunk(5).Select(c => new string(c)));
 }

@@ -36,7 +36,7 @@ public sealed record HandoverPlan(string TargetFolder, IReadOnlyList<HandoverIte
 /// <param name="DoneBytes">bereits geschriebene Byte</param>
 /// <param name="TotalBytes">Byte insgesamt</param>
 /// <param name="Current">Name der gerade kopierten Datei</param>
-public sealed record HandoverProgress(int DoneFiles, int TotalFiles, long DoneBytes, long TotalBytes, string Current)
+public sealed record HandoverProgress(int DoneFiles, int TotalFiles, long DoneBytes, long TotalBytes, string? Current = null)
 {
     /// <summary>Fortschritt als Bruchteil zwischen 0 und 1, nach Byte gerechnet, ohne Byte nach Dateien.</summary>
     public double Fraction => TotalBytes <= 0 ? TotalFiles <= 0 ? 1 : (double)DoneFiles / TotalFiles : (double)DoneBytes / TotalBytes;

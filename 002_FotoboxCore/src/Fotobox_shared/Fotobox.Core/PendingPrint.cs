@@ -103,7 +103,7 @@ public sealed class PendingPrintStore
                 0,
                 reader.GetString(1),
                 reader.GetString(2),
-                Enum.TryParse<ResultKind>(reader.GetString(3), out var kind) ? kind : ResultKind.Single,
+                Enum.TryParse<ResultKind>(reader.GetString(3), out var kind) ? kind : ResultKind.Photo,
                 reader.GetInt64(4) != 0,
                 reader.GetInt64(5) != 0,
                 Parse(reader.GetString(6)),

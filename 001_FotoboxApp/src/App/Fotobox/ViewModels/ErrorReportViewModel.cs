@@ -199,7 +199,7 @@ public partial class ErrorReportViewModel : ViewModelBase
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             // Ein misslungener Bericht wird als Warnung festgehalten und im Fenster gemeldet.
-            App.LogError(ex, FehlerBereich.Bericht, FehlerSchwere.Warnung,
+            App.LogError(ex, FehlerBereich.Sonstiges, FehlerSchwere.Warnung,
                 "Fehlerbericht ließ sich nicht speichern: " + ex.Message);
             Show("Der Bericht ließ sich nicht speichern: " + ex.Message, true);
         }
@@ -268,15 +268,15 @@ public partial class ErrorReportViewModel : ViewModelBase
         }
 
         return new FehlerberichtInfo(
-            Version: Branding.Version,
-            System: $"{RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture}), {Environment.OSVersion.VersionString}",
-            Runtime: $"{RuntimeInformation.FrameworkDescription}, Prozess {RuntimeInformation.ProcessArchitecture}",
-            Camera: camera,
-            Printer: printer,
-            License: license,
-            SessionFolder: _services.SessionFolder.Path,
-            DatabaseFolder: _services.Database.Path,
-            CreatedAt: DateTime.Now);
+            AppVersion: Branding.Version,
+            Betriebssystem: $"{RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture}), {Environment.OSVersion.VersionString}",
+            Laufzeit: $"{RuntimeInformation.FrameworkDescription}, Prozess {RuntimeInformation.ProcessArchitecture}",
+            Kamera: camera,
+            Drucker: printer,
+            Lizenz: license,
+            Fotoordner: _services.SessionFolder.Path,
+            Datenbank: _services.Database.Path,
+            Erstellt: DateTime.Now);
     }
 
     /// <summary>Änderungen am Speicher werden gesammelt und einmal mit niedriger Priorität auf dem UI-Thread

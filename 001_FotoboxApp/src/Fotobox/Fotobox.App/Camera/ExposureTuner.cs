@@ -17,7 +17,7 @@ public sealed partial class ExposureTuner
     private readonly object _lock = new();
 
     /// <remarks>Writes to the app log and to the error store as a hint.</remarks>
-    public Action<string> Log { get; set; } = text => { App.LogNote(text); Fehlerspeicher.Current?.Report(FehlerBereich.Fotobox, FehlerSchwere.Hinweis, text); };
+    public Action<string> Log { get; set; } = text => { App.LogNote(text); Fehlerspeicher.Current?.Report(FehlerBereich.Kamera, FehlerSchwere.Hinweis, text); };
 
     public event EventHandler? Changed;
 

@@ -13,7 +13,7 @@ public sealed partial class GalleryItem : ObservableObject, IDisposable
     private bool _disposed;
     public GalleryItem(ResultEntry entry) => Entry = entry;
     public ResultEntry Entry { get; }
-    public bool IsAnimation => Entry.Kind != ResultKind.Still;
+    public bool IsAnimation => Entry.Kind != ResultKind.Photo;
     /// <summary>The word on the thumbnail corner: GIF or BOOMERANG.</summary>
     public string Badge => Entry.Kind == ResultKind.Boomerang ? "BOOMERANG" : "GIF";
     public string Time => Entry.Created.ToString("HH:mm", CultureInfo.InvariantCulture) + " Uhr";
