@@ -117,8 +117,8 @@ public sealed class AppSettings
     public bool PrintGuestChoice { get; set; }
     /// <summary>The windows printer name. Empty means the standard printer.</summary>
     public string? PrinterName { get; set; }
-    /// <summary>Print format, such as "4x6".</summary>
-    public string PrintFormat { get; set; } = "4x6";
+    /// <summary>Print format id, such as "10x15".</summary>
+    public string PrintFormat { get; set; } = "10x15";
     public int PrintCopies { get; set; } = 1;
     /// <summary>How many copies a guest may choose at most.</summary>
     public int PrintMaxCopies { get; set; } = PrintRun.MaxCopies;

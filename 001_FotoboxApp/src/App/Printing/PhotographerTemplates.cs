@@ -92,7 +92,7 @@ public static class PhotographerTemplates
         };
         using var fill = new SKPaint { BlendMode = SKBlendMode.Clear }; // Clear punches a transparent rect into the page: fully see-through
         using var displayTitle = new SKFont(LayoutRenderer.Typeface("modern", bold: true), 26, 1, 0);
-        using var noteFont = new SKFont(LayoutRenderer.Typeface("modern"), sheet.Strip ? 19f : Math.Max(20f, width / 84f));
+        using var noteFont = new SKFont(LayoutRenderer.Typeface("modern", false), sheet.Strip ? 19f : Math.Max(20f, width / 84f));
         using var placement = new SKPaint { Color = new SKColor(180, 172, 160), IsStroke = true, StrokeWidth = 2, PathEffect = SKPathEffect.CreateDash([10, 8], 0) };
 
         var slot = 0;

@@ -34,8 +34,8 @@ public sealed partial class ColorChoice : ObservableObject
 }
 
 public sealed record FontChoice(
-    string Value, string Label, FontFamily Family, FontWeight Weight,
-    double SampleSize)
+    string Value, string Label, FontFamily Family, FontWeight Weight = FontWeight.Normal,
+    double SampleSize = 24)
 {
     private static readonly FontFamily Cormorant = new(
         "avares://Fotobox/Assets/Fonts#Cormorant Garamond, Georgia");

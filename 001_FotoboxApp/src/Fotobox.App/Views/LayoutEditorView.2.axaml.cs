@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Fotobox.App.Services;
 using Fotobox.App.ViewModels;
 
 namespace Fotobox.App.Views;

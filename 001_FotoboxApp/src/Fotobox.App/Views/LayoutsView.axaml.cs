@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -41,7 +42,7 @@ namespace Fotobox.App.Views
                 Margin = new Thickness(8),
                 Text = "Datei fehlt auf dieser Box"
             };
-            missingText.Bind(Visual.IsVisibleProperty, new Binding("IsFileMissing"));
+            missingText.Bind(Visual.IsVisibleProperty, new Binding("Missing"));
 
             var previewPanel = new Panel();
             previewPanel.Children.Add(previewImage);
@@ -89,14 +90,14 @@ namespace Fotobox.App.Views
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap
             };
-            errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("Warning"));
             errorText.Bind(TextBlock.ForegroundProperty, errorText.GetResourceObservable("ErrorBrush"));
-            errorText.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+            errorText.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
             details.Children.Add(errorText);
 
             // Formatwahl
             var formatRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            formatRow.Bind(Visual.IsVisibleProperty, new Binding("HasFormats"));
+            formatRow.Bind(Visual.IsVisibleProperty, new Binding("HasFormatChoice"));
             formatRow.Children.Add(new TextBlock
             {
                 Classes = { "muted" },
@@ -113,7 +114,7 @@ namespace Fotobox.App.Views
                 SelectionMode = SelectionMode.AlwaysSelected,
                 ItemsPanel = new FuncTemplate<Panel?>(BuildFormatPillsPanel)
             };
-            formatList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Formats"));
+            formatList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FormatChoices"));
             formatList.Bind(ListBox.SelectedItemProperty, new Binding("SelectedFormat"));
             formatRow.Children.Add(formatList);
             details.Children.Add(formatRow);
@@ -126,9 +127,9 @@ namespace Fotobox.App.Views
                     Text = "Fotostreifen (2 gleiche Streifen): rechts dieselben Fotos wie links, der Bogen wird geschnitten"
                 }
             };
-            doubleStripBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsDoubleStrip"));
-            doubleStripBox.Bind(Visual.IsVisibleProperty, new Binding("CanDoubleStrip"));
-            doubleStripBox.Bind(InputElement.IsEnabledProperty, new Binding("DoubleStripEnabled"));
+            doubleStripBox.Bind(CheckBox.IsCheckedProperty, new Binding("Strip"));
+            doubleStripBox.Bind(Visual.IsVisibleProperty, new Binding("StripPossible"));
+            doubleStripBox.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeStrip"));
             details.Children.Add(doubleStripBox);
 
             var actions = new WrapPanel
@@ -142,8 +143,8 @@ namespace Fotobox.App.Views
                 Content = "Für Gäste wählbar",
                 Margin = new Thickness(0, 0, 18, 8)
             };
-            guestBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsGuestSelectable"));
-            guestBox.Bind(InputElement.IsEnabledProperty, new Binding("GuestSelectableEnabled"));
+            guestBox.Bind(CheckBox.IsCheckedProperty, new Binding("Enabled"));
+            guestBox.Bind(InputElement.IsEnabledProperty, new Binding("CanToggle"));
             actions.Children.Add(guestBox);
 
             var editButton = new Button
@@ -182,5 +183,8 @@ namespace Fotobox.App.Views
 
             return card;
         }
+
+        /// <summary>Die Format-Pillen nebeneinander, bei Platzmangel umgebrochen.</summary>
+        private static Panel? BuildFormatPillsPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
     }
 }

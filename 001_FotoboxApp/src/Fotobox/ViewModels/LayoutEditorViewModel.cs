@@ -260,7 +260,7 @@ namespace Fotobox.App.ViewModels
 
         public string SelectionTitle => Selected switch
         {
-            { IsField: true } field => field.Label,
+            { IsField: true } fieldElement => fieldElement.Label,
             { IsDesign: true } => "Design",
             { IsGraphic: true } => "Grafik",
             _ => "",

@@ -4,7 +4,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Fotobox.App.Infrastructure;
 using Fotobox.App.Printing;
 using Fotobox.Core;
 using Fotobox.Core.Events;
@@ -35,9 +34,9 @@ public partial class LayoutsViewModel : ViewModelBase
     [
         new("modern", "Modern", new FontFamily("fonts:Inter#Inter"), FontWeight.Light),
         new("klassisch", "Klassisch",
-            new FontFamily("avares://Fotobox/Assets/Fonts#Cormorant Garamond, Georgia"), size: 29),
+            new FontFamily("avares://Fotobox/Assets/Fonts#Cormorant Garamond, Georgia"), SampleSize: 29),
         new("handschrift", "Handschrift",
-            new FontFamily("avares://Fotobox/Assets/Fonts#Pinyon Script, Segoe Script"), size: 29),
+            new FontFamily("avares://Fotobox/Assets/Fonts#Pinyon Script, Segoe Script"), SampleSize: 29),
     ];
 
     public IReadOnlyList<Choice<string>> Ornaments { get; } =
@@ -67,6 +66,7 @@ public partial class LayoutsViewModel : ViewModelBase
     [ObservableProperty] private bool showDate;
     [NotifyPropertyChangedFor("HasEventDate")]
     [ObservableProperty] private DateTime? eventDate;
+    public bool HasEventDate => EventDate is not null;
     [ObservableProperty] private Choice<string>? selectedDateFormat;
     [ObservableProperty] private FontChoice? selectedFont;
     [ObservableProperty] private Choice<string>? selectedOrnament;
