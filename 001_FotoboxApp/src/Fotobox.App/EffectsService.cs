@@ -54,7 +54,7 @@ public sealed partial class EffectsService(string assetsFolder)
 
     /// <summary>True when the id is a built-in mood or one of the configured custom looks.</summary>
     private static bool IsKnownFilter(AppSettings settings, string? id)
-        => id is not null && (PhotoFilters.All.Any(f => f.Id == id) || settings.CustomLooks.Any(l => l.File == id));
+        => id is not null && (PhotoFilters.All.Any(f => f.Value == id) || settings.CustomLooks.Any(l => l.File == id));
 
     /// <summary>The moods shown in configuration and at the print station.</summary>
     public IReadOnlyList<(string Id, string Name)> Filters(AppSettings settings)

@@ -37,7 +37,7 @@ namespace Fotobox.App.Views
                     Margin = new Thickness(0, 0, 12, 10)
                 };
                 button.Classes.Add("ghost");
-                button.Bind(Button.CommandProperty, new Binding("DataContext.SelectDriveCommand")
+                button.Bind(Button.CommandProperty, new Binding("DataContext.UseDriveCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
@@ -64,7 +64,7 @@ namespace Fotobox.App.Views
                 {
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+                label.Bind(TextBlock.TextProperty, new Binding("Label"));
                 content.Children.Add(label);
 
                 button.Content = content;

@@ -76,8 +76,8 @@ public sealed class AppSettings
 
     // take the photo
     /// <summary>
-    /// How the live view is turned, in 90 degree steps. 0 keeps the sensor's own
-    /// angle, 1 turns it a quarter to the right, 2 turns it upside down, 3 a quarter
+    /// How the live view is turned, in degrees clockwise: 0 keeps the sensor's own
+    /// angle, 90 turns it a quarter to the right, 180 upside down, 270 a quarter
     /// to the left.
     /// </summary>
     public int CameraRotation { get; set; }
@@ -91,14 +91,14 @@ public sealed class AppSettings
     public bool StopLiveViewBeforeCapture { get; set; } = true;
     /// <summary>Whether the camera's exposure is set centrally, so all guests get the same picture.</summary>
     public bool ExposureControl { get; set; } = true;
-    /// <summary>The ISO for the photo. Empty leaves it to the camera.</summary>
-    public string PhotoIso { get; set; } = "";
-    public string PhotoShutter { get; set; } = "";
-    public string PhotoAperture { get; set; } = "";
-    public string LiveIso { get; set; } = "";
-    public string LiveShutter { get; set; } = "";
-    /// <summary>The exposure compensation as a camera step, such as "+2/3". Empty changes nothing.</summary>
-    public string PhotoCompensation { get; set; } = "";
+    /// <summary>The ISO for the photo. Null leaves it to the camera.</summary>
+    public string? PhotoIso { get; set; }
+    public string? PhotoShutter { get; set; }
+    public string? PhotoAperture { get; set; }
+    public string? LiveIso { get; set; }
+    public string? LiveShutter { get; set; }
+    /// <summary>The exposure compensation as a camera step, such as "+2/3". Null changes nothing.</summary>
+    public string? PhotoCompensation { get; set; }
     /// <summary>
     /// Keeps measuring the exposure during the event. Off keeps whatever was
     /// measured before the first shot.
@@ -108,9 +108,9 @@ public sealed class AppSettings
     /// <summary>Whether measuring during the event may count on the flash.</summary>
     public bool AutoExposureFlash { get; set; }
     /// <summary>The lowest ISO measuring is allowed to pick.</summary>
-    public int AutoExposureIsoMin { get; set; }
+    public int AutoExposureIsoMin { get; set; } = 100;
     /// <summary>The highest ISO measuring is allowed to pick.</summary>
-    public int AutoExposureIsoMax { get; set; }
+    public int AutoExposureIsoMax { get; set; } = 3200;
 
     // printing
     public bool PrintEnabled { get; set; }
@@ -172,23 +172,23 @@ public sealed class AppSettings
 
     // GIF
     public bool GifEnabled { get; set; }
-    public int GifFrames { get; set; } = 8;
+    public int GifFrames { get; set; } = 4;
 
     // Boomerang
     public bool BoomerangEnabled { get; set; }
 
     // Greenscreen
     public bool GreenScreenEnabled { get; set; }
-    public string GreenScreenColor { get; set; } = "#00ff28";
+    public string GreenScreenColor { get; set; } = "#00B140";
     public int GreenScreenTolerance { get; set; } = 25;
     public int GreenScreenSoftness { get; set; } = 40;
-    public int GreenScreenSpill { get; set; } = 60;
-    public List<string> GreenScreenBackgrounds { get; set; } = ["miami-pelikan", "arc"];
+    public int GreenScreenSpill { get; set; } = 50;
+    public List<string> GreenScreenBackgrounds { get; set; } = ["eingebaut:nacht", "eingebaut:gold"];
     /// <summary>Backgrounds the admin uploaded, file names only, the files live next to the settings.</summary>
     public List<string> GreenScreenImages { get; set; } = [];
 
     // color grading
-    public string PhotoFilter { get; set; } = "normal";
+    public string PhotoFilter { get; set; } = "keiner";
     public bool FilterGuestChoice { get; set; }
     /// <summary>The admin's own looks.</summary>
     public List<CustomLook> CustomLooks { get; set; } = [];

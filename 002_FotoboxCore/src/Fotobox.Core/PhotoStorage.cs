@@ -13,7 +13,7 @@ public sealed class PhotoStorage(string defaultRoot)
 
     /// <summary>Vorgeschlagener Ordner für eigene Fotos: „Fotobox" auf dem Desktop.</summary>
     public static string DesktopRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), DefaultFolderName);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify), DefaultFolderName);
 
     public string DefaultRoot { get; } = defaultRoot;
 

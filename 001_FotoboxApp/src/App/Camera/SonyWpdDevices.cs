@@ -55,7 +55,7 @@ public sealed class SonyWpdDevices(
 
                 var model = Text(manager.GetDeviceDescription, id) ?? Text(manager.GetDeviceFriendlyName, id) ?? fallbackModel;
                 devices.Add(new SonyUsbDevice(
-                    id, model, diskDevice ? SonyUsbKind.UsbStorage : SonyUsbKind.Mtp));
+                    id, model, diskDevice ? SonyUsbKind.UsbStorage : SonyUsbKind.Ptp));
             }
         }
         catch (COMException ex)

@@ -3,11 +3,8 @@ using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Fotobox.App.Services;
 using Fotobox.App.Views;
 using Fotobox.Core;
-using Fotobox.Core.Compose;
-using Fotobox.Core.Imaging;
 using SkiaSharp;
 
 namespace Fotobox.App.ViewModels;

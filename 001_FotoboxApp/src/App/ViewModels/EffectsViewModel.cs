@@ -41,7 +41,7 @@ public partial class EffectsViewModel : ViewModelBase
         foreach (var (id, label) in services.Effects.Filters(settings))
             Filters.Add(NewFilterItem(id, label, settings));
         RefreshLastForGuests();
-        SelectedFilter = Filters.FirstOrDefault(f => f.Id == EffectsService.ResolveFilter(settings)) ?? Filters[0];
+        SelectedFilter = Filters.FirstOrDefault(f => f.Id == EffectsService.ResolveFilter(settings, null)) ?? Filters[0];
         SelectedSharpening = SharpeningChoices.FirstOrDefault(c => c.Value == Math.Clamp(settings.Sharpening, 0, 3))
                              ?? SharpeningChoices[0];
         LoadLooks(settings);
@@ -72,7 +72,7 @@ public partial class EffectsViewModel : ViewModelBase
     public bool HasCustomLooks => CustomLooks.Count > 0;
 
     public IReadOnlyList<SharpenOption> SharpeningChoices { get; } =
-        Sharpening.Levels.Select(l => new SharpenOption(l.Level, l.Label)).ToList();
+        Sharpening.Levels.Select(l => new SharpenOption(l.Value, l.Label)).ToList();
 
     #region Green Screen
 
@@ -335,7 +335,7 @@ public partial class EffectsViewModel : ViewModelBase
         var first = Backgrounds.FirstOrDefault(b => b.Enabled)?.Id;
         try
         {
-            var png = await Task.Run(() => _services.Effects.ProcessLiveFrame(frame, settings, first));
+            var png = await Task.Run(() => _services.Effects.ProcessLiveFrame(frame, settings, first, null));
             // Eine neuere Probe hat die Vorschau inzwischen ersetzt — die Fassung hier ist veraltet.
             if (generation != _probeGeneration) return;
             var previous = ProbeImage;
@@ -374,7 +374,7 @@ public partial class EffectsViewModel : ViewModelBase
 
     private void RebuildFilters(AppSettings settings)
     {
-        var selected = EffectsService.ResolveFilter(settings);
+        var selected = EffectsService.ResolveFilter(settings, null);
         var old = Filters.ToList();
         // Erst die Auswahl lösen: Wird ein Filter entfernt, der gerade gewählt ist, würde die Liste ihn von selbst
         // ersetzen — und dann stünde hier die falsche Beschriftung. So gilt immer das, was der Gastgeber sieht.
@@ -691,7 +691,7 @@ public partial class EffectsViewModel : ViewModelBase
     {
         CloseGrading();
         Message = null;
-        GradingEditor = new GradingViewModel(_services, start, name, label, editing, screenTest: null,
+        GradingEditor = new GradingViewModel(_services, start, name, label, editing, source: null,
             OnGradingSaved, CloseGrading);
     }
 

@@ -97,7 +97,7 @@ public sealed partial class IdleSlideshow : ObservableObject, IDisposable
     private void Start()
     {
         // Only recent photos, scaled down for the screen.
-        var slideshow = new SlideshowViewModel(_services, limitToRecent: true, maxWidth: 1920);
+        var slideshow = new SlideshowViewModel(_services, touchHint: true, maxSide: 1920);
         slideshow.PropertyChanged += OnSlideshowChanged;
         Slideshow = slideshow;
     }

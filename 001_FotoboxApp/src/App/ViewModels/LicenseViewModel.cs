@@ -40,7 +40,7 @@ public partial class LicenseViewModel : ViewModelBase
     public string ProductLine => $"Fotobox von EvsaTo · Version {Branding.Version}";
 
     /// <summary>Ob der Shop-Link gesetzt ist und der Knopf angezeigt wird.</summary>
-    public bool HasShop => !string.IsNullOrWhiteSpace("https://shop.example/products/fotobox-software?utm_source=app&utm_medium=testversion&utm_campaign=fotobox-software");
+    public bool HasShop => !string.IsNullOrWhiteSpace(AppServices.ShopUrl);
 
     /// <summary>Hinweis neben der Shop-Schaltfläche.</summary>
     public string ShopHint =>

@@ -31,7 +31,7 @@ public partial class SetupViewModel : ViewModelBase
     /// <summary>Die laufende Bereitschaftsprüfung am Ende der Kurzanleitung.</summary>
     public Task ReadinessChecked { get; private set; } = Task.CompletedTask;
 
-    public SetupViewModel(MainViewModel main, AppServices services, bool resume = false)
+    public SetupViewModel(MainViewModel main, AppServices services, bool firstRun = false)
     {
         _main = main;
         _services = services;
@@ -59,7 +59,7 @@ public partial class SetupViewModel : ViewModelBase
         Steps[^1].IsLast = true;
 
         // Wer die Kurzanleitung unterbrochen hat, macht dort weiter, wo er war.
-        var resumeAt = resume && AcceptEula
+        var resumeAt = firstRun && AcceptEula
             ? Steps.ToList().FindIndex(s => s.Title == settings.SetupStep)
             : -1;
         if (resumeAt > 0)

@@ -369,6 +369,8 @@ public partial class UserViewModel : ViewModelBase
     [NotifyPropertyChangedFor("HasReturnHint", nameof(ReturnHint))]
     public partial int? ReturnSeconds { get; private set; }
 
+    public bool HasReturnHint => ReturnSeconds is not null;
+
     public string ReturnHint => ReturnSeconds is { } seconds ? $"Zurück zur Fotobox in {seconds} …" : "";
 
     public void NoteActivity()
@@ -614,7 +616,7 @@ public partial class UserViewModel : ViewModelBase
                         ShotLabel = "Aufnahme läuft …";
                         _recordedFrames = frames;
                         SetPhase(SessionPhase.Recording);
-                        _services.Sounds.Play(GuestSound.Capture, _settings);
+                        _services.Sounds.Play(GuestSound.Shutter, _settings);
                         await Task.Delay(BoomerangLength, token);
                         _recordedFrames = null;
                         await StopLoopQuietlyAsync(recordLiveView);
@@ -855,7 +857,7 @@ public partial class UserViewModel : ViewModelBase
             for (var left = seconds; left > 0; left--)
             {
                 Countdown = left;
-                _services.Sounds.Play(left == 1 ? GuestSound.LastTick : GuestSound.Tick, _settings);
+                _services.Sounds.Play(left == 1 ? GuestSound.CountdownLast : GuestSound.Countdown, _settings);
                 await Task.Delay(TimeSpan.FromSeconds(1), token);
             }
         }
@@ -870,7 +872,7 @@ public partial class UserViewModel : ViewModelBase
             await CountdownAsync(seconds);
             SetPhase(SessionPhase.Capturing);
             FlashOn = true;
-            _services.Sounds.Play(GuestSound.Capture, _settings);
+            _services.Sounds.Play(GuestSound.Shutter, _settings);
             string path;
             try
             {

@@ -19,7 +19,7 @@ public partial class EventsView : UserControl
 {
     public EventsView()
     {
-        InitializeComponent();
+        BuildLayout();
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ public partial class EventsView : UserControl
 
         var created = new TextBlock { FontSize = 14 };
         created.Classes.Add("muted");
-        created.Bind(TextBlock.TextProperty, new Binding("CreatedText"));
+        created.Bind(TextBlock.TextProperty, new Binding("DateText"));
         details.Children.Add(created);
 
         var separator = new TextBlock { FontSize = 14, Text = "·" };
@@ -84,7 +84,7 @@ public partial class EventsView : UserControl
 
         var photoCount = new TextBlock { FontSize = 14 };
         photoCount.Classes.Add("muted");
-        photoCount.Bind(TextBlock.TextProperty, new Binding("PhotoCountText"));
+        photoCount.Bind(TextBlock.TextProperty, new Binding("ChangedText"));
         details.Children.Add(photoCount);
 
         // Umbenennen
@@ -95,19 +95,19 @@ public partial class EventsView : UserControl
         grid.Children.Add(renameGrid);
 
         var nameBox = new TextBox { MaxLength = 80, VerticalAlignment = VerticalAlignment.Center };
-        nameBox.Bind(TextBox.TextProperty, new Binding("EditName"));
+        nameBox.Bind(TextBox.TextProperty, new Binding("RenameText"));
         var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("CommitRenameCommand"));
+        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.ConfirmRenameCommand") { Source = nameBox });
         nameBox.KeyBindings.Add(enterBinding);
         var escapeBinding = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
-        escapeBinding.Bind(KeyBinding.CommandProperty, new Binding("CancelRenameCommand"));
+        escapeBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.CancelRenameCommand") { Source = nameBox });
         nameBox.KeyBindings.Add(escapeBinding);
         renameGrid.Children.Add(nameBox);
 
         var commitButton = new Button { Content = "Umbenennen", Margin = new Thickness(12, 0, 0, 0) };
         Grid.SetColumn(commitButton, 1);
         commitButton.Classes.Add("primary");
-        commitButton.Bind(Button.CommandProperty, new Binding("CommitRenameCommand"));
+        commitButton.Bind(Button.CommandProperty, new Binding("ConfirmRenameCommand"));
         renameGrid.Children.Add(commitButton);
 
         var cancelButton = new Button { Content = "Abbrechen", Margin = new Thickness(10, 0, 0, 0) };
@@ -132,7 +132,7 @@ public partial class EventsView : UserControl
         AutomationProperties.SetName(loadButton, "Laden");
         var loadPanel = new StackPanel { Spacing = 12, Width = 300 };
         var loadText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        loadText.Bind(TextBlock.TextProperty, new Binding("LoadConfirmText"));
+        loadText.Bind(TextBlock.TextProperty, new Binding("LoadQuestion"));
         loadPanel.Children.Add(loadText);
         var loadConfirm = new Button { Content = "Laden", HorizontalAlignment = HorizontalAlignment.Stretch };
         loadConfirm.Classes.Add("primary");
@@ -160,7 +160,7 @@ public partial class EventsView : UserControl
         AutomationProperties.SetName(deleteButton, "Löschen");
         var deletePanel = new StackPanel { Spacing = 12, Width = 260 };
         var deleteText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        deleteText.Bind(TextBlock.TextProperty, new Binding("DeleteConfirmText"));
+        deleteText.Bind(TextBlock.TextProperty, new Binding("DeleteQuestion"));
         deletePanel.Children.Add(deleteText);
         var deleteConfirm = new Button { Content = "Löschen", HorizontalAlignment = HorizontalAlignment.Stretch };
         deleteConfirm.Classes.Add("danger");

@@ -45,7 +45,7 @@ public static class AutoExposureCalibration
                 schutter = "1/200 s";
             }
             start = new BelichtungsStand(true, iso, schutter,
-                settings.PhotoAperture ?? state?.Aperture);
+                settings.PhotoAperture ?? state?.Aperture, null);
         }
         else if (state?.UsesCompensation == true)
         {
@@ -84,7 +84,7 @@ public static class AutoExposureCalibration
                 var rating = Helligkeit.Bewerten(await Task.Run(() => PhotoMeter.Measure(jpeg), token));
                 shots.Add(new CalibrationShot(number, jpeg, current, rating));
 
-                bool passt = rating.Urteil == HelligkeitsUrteil.OkNachoben
+                bool passt = rating.Urteil == HelligkeitsUrteil.Gut
                           || (rating.Urteil == HelligkeitsUrteil.Gegenlicht && rating.KorrekturEv == 0);
                 if (passt || number == MaxShots) break;
 
@@ -118,19 +118,19 @@ public static class AutoExposureCalibration
     {
         var last = shots[^1];
         // Passt die letzte Aufnahme, gilt sie; sonst gewinnt die mit der kleinsten Abweichung.
-        var best = last.Rating.Urteil == HelligkeitsUrteil.OkNachoben
+        var best = last.Rating.Urteil == HelligkeitsUrteil.Gut
             ? last
-            : shots.MinBy(s => s.Rating.Urteil == HelligkeitsUrteil.Unbrauchbar ? double.MaxValue : Math.Abs(s.Rating.Messung.FehlerEv))!;
+            : shots.MinBy(s => s.Rating.Urteil == HelligkeitsUrteil.Schwarz ? double.MaxValue : Math.Abs(s.Rating.Messung.FehlerEv))!;
         string change = Change(start, best.Exposure);
         string noteText = notes.Count > 0 ? " " + string.Join(" ", notes) : "";
         HelligkeitsBewertung r = best.Rating;
         string text;
-        bool passt = r.Urteil == HelligkeitsUrteil.OkNachoben;
+        bool passt = r.Urteil == HelligkeitsUrteil.Gut;
         if (passt)
             text = change.Length == 0
                 ? $"Passt schon: {Describe(best.Exposure)} bleibt, das Foto ist gut belichtet ({PhotoMeter.Percent(r.Messung)})."
                 : $"{change}, Foto jetzt gut belichtet ({PhotoMeter.Percent(r.Messung)}).";
-        else if (r.Urteil == HelligkeitsUrteil.Unbrauchbar)
+        else if (r.Urteil == HelligkeitsUrteil.Schwarz)
             return new CalibrationResult(false, start, null,
                 "Die Testfotos sind fast schwarz. Ist der Objektivdeckel ab? Löst der Blitz aus? Dann noch einmal." + noteText,
                 shots, false);
@@ -141,7 +141,7 @@ public static class AutoExposureCalibration
                  + "Licht nicht von hinten kommt.";
         else if (stoppedAtLimit)
         {
-            bool heller = r.Urteil == HelligkeitsUrteil.SeinsKannHeller;
+            bool heller = r.Urteil == HelligkeitsUrteil.ZuDunkel;
             string changed = best.Exposure.Manuell ? $"ISO {best.Exposure.Iso}" : $"Korrektur {best.Exposure.Korrektur}";
             text = (change.Length > 0 ? change + ". " : "")
                  + $"Grenze erreicht ({changed}): "

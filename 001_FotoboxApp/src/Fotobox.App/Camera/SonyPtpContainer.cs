@@ -64,6 +64,23 @@ public static class SonyPtpCodes
 
     public const ulong ObjectsReady = 0x0000_0000_8000;
 
+    /// Die Namen, unter denen <see cref="SonyPtpCamera"/> die Codes oben führt.
+    public const ushort OperationGetExtDeviceInfo = SdioGetExtDeviceInfo;
+    public const ushort OperationGetProperty = GetDevicePropDesc;
+    public const ushort OperationSetProperty = SetControlDeviceA;
+    public const ushort OperationButton = SetControlDeviceB;
+    public const ushort OperationGetAllProperties = GetAllDevicePropData;
+    public const ushort ResponseNotSupported = OperationNotSupported;
+    public const ushort ResponseDeviceBusy = DeviceBusy;
+    public const ushort ButtonS1 = ShutterHalf;
+    public const ushort ButtonS2 = ShutterFull;
+    public const ushort PropFocusIndication = FocusIndication;
+    public const ushort PropPendingChunkCount = ObjectInMemory;
+    public const ulong MoreFlag = ObjectsReady;
+
+    /// Ab diesem Wert meldet <see cref="FocusIndication"/> die Scharfstellung als beendet (1 → 2).
+    public const ulong FocusLocked = 2;
+
     /// PTP-Objektformat-Codes für JPEG und RAW.
     public const ushort FormatJpeg = 0x3801;
     public const ushort FormatArw = 0xB101;

@@ -148,7 +148,7 @@ public sealed class SecondScreenSlideshow : IDisposable
 
         var window = new SlideshowWindow
         {
-            DataContext = new SlideshowViewModel(_services, embedded: false),
+            DataContext = new SlideshowViewModel(_services, touchHint: false),
 
             // Erst die Stelle, dann die Größe: vollformatig auf diesem Bildschirm. Die Größe
             // ist in geräteunabhängigen Pixeln anzugeben, der Bildschirm meldet Echtpixel.

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Fotobox.App.Services;
 using Fotobox.Core;
 
 namespace Fotobox.App.ViewModels;

@@ -159,7 +159,7 @@ public sealed partial class CustomLookItem : ObservableObject, IDisposable
     {
         if (_loaded)
         {
-            _owner.OnLookEdited(this, parameters: false);
+            _owner.OnLookEdited(this, strengthChanged: false);
         }
     }
 
@@ -167,7 +167,7 @@ public sealed partial class CustomLookItem : ObservableObject, IDisposable
     {
         if (_loaded)
         {
-            _owner.OnLookEdited(this, parameters: true);
+            _owner.OnLookEdited(this, strengthChanged: true);
         }
     }
 

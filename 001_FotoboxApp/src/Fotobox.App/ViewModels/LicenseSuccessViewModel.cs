@@ -4,7 +4,7 @@ using Fotobox.Core.Licensing;
 namespace Fotobox.App.ViewModels;
 
 /// <summary>Die Bestätigung nach der Freischaltung: Dank, Lizenznummer und Datum der Freischaltung; "Weiter" und Escape schließen die Seite.</summary>
-public class LicenseSuccessViewModel(License license, DateTime activated, Action close) : ViewModelBase
+public partial class LicenseSuccessViewModel(License license, DateTime activated, Action close) : ViewModelBase
 {
     private readonly Action _close = close;
 

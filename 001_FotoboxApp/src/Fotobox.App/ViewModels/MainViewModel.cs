@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Fotobox.Core;
 
 namespace Fotobox.App.ViewModels;
 
@@ -78,7 +79,7 @@ public partial class MainViewModel : ViewModelBase
     {
         if (oldValue is not null && oldValue != newValue)
         {
-            oldValue.OnClosed(); // Seiten, die abschließen müssen, können hier ihre Aufräumarbeit erledigen.
+            oldValue.CloseAndDispose(); // Seiten, die abschließen müssen, können hier ihre Aufräumarbeit erledigen.
         }
         _services?.Watchdog.ReportPage(newValue);
     }

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Fotobox.App.Media;
 using Fotobox.Core;
-using Fotobox.Core.Models;
 
 namespace Fotobox.App.ViewModels;
 

@@ -15,7 +15,7 @@ public partial class ErrorReportView : UserControl
         button.Classes.Add("entry");
         button.BindClass("expanded", new Binding("IsExpanded"), null!);
         button.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
-        button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("Text"));
 
         var content = new StackPanel();
         button.Content = content;
@@ -33,7 +33,7 @@ public partial class ErrorReportView : UserControl
         var areaIcon = new PathIcon();
         areaDot.Child = areaIcon;
         areaIcon.Classes.Add("area");
-        areaIcon.Bind(TagProperty, new Binding("Area"));
+        areaIcon.Bind(TagProperty, new Binding("AreaIcon"));
 
         var titleStack = new StackPanel
         {
@@ -46,12 +46,12 @@ public partial class ErrorReportView : UserControl
         var title = new TextBlock();
         titleStack.Children.Add(title);
         title.Classes.Add("entryText");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Text"));
 
         var meta = new TextBlock();
         titleStack.Children.Add(meta);
         meta.Classes.Add("entryMeta");
-        meta.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
 
         var sideStack = new StackPanel
         {
@@ -108,10 +108,10 @@ public partial class ErrorReportView : UserControl
         var sourcePill = new Border();
         pillRow.Children.Add(sourcePill);
         sourcePill.Classes.Add("pill");
-        sourcePill.Bind(IsVisibleProperty, new Binding("HasSource"));
+        sourcePill.Bind(IsVisibleProperty, new Binding("HasAttempts"));
         var sourceText = new TextBlock();
         sourcePill.Child = sourceText;
-        sourceText.Bind(TextBlock.TextProperty, new Binding("SourceText"));
+        sourceText.Bind(TextBlock.TextProperty, new Binding("AttemptsText"));
 
         var resolvedPill = new Border();
         pillRow.Children.Add(resolvedPill);
@@ -130,7 +130,7 @@ public partial class ErrorReportView : UserControl
 
         var message = new TextBlock();
         detailsStack.Children.Add(message);
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        message.Bind(TextBlock.TextProperty, new Binding("DetailText"));
         message.FontSize = 13.5;
         message.TextWrapping = TextWrapping.Wrap;
         message.Bind(TextBlock.ForegroundProperty, message.GetResourceObservable("TextBrush"));

@@ -46,7 +46,7 @@ public partial class EventsView : UserControl
         page.Children.Add(BuildSavedList());
 
         var dialog = new ContentControl { Margin = new Thickness(0, 12, 0, 0) };
-        dialog.Bind(ContentControl.ContentProperty, new Binding("Dialog"));
+        dialog.Bind(ContentControl.ContentProperty, new Binding("Handover"));
         page.Children.Add(dialog);
 
         Content = new ScrollViewer { Content = page };
@@ -217,7 +217,7 @@ public partial class EventsView : UserControl
             Margin = new Thickness(24, 0, 0, 0),
         };
         Grid.SetColumn(startSave, 1);
-        startSave.Bind(Button.CommandProperty, new Binding("BeginSaveCommand"));
+        startSave.Bind(Button.CommandProperty, new Binding("StartSaveCommand"));
         startSave.Bind(Visual.IsVisibleProperty, new Binding("!IsNaming"));
 
         var startSaveContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -252,18 +252,18 @@ public partial class EventsView : UserControl
 
         var nameBox = new TextBox();
         nameBox.Bind(TextBox.TextProperty, new Binding("NewName"));
-        nameBox.Bind(TextBox.MaxLengthProperty, new Binding("NameMaxLength"));
+        nameBox.Bind(TextBox.MaxLengthProperty, new Binding("MaxNameLength"));
         var enter = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        enter.Bind(KeyBinding.CommandProperty, new Binding("SaveCurrentCommand"), nameBox);
+        enter.Bind(KeyBinding.CommandProperty, new Binding("DataContext.ConfirmSaveCommand") { Source = nameBox });
         nameBox.KeyBindings.Add(enter);
         var escape = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
-        escape.Bind(KeyBinding.CommandProperty, new Binding("CancelSaveCommand"), nameBox);
+        escape.Bind(KeyBinding.CommandProperty, new Binding("DataContext.CancelSaveCommand") { Source = nameBox });
         nameBox.KeyBindings.Add(escape);
         row.Children.Add(nameBox);
 
         var save = new Button { Classes = { "primary" }, Content = "Speichern", Margin = new Thickness(12, 0, 0, 0) };
         Grid.SetColumn(save, 1);
-        save.Bind(Button.CommandProperty, new Binding("SaveCurrentCommand"));
+        save.Bind(Button.CommandProperty, new Binding("ConfirmSaveCommand"));
         row.Children.Add(save);
 
         var cancel = new Button { Classes = { "ghost" }, Content = "Abbrechen", Margin = new Thickness(10, 0, 0, 0) };
@@ -288,28 +288,28 @@ public partial class EventsView : UserControl
     private Control BuildStatusBar()
     {
         var bar = new Border { Classes = { "infoBar" } };
-        bar.BindClass("success", new Binding("StatusIsSuccess"), null!);
-        bar.BindClass("hint", new Binding("StatusIsHint"), null!);
-        bar.BindClass("problem", new Binding("StatusIsProblem"), null!);
-        bar.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+        bar.BindClass("success", new Binding("IsSuccess"), null!);
+        bar.BindClass("hint", new Binding("IsHint"), null!);
+        bar.BindClass("problem", new Binding("IsProblem"), null!);
+        bar.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
 
         var icons = new Panel();
         var success = new PathIcon { Data = LookupResource("IconSuccess") as Geometry };
-        success.Bind(Visual.IsVisibleProperty, new Binding("StatusIsSuccess"));
+        success.Bind(Visual.IsVisibleProperty, new Binding("IsSuccess"));
         icons.Children.Add(success);
         var info = new PathIcon { Data = LookupResource("IconInfo") as Geometry };
-        info.Bind(Visual.IsVisibleProperty, new Binding("StatusIsHint"));
+        info.Bind(Visual.IsVisibleProperty, new Binding("IsHint"));
         icons.Children.Add(info);
         var warning = new PathIcon { Data = LookupResource("IconWarning") as Geometry };
-        warning.Bind(Visual.IsVisibleProperty, new Binding("StatusIsProblem"));
+        warning.Bind(Visual.IsVisibleProperty, new Binding("IsProblem"));
         icons.Children.Add(warning);
         grid.Children.Add(icons);
 
         var message = new TextBlock();
         Grid.SetColumn(message, 1);
-        message.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        message.Bind(TextBlock.TextProperty, new Binding("Message"));
         grid.Children.Add(message);
 
         bar.Child = grid;
@@ -339,24 +339,24 @@ public partial class EventsView : UserControl
 
         var details = new StackPanel { Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(details, 1);
-        details.Children.Add(new TextBlock { Classes = { "eyebrow" }, FontSize = 12, LetterSpacing = 3, Text = "GELADEN" });
+        details.Children.Add(new TextBlock { Classes = { "eyebrow" }, FontSize = 12, LetterSpacing = 3, [!TextBlock.TextProperty] = new Binding("CardLabel") });
 
         var name = new TextBlock { Classes = { "h2" }, FontSize = 22, TextTrimming = TextTrimming.CharacterEllipsis };
-        name.Bind(TextBlock.TextProperty, new Binding("ActiveEventName") { TargetNullValue = "Keine Veranstaltung" });
+        name.Bind(TextBlock.TextProperty, new Binding("ActiveName") { TargetNullValue = "Keine Veranstaltung" });
         details.Children.Add(name);
 
         var detail = new TextBlock { Classes = { "muted" } };
-        detail.Bind(TextBlock.TextProperty, new Binding("ActiveEventDetail"));
-        detail.Bind(Visual.IsVisibleProperty, new Binding("ActiveEventDetail") { Converter = ObjectConverters.IsNotNull });
+        detail.Bind(TextBlock.TextProperty, new Binding("ActiveDate"));
+        detail.Bind(Visual.IsVisibleProperty, new Binding("ActiveDate") { Converter = ObjectConverters.IsNotNull });
         details.Children.Add(detail);
 
         var state = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         var dot = new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
         dot.Bind(Shape.FillProperty, new DynamicResourceExtension("AccentBrush"));
-        dot.Bind(Visual.IsVisibleProperty, new Binding("HasActiveEvent"));
+        dot.Bind(Visual.IsVisibleProperty, new Binding("HasActive"));
         state.Children.Add(dot);
         var stateText = new TextBlock { Classes = { "muted" }, FontSize = 14 };
-        stateText.Bind(TextBlock.TextProperty, new Binding("ActiveEventState"));
+        stateText.Bind(TextBlock.TextProperty, new Binding("ActiveStatus"));
         state.Children.Add(stateText);
         details.Children.Add(state);
         grid.Children.Add(details);
@@ -369,8 +369,8 @@ public partial class EventsView : UserControl
             Content = "Änderungen in Veranstaltung speichern",
         };
         Grid.SetColumn(update, 2);
-        update.Bind(Button.CommandProperty, new Binding("UpdateActiveCommand"));
-        update.Bind(Visual.IsVisibleProperty, new Binding("HasActiveEvent"));
+        update.Bind(Button.CommandProperty, new Binding("SaveChangesCommand"));
+        update.Bind(Visual.IsVisibleProperty, new Binding("HasActive"));
         grid.Children.Add(update);
 
         card.Child = grid;
@@ -401,7 +401,7 @@ public partial class EventsView : UserControl
         section.Children.Add(title);
 
         var empty = new Border { Classes = { "card" }, Padding = new Thickness(28, 32, 28, 32) };
-        empty.Bind(Visual.IsVisibleProperty, new Binding("!HasEvents"));
+        empty.Bind(Visual.IsVisibleProperty, new Binding("!HasItems"));
         var emptyBody = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
         emptyBody.Children.Add(new TextBlock
         {
@@ -423,9 +423,9 @@ public partial class EventsView : UserControl
         var list = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(CreateEventsPanel),
-            ItemTemplate = new FuncDataTemplate<EventItemViewModel>((_, _) => CreateEventRow()),
+            ItemTemplate = new FuncDataTemplate<EventItemViewModel>((_, _) => BuildEventRow()),
         };
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Events"));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
         section.Children.Add(list);
 
         section.Children.Add(new TextBlock

@@ -30,12 +30,12 @@ public partial class UserView : UserControl
 
     private static IDataTemplate CreateSmallGuestCardTemplate()
     {
-        return CreateGuestCardTemplate("SelectGuestCommand", 240, 180);
+        return CreateGuestCardTemplate("ChooseCommand", 240, 180);
     }
 
     private static IDataTemplate CreateLargeGuestCardTemplate()
     {
-        return CreateGuestCardTemplate("OpenGuestCommand", 300, 225);
+        return CreateGuestCardTemplate("StartCommand", 300, 225);
     }
 
     private static IDataTemplate CreateGuestCardTemplate(string commandName, double previewWidth, double previewHeight)
@@ -73,7 +73,7 @@ public partial class UserView : UserControl
 
             var label = new TextBlock();
             label.Classes.Add("cardLabel");
-            label.Bind(TextBlock.TextProperty, new Binding("Name"));
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
             texts.Children.Add(label);
 
             var hint = new TextBlock();

@@ -4,6 +4,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -17,15 +18,10 @@ namespace Fotobox.App.Views;
 
 public partial class ErrorReportView : UserControl
 {
-    public ErrorReportView()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
-        Resources.Add("ReportIconUsb", BuildReportIconUsb());
-        Resources.Add("ReportIconChevron", BuildReportIconChevron());
+        Resources.Add("ReportIconUsb", CreateReportIconUsb());
+        Resources.Add("ReportIconChevron", CreateReportIconChevron());
 
         AddEntryStyles();
         AddAreaDotStyles();
@@ -322,9 +318,9 @@ public partial class ErrorReportView : UserControl
         page.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Entries"),
-            [!Visual.IsVisibleProperty] = new Binding("HasVisibleEntries"),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildEntriesPanel),
-            ItemTemplate = new FuncDataTemplate<ErrorEntryItemViewModel>(BuildEntryItem),
+            [!Visual.IsVisibleProperty] = new Binding("HasEntries"),
+            ItemsPanel = CreateDetailsItemsPanel(),
+            ItemTemplate = new FuncDataTemplate<ErrorEntryItemViewModel>((_, _) => BuildEntry()),
         });
 
         page.Children.Add(new TextBlock
@@ -352,7 +348,7 @@ public partial class ErrorReportView : UserControl
                 {
                     Classes = { "muted" },
                     FontSize = 14,
-                    [!TextBlock.TextProperty] = new Binding("SummaryText"),
+                    [!TextBlock.TextProperty] = new Binding("Summary"),
                 },
             }
         });
@@ -372,17 +368,17 @@ public partial class ErrorReportView : UserControl
             Classes = { "primary" },
             Content = "Bericht speichern …",
             Margin = new Thickness(0, 0, 12, 10),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
+            [!InputElement.IsEnabledProperty] = new Binding("!IsSaving"),
         };
         saveButton.Click += OnSaveReport;
         ToolTip.SetTip(saveButton, "ZIP-Datei für den Support: Bericht, Einstellungen ohne Geheimnisse, fehler.log");
 
         var drives = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("HandoverDrives"),
-            [!Visual.IsVisibleProperty] = new Binding("HasHandoverDrives"),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildHandoverDrivesPanel),
-            ItemTemplate = new FuncDataTemplate<HandoverDrive>(BuildHandoverDriveItem),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Drives"),
+            [!Visual.IsVisibleProperty] = new Binding("HasDrives"),
+            ItemsPanel = CreateDriveItemsPanel(),
+            ItemTemplate = CreateDriveItemTemplate(),
         };
 
         var markReadButton = new Button
@@ -390,7 +386,7 @@ public partial class ErrorReportView : UserControl
             Classes = { "ghost" },
             Content = "Als gelesen markieren",
             Margin = new Thickness(0, 0, 12, 10),
-            [!Button.CommandProperty] = new Binding("MarkAsReadCommand"),
+            [!Button.CommandProperty] = new Binding("MarkReadCommand"),
         };
         ToolTip.SetTip(markReadButton, "Der Hinweis auf der Startauswahl verschwindet, bis wieder etwas passiert");
 
@@ -434,17 +430,17 @@ public partial class ErrorReportView : UserControl
         var statusBar = new Border
         {
             Classes = { "infoBar" },
-            [!Visual.IsVisibleProperty] = new Binding("HasStatus"),
+            [!Visual.IsVisibleProperty] = new Binding("HasMessage"),
             Child = new SelectableTextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("StatusMessage"),
+                [!TextBlock.TextProperty] = new Binding("Message"),
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 14,
                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextBrush"),
             },
         };
-        statusBar.BindClass("success", new Binding("!IsStatusError"), null!);
-        statusBar.BindClass("problem", new Binding("IsStatusError"), null!);
+        statusBar.BindClass("success", new Binding("!MessageIsProblem"), null!);
+        statusBar.BindClass("problem", new Binding("MessageIsProblem"), null!);
 
         return new Border
         {
@@ -469,7 +465,7 @@ public partial class ErrorReportView : UserControl
                 new TextBlock { Classes = { "label" }, Text = "Bereich" },
                 new ComboBox
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Areas"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("AreaChoices"),
                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedArea"),
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                 },
@@ -483,7 +479,7 @@ public partial class ErrorReportView : UserControl
                 new TextBlock { Classes = { "label" }, Text = "Zeitraum" },
                 new ComboBox
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Periods"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("PeriodChoices"),
                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPeriod"),
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                 },
@@ -515,7 +511,7 @@ public partial class ErrorReportView : UserControl
 
         var message = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("EmptyMessage"),
+            [!TextBlock.TextProperty] = new Binding("EmptyText"),
         };
         Grid.SetColumn(message, 1);
         content.Children.Add(message);
@@ -523,7 +519,7 @@ public partial class ErrorReportView : UserControl
         return new Border
         {
             Classes = { "infoBar" },
-            [!Visual.IsVisibleProperty] = new Binding("IsListEmpty"),
+            [!Visual.IsVisibleProperty] = new Binding("IsEmpty"),
             Child = content,
         };
     }

@@ -115,7 +115,7 @@ public partial class SecurityViewModel : ViewModelBase
         : $"{MinLength} bis {MaxLength} Ziffern, dann mit dem Haken bestätigen.";
 
     public IReadOnlyList<PinDot> Dots => IsRepeat
-        ? Enumerable.Range(0, NewPassword.Length).Select(i => new PinDot(i < RepeatPassword.Length)).ToList()
+        ? Enumerable.Range(0, NewPassword.Length).Select(i => new PinDot(i < RepeatPassword.Length, false)).ToList()
         : Enumerable.Range(0, MaxLength).Select(i => new PinDot(i < NewPassword.Length, i >= MinLength)).ToList();
 
     public bool CanRemove => HasPassword && !InSetup && !IsExitTarget;

@@ -31,7 +31,7 @@ namespace Fotobox.App.Views
 
         private async void OnExport(object? sender, RoutedEventArgs e)
         {
-            if (DataContext is not GradingViewModel viewModel || GetTopLevel(this)?.StorageProvider is not { } provider) return;
+            if (DataContext is not GradingViewModel viewModel || TopLevel.GetTopLevel(this)?.StorageProvider is not { } provider) return;
             string? path = (await provider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Als .cube exportieren (nur Licht, Farbe und Matt)", SuggestedFileName = viewModel.ExportFileName,

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
@@ -30,8 +31,8 @@ public partial class StartScreenEditorView : UserControl
       Background = Brushes.Transparent,
       Cursor = new Cursor(StandardCursorType.SizeAll),
     };
-    item.Bind(Layoutable.WidthProperty, new Binding("Width"));
-    item.Bind(Layoutable.HeightProperty, new Binding("Height"));
+    item.Bind(Layoutable.WidthProperty, new Binding("PixelWidth"));
+    item.Bind(Layoutable.HeightProperty, new Binding("PixelHeight"));
     item.PointerPressed += OnItemPressed;
     item.PointerMoved += OnItemMoved;
     item.PointerReleased += OnItemReleased;
@@ -80,7 +81,7 @@ public partial class StartScreenEditorView : UserControl
     button.Classes.Add("small");
     button.Bind(ContentControl.ContentProperty, new Binding("Label") { StringFormat = "Knopf: {0}" });
     button.Bind(Button.CommandParameterProperty, new Binding());
-    button.Bind(Button.CommandProperty, new Binding("DataContext.AddButtonCommand")
+    button.Bind(Button.CommandProperty, new Binding("DataContext.AddOptionCommand")
     {
       RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
     });

@@ -38,6 +38,11 @@ public partial class App : Application
             {
                 services.Sounds.Output = new WindowsSoundOutput();
             }
+            if (!OperatingSystem.IsWindows())
+            {
+                // Ohne Windows-Spooler „druckt“ der Stellvertreter aus stubs/ in den Ordner „Drucker“.
+                services.Printing.TestPrinter = SpoolerStandIn.Print(Path.Combine(Path.GetDirectoryName(AppServices.DefaultDatabasePath)!, "Drucker"));
+            }
             services.PrintQueue.StartWorker();
 
             var main = new MainViewModel(services, services.Watchdog.TakeGaveUpNotice());

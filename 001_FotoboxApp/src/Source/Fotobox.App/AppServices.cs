@@ -255,10 +255,13 @@ public sealed class AppServices : IDisposable
     /// <summary>Öffnet eine Adresse im Browser; liefert bei Fehlschlag den Grund.</summary>
     public Func<string, string?> OpenUrl { get; set; } = SystemLauncher.Open;
 
+    /// <summary>Die Shop-Seite, auf der es die Lizenz gibt.</summary>
+    public static string ShopUrl => Branding.ShopUrl;
+
     /// <returns>Der Grund, falls der Browser nicht öffnete.</returns>
     public string? OpenShop()
     {
-        var problem = OpenUrl("https://www.shop.example/products/fotobox-software?utm_source=app&utm_medium=testversion&utm_campaign=fotobox-software");
+        var problem = OpenUrl(ShopUrl);
         return problem is null
             ? null
             : $"Der Browser lässt sich nicht öffnen ({problem.TrimEnd('.', ' ')}). Die Lizenz gibt es unter {Branding.ShopAddress}";
@@ -360,5 +363,5 @@ public sealed class AppServices : IDisposable
     /// neben der EXE, damit sie bei Updates/Re-Installation nicht gelöscht wird.
     /// </summary>
     public static string DefaultDatabasePath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fotobox", "fotobox.db");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Fotobox", "fotobox.db");
 }

@@ -24,6 +24,9 @@ public sealed class SoundService : IDisposable
     /// <summary>Nur der erste Tonfehler wird protokolliert.</summary>
     private bool _reported;
 
+    /// <summary>Eigene Töne liegen bei den übrigen eigenen Dateien im Bildordner.</summary>
+    public SoundService(string assetsFolder) => _soundsFolder = assetsFolder;
+
     /// <summary>Spielt einen Gästeton, falls der Schalter das erlaubt. Der
     /// Abschluss-Ton setzt zusätzlich den eigenen Schalter voraus.</summary>
     public void Play(GuestSound sound, AppSettings settings)

@@ -3,9 +3,7 @@ using System.Linq;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Fotobox.Core.Settings;
 using Fotobox.Core.StartScreen;
-using Fotobox.Core.StartScreen.Contributors;
 
 namespace Fotobox.App.ViewModels;
 

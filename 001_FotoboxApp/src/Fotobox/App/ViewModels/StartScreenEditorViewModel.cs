@@ -79,7 +79,7 @@ public sealed partial class StartScreenEditorViewModel : ViewModelBase
         // Die Startseite erscheint aktiv, auch wenn das im Eingabemenü noch aus ist.
         Design.Enabled = true;
         var fonts = new List<Choice<string>>();
-        fonts.AddRange(StartFonts.BuiltIn.Select(f => new Choice<string>(f.Value, f.Label)));
+        fonts.AddRange(StartFonts.BuiltIn.Select(f => new Choice<string>(f.Id, f.Label)));
         fonts.AddRange(StartFonts.Installed().Select(f => new Choice<string>(f, f)));
         FontChoices = fonts;
         // Eine Seite von einem anderen Gerät kann eine Schrift nutzen, die hier fehlt; sie
@@ -667,7 +667,7 @@ public sealed partial class StartScreenEditorViewModel : ViewModelBase
         var (item, handle, start) = d;
         var m = item.Model;
         GuideY = GuideX = null;
-        if (handle == LayoutHandle.Inside)
+        if (handle == LayoutHandle.Move)
         {
             m.X = start.X + dx / BoardWidth;
             m.Y = start.Y + dy / BoardHeight;

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Fotobox.App.Media;
 using Fotobox.App.Printing;
-using Fotobox.App.Services;
 using Fotobox.App.Sharing;
 using Fotobox.Core;
 

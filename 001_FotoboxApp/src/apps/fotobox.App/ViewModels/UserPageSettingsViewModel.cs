@@ -107,7 +107,7 @@ public partial class UserPageSettingsViewModel : ViewModelBase
     /// <summary>
     /// Öffnet den Gestaltungsbildschirm; ein schon offener Editor wird vorher geschlossen.
     /// </summary>
-    public void OpenStartScreenEditor((int Media, int Property)? screen)
+    public void OpenStartScreenEditor((int Width, int Height)? screen)
     {
         Editor?.OnClosed();
         Editor = new StartScreenEditorViewModel(

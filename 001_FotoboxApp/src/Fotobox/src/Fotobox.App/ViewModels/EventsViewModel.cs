@@ -1,10 +1,7 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Fotobox.App.Services;
-using Fotobox.Core.Branding;
 using Fotobox.Core.Events;
-using Fotobox.Core.Settings;
 
 namespace Fotobox.App.ViewModels;
 
