@@ -35,6 +35,7 @@ public sealed class GuestFlowTests
                     settings(s);
                 });
                 await test(services, new MainViewModel(services));
+                return true; // so wartet Dispatch auf das Ende des Tests
             }
             finally
             {
