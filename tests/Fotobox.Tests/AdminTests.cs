@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Fotobox.App;
 using Fotobox.App.ViewModels;
+using Fotobox.App.Views;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -33,6 +34,7 @@ public sealed class AdminTests
         try
         {
             await test(services);
+            return true; // so wartet Dispatch auf das Ende des Tests
         }
         finally
         {
@@ -42,9 +44,10 @@ public sealed class AdminTests
         }
     }, CancellationToken.None);
 
-    private static Window Show(object content)
+    /// <summary>Das Hauptfenster des Programms zeigt die aktuelle Seite.</summary>
+    private static Window Show(MainViewModel main)
     {
-        var window = new Window { Width = 1400, Height = 900, Content = content };
+        var window = new MainWindow { Width = 1400, Height = 900, DataContext = main };
         window.Show();
         Settle(window);
         return window;
@@ -152,7 +155,8 @@ public sealed class AdminTests
             admin.Selected = section;
             Settle(window);
             var shown = window.GetVisualDescendants().ToList();
-            Assert.DoesNotContain(shown.OfType<TextBlock>(), t => t.Text?.StartsWith("Not Found", StringComparison.Ordinal) == true);
+            Assert.False(shown.OfType<TextBlock>().Any(t => t.Text?.StartsWith("Not Found", StringComparison.Ordinal) == true),
+                section.Title + ": " + string.Join(" | ", shown.OfType<TextBlock>().Select(t => t.Text).Where(t => t?.StartsWith("Not Found") == true)));
             var view = section.Content.GetType().Name.Replace("ViewModel", "View", StringComparison.Ordinal);
             Assert.Contains(shown, v => v.GetType().Name == view);
         }
