@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -6,6 +7,8 @@ using Avalonia.VisualTree;
 using Fotobox.App;
 using Fotobox.App.ViewModels;
 using Fotobox.App.Views;
+using Fotobox.Core;
+using Fotobox.Core.Licensing;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -27,10 +30,11 @@ public static class HeadlessFotobox
 public sealed class AdminTests
 {
     /// <summary>Jeder Test bekommt eine eigene Datenbank und einen eigenen Fotoordner.</summary>
-    private static Task Run(Func<AppServices, Task> test) => HeadlessFotobox.Session.Dispatch(async () =>
+    private static Task Run(Func<AppServices, Task> test, Func<FotoboxDatabase, TrialPeriod>? trial = null) =>
+        HeadlessFotobox.Session.Dispatch(async () =>
     {
         var folder = Directory.CreateTempSubdirectory("fotobox-admin-").FullName;
-        var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"));
+        var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"), trial: trial);
         try
         {
             await test(services);
@@ -39,8 +43,7 @@ public sealed class AdminTests
         finally
         {
             services.Dispose();
-            SqliteConnection.ClearAllPools();
-            Directory.Delete(folder, true);
+            TestDataFolder.Remove(folder);
         }
     }, CancellationToken.None);
 
@@ -163,5 +166,63 @@ public sealed class AdminTests
         Assert.Contains(window.GetVisualDescendants(), v => v.GetType().Name == "HandoverView");
         window.Close();
         return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task PinPageRefusesAnEasyPinAndTheNewPinOpensThePanel() => Run(async services =>
+    {
+        var main = StartPage(services);
+        main.ShowAdmin();
+        var admin = Assert.IsType<AdminViewModel>(main.Current);
+        var security = Assert.IsType<SecurityViewModel>(admin.Sections.Single(s => s.Title == "Admin-PIN").Content);
+
+        foreach (var digit in "1234") security.DigitCommand.Execute(digit.ToString());
+        security.ConfirmEntryCommand.Execute(null);
+        Assert.True(security.IsError);
+        Assert.False(security.IsRepeat);
+
+        foreach (var digit in "9847") security.DigitCommand.Execute(digit.ToString());
+        security.ConfirmEntryCommand.Execute(null);
+        foreach (var digit in "9847") security.DigitCommand.Execute(digit.ToString()); // Wiederholung speichert
+        var confirm = Assert.IsType<PasswordPromptViewModel>(admin.Prompt); // die bisherige PIN bestätigt
+        confirm.Input = "1611";
+        await confirm.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("PIN gespeichert.", security.Message);
+
+        main.ShowStart();
+        var start = Assert.IsType<StartViewModel>(main.Current);
+        start.OpenAdminCommand.Execute(null);
+        var prompt = Assert.IsType<PasswordPromptViewModel>(start.Prompt);
+        prompt.Input = "1611";
+        await prompt.ConfirmCommand.ExecuteAsync(null);
+        Assert.Same(start, main.Current);
+        prompt.Input = "9847";
+        await prompt.ConfirmCommand.ExecuteAsync(null);
+        Assert.IsType<AdminViewModel>(main.Current);
+    });
+
+    [Fact]
+    public Task ExpiredTrialKeepsTheGuestPageShutButNotThePanel() => Run(services =>
+    {
+        var main = StartPage(services);
+        var start = Assert.IsType<StartViewModel>(main.Current);
+        Assert.True(start.IsLocked);
+
+        start.OpenUserCommand.Execute(null);
+        Assert.Same(start, main.Current);
+        main.ShowUser();
+        Assert.IsType<StartViewModel>(main.Current);
+
+        main.ShowAdmin();
+        Assert.IsType<AdminViewModel>(main.Current);
+        Assert.Equal("abgelaufen", services.TrialStatus!.DaysLeftText);
+        return Task.CompletedTask;
+    }, trial: database =>
+    {
+        // Die Testzeit begann vor 20 Tagen, so wie die Markierung eines Rechners nach Ablauf dasteht.
+        var store = new DatabaseTrialMarkerStore(database);
+        var begun = DateTimeOffset.UtcNow.AddDays(-20).ToString("O", CultureInfo.InvariantCulture);
+        store.Write(begun + "|" + begun);
+        return new TrialPeriod([store], TrialPeriod.ThisComputer());
     });
 }

@@ -14,8 +14,7 @@ public sealed class CameraTests : IDisposable
 
     public void Dispose()
     {
-        try { Directory.Delete(_folder, recursive: true); }
-        catch (IOException) { }
+        TestDataFolder.Remove(_folder);
     }
 
     private AppServices Services(Action<AppSettings> settings, Func<ISonyPtpDevices?>? usb = null)

@@ -130,8 +130,38 @@ public sealed class CustomizeTests
         finally
         {
             services.Dispose();
-            SqliteConnection.ClearAllPools();
-            Directory.Delete(folder, true);
+            TestDataFolder.Remove(folder);
+        }
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task StartScreenEditorUndoesAWholeDragInOneStep() => HeadlessFotobox.Session.Dispatch(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("fotobox-start-").FullName;
+        var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"));
+        try
+        {
+            var editor = new StartScreenEditorViewModel(services, (1920, 1080), () => { }) { SnapEnabled = false };
+            var item = editor.Items[0];
+            (string id, double x) = (item.Model.Id, item.Model.X);
+
+            editor.BeginDrag(item, LayoutHandle.Move);
+            editor.DragTo(-40, 0);
+            await Task.Delay(700); // länger als die 400 ms bis zum Speichern: der Finger liegt noch
+            editor.DragTo(-80, 0);
+            editor.EndDrag();
+            Assert.Equal(x - 80.0 / editor.BoardWidth, item.Model.X, 3);
+
+            editor.UndoCommand.Execute(null);
+            Assert.Equal(x, editor.Items.Single(i => i.Model.Id == id).Model.X, 6);
+            Assert.Equal(x, services.Settings.Load().StartScreen.Elements.Single(e => e.Id == id).X, 6);
+            editor.OnClosed();
+            return true;
+        }
+        finally
+        {
+            services.Dispose();
+            TestDataFolder.Remove(folder);
         }
     }, CancellationToken.None);
 }

@@ -2,6 +2,7 @@ using Fotobox.App;
 using Fotobox.App.ViewModels;
 using Fotobox.Core;
 using Microsoft.Data.Sqlite;
+using SkiaSharp;
 using Xunit;
 
 namespace Fotobox.Tests;
@@ -40,8 +41,7 @@ public sealed class GuestFlowTests
             finally
             {
                 services.Dispose();
-                SqliteConnection.ClearAllPools();
-                Directory.Delete(folder, true);
+                TestDataFolder.Remove(folder);
             }
         }, CancellationToken.None);
 
@@ -53,6 +53,17 @@ public sealed class GuestFlowTests
             Assert.True(DateTime.UtcNow < deadline, "Die Runde kam nicht an.");
             await Task.Delay(20);
         }
+    }
+
+    /// <summary>Ein fertiges Foto im Tagesordner samt Eintrag im Ergebnis-Log, wie nach einer Runde.</summary>
+    private static ResultEntry AddPhoto(AppServices services)
+    {
+        var path = Path.Combine(services.SessionFolder.Path, "Collage_Test.jpg");
+        using var bitmap = new SKBitmap(600, 400);
+        bitmap.Erase(SKColors.Teal);
+        using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+        File.WriteAllBytes(path, data.ToArray());
+        return services.Results.Add(new ResultEntry(0, path, path, ResultKind.Photo, true, false, DateTime.Now));
     }
 
     [Fact]
@@ -148,5 +159,125 @@ public sealed class GuestFlowTests
         Assert.True(user.IsIdle);
         Assert.Null(user.Gallery);
         user.OnClosed();
+    });
+
+    [Fact]
+    public Task BoomerangRoundWritesAGif() => Run(s => s.BoomerangEnabled = true, async (services, main) =>
+    {
+        var user = new UserViewModel(main, services);
+        var round = user.StartCommand.ExecuteAsync(UserViewModel.BoomerangOptionId);
+
+        await Until(() => user.IsResult);
+        Assert.EndsWith(".gif", user.LastPhotoPath);
+        Assert.True(user.ResultAnimation!.FrameCount >= 2);
+        Assert.Equal(ResultKind.Boomerang, Assert.Single(services.Results.ForFolder(services.SessionFolder.Path)).Kind);
+
+        user.FinishCommand.Execute(null);
+        await round;
+        user.OnClosed();
+    });
+
+    [Fact]
+    public Task GuestsChooseBackgroundAndFilter() => Run(s => { s.GreenScreenEnabled = true; s.FilterGuestChoice = true; }, async (services, main) =>
+    {
+        var user = new UserViewModel(main, services);
+        var round = user.StartCommand.ExecuteAsync(user.StartOptions[0].Id);
+
+        await Until(() => user.IsChoosingBackground);
+        Assert.True(user.BackgroundChoices.Count >= 2);
+        user.ChooseCommand.Execute(user.BackgroundChoices[1].Id);
+        await Until(() => user.IsChoosingFilter);
+        user.ChooseCommand.Execute(user.FilterChoices[^1].Id);
+
+        await Until(() => user.IsResult);
+        Assert.True(File.Exists(EffectsService.EffectPath(user.UsedShots[0])));
+
+        user.FinishCommand.Execute(null);
+        await round;
+        user.OnClosed();
+    });
+
+    [Fact]
+    public Task PlacedPropsAreAppliedToTheResult() => Run(s => s.PropsEnabled = true, async (services, main) =>
+    {
+        var user = new UserViewModel(main, services);
+        var round = user.StartCommand.ExecuteAsync(user.StartOptions[0].Id);
+
+        await Until(() => user.IsDecorating);
+        var editor = user.PropEditor!;
+        editor.AddCommand.Execute(editor.Choices[0]);
+        editor.DoneCommand.Execute(null);
+
+        await Until(() => user.IsResult);
+        Assert.EndsWith("_Requisiten.jpg", user.LastPhotoPath);
+        Assert.Equal(user.LastPhotoPath, Assert.Single(services.Results.ForFolder(services.SessionFolder.Path)).PrintPath);
+
+        user.FinishCommand.Execute(null);
+        await round;
+        user.OnClosed();
+    });
+
+    [Fact]
+    public Task GalleryReprintsAPhotoOnThePrinter() => Run(s => { s.GalleryEnabled = true; s.GalleryReprints = true; s.PrintEnabled = true; }, async (services, main) =>
+    {
+        var printer = Path.Combine(services.SessionFolder.Path, "Drucker");
+        services.Printing.TestPrinter = SpoolerStandIn.Print(printer);
+        AddPhoto(services);
+        var user = new UserViewModel(main, services);
+        var gallery = user.OpenGalleryCommand.ExecuteAsync(null);
+        await user.Gallery!.Loaded;
+
+        await user.Gallery.OpenCommand.ExecuteAsync(Assert.Single(user.Gallery.Items));
+        user.Gallery.Picker!.PrintCommand.Execute(null);
+        await user.Gallery.Printing;
+        Assert.Single(Directory.GetFiles(printer));
+
+        user.FinishCommand.Execute(null);
+        await gallery;
+        user.OnClosed();
+    });
+
+    [Fact]
+    public Task IdleSlideshowStartsAfterTheIdleTimeAndATouchEndsIt() => Run(s => s.SlideshowIdleEnabled = true, async (services, main) =>
+    {
+        AddPhoto(services);
+        IdleSlideshow.DelayOverride = TimeSpan.FromMilliseconds(100);
+        try
+        {
+            var user = new UserViewModel(main, services);
+            await Until(() => user.Idle.IsShowing);
+            user.Idle.Touch();
+            Assert.False(user.Idle.IsShowing);
+            user.OnClosed();
+        }
+        finally
+        {
+            IdleSlideshow.DelayOverride = null;
+        }
+    });
+
+    [Fact]
+    public Task LeavingTheGuestPageAsksForThePin() => Run(s => s.AdminPasswordHash = PasswordHasher.Hash("1611"), async (services, main) =>
+    {
+        main.ShowUser();
+        var user = Assert.IsType<UserViewModel>(main.Current);
+        main.OnEscape();
+        var prompt = user.Prompt!;
+        prompt.Input = "1611";
+        await prompt.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.IsType<StartViewModel>(main.Current);
+        Assert.False(main.IsKiosk);
+    });
+
+    [Fact]
+    public Task AnotherTaskIsDrawn() => Run(s => s.ShowTasks = true, (services, main) =>
+    {
+        var user = new UserViewModel(main, services);
+        var first = user.CurrentTask!;
+        user.NextTaskCommand.Execute(null);
+        Assert.NotEqual(first.Id, user.CurrentTask!.Id);
+        user.OnClosed();
+        return Task.CompletedTask;
     });
 }

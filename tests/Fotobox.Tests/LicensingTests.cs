@@ -23,8 +23,7 @@ public sealed class LicensingTests : IDisposable
 
     public void Dispose()
     {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(folder, true);
+        TestDataFolder.Remove(folder);
     }
 
     // ---- Testzeit ----

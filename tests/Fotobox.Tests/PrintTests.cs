@@ -15,8 +15,7 @@ public sealed class PrintTests : IDisposable
 
     public void Dispose()
     {
-        try { Directory.Delete(_folder, recursive: true); }
-        catch (IOException) { }
+        TestDataFolder.Remove(_folder);
     }
 
     private AppServices Services() => new(Path.Combine(_folder, "fotobox.db"), _folder);
@@ -113,6 +112,18 @@ public sealed class PrintTests : IDisposable
         result = await services.PrintResultAsync(entry, 1, services.Settings.Load());
         Assert.False(result.Sent);
         Assert.Equal(3, Directory.GetFiles(printer).Length);
+    }
+
+    [Fact]
+    public async Task TestPageGoesToTheStandIn()
+    {
+        using var services = Services();
+        var printer = Path.Combine(_folder, "Drucker");
+        services.Printing.TestPrinter = SpoolerStandIn.Print(printer);
+
+        var result = await services.Printing.PrintTestPageAsync(services.Settings.Load(), _folder);
+        Assert.True(result.Printed);
+        Assert.Contains("_Testdruck_", Path.GetFileName(Assert.Single(Directory.GetFiles(printer))));
     }
 
     [Fact]

@@ -284,21 +284,5 @@ public abstract class CoreTestFolder : IDisposable
         return path;
     }
 
-    public void Dispose()
-    {
-        // Der Fehlerspeicher schreibt im Hintergrund; ein letzter Schreibvorgang darf noch auslaufen.
-        for (var attempt = 0; ; attempt++)
-        {
-            SqliteConnection.ClearAllPools();
-            try
-            {
-                Directory.Delete(Folder, true);
-                return;
-            }
-            catch (IOException) when (attempt < 20)
-            {
-                Thread.Sleep(50);
-            }
-        }
-    }
+    public void Dispose() => TestDataFolder.Remove(Folder);
 }

@@ -16,8 +16,7 @@ public sealed class TaskRepositoryTests : IDisposable
 
     public void Dispose()
     {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
+        TestDataFolder.Remove(_folder);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Microsoft.Data.Sqlite;
 
 namespace Fotobox.Tests;
 
@@ -8,4 +9,22 @@ internal static class TestDataFolder
     [ModuleInitializer]
     internal static void Use() =>
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("fotobox-daten-").FullName);
+
+    /// <summary>Räumt einen Testordner weg. Der Fehlerspeicher schreibt im Hintergrund; ein letzter Schreibvorgang darf noch auslaufen.</summary>
+    internal static void Remove(string folder)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            SqliteConnection.ClearAllPools();
+            try
+            {
+                Directory.Delete(folder, true);
+                return;
+            }
+            catch (IOException) when (attempt < 20)
+            {
+                Thread.Sleep(50);
+            }
+        }
+    }
 }

@@ -237,6 +237,7 @@ public sealed class PrintService
             var printFile = Path.Combine(sessionFolder, PrintFolderName,
                 $"Testdruck_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.jpg");
             ImageTools.ComposeTestPage(format, ResolvePrinter(settings) ?? "kein Fotodrucker gefunden", printFile);
+            if (TestPrinter is { } testPrinter) return testPrinter(new PrintJob(printFile, 1, false));
             return Send(printFile, settings, format, 1);
         });
 

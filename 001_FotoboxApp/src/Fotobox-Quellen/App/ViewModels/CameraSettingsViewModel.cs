@@ -687,6 +687,9 @@ public partial class CameraSettingsViewModel : ViewModelBase
 			s.LiveShutter = SelectedLiveShutter.Value;
 			s.PhotoCompensation = SelectedPhotoCompensation.Value;
 		});
+		// Feste ISO oder Korrektur entscheiden, ob das Nachregeln eine Grundlage hat.
+		OnPropertyChanged(nameof(TunerWarning));
+		OnPropertyChanged(nameof(HasTunerWarning));
 	}
 
 	[ObservableProperty]
