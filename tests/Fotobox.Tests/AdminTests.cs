@@ -9,7 +9,6 @@ using Fotobox.App.ViewModels;
 using Fotobox.App.Views;
 using Fotobox.Core;
 using Fotobox.Core.Licensing;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Fotobox.Tests;
@@ -24,29 +23,29 @@ public static class HeadlessFotobox
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(HeadlessFotobox));
+
+    /// <summary>Ein Test auf dem UI-Thread, mit eigener Datenbank und eigenem Fotoordner.</summary>
+    public static Task Run(Func<AppServices, Task> test, Func<FotoboxDatabase, TrialPeriod>? trial = null) =>
+        Session.Dispatch(async () =>
+        {
+            var folder = Directory.CreateTempSubdirectory("fotobox-").FullName;
+            var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"), trial: trial);
+            try
+            {
+                await test(services);
+                return true; // so wartet Dispatch auf das Ende des Tests
+            }
+            finally
+            {
+                services.Dispose();
+                TestDataFolder.Remove(folder);
+            }
+        }, CancellationToken.None);
 }
 
 /// <summary>Einrichtungs-Assistent, PIN vor den Einstellungen und die Bereiche des Bedienfelds.</summary>
 public sealed class AdminTests
 {
-    /// <summary>Jeder Test bekommt eine eigene Datenbank und einen eigenen Fotoordner.</summary>
-    private static Task Run(Func<AppServices, Task> test, Func<FotoboxDatabase, TrialPeriod>? trial = null) =>
-        HeadlessFotobox.Session.Dispatch(async () =>
-    {
-        var folder = Directory.CreateTempSubdirectory("fotobox-admin-").FullName;
-        var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"), trial: trial);
-        try
-        {
-            await test(services);
-            return true; // so wartet Dispatch auf das Ende des Tests
-        }
-        finally
-        {
-            services.Dispose();
-            TestDataFolder.Remove(folder);
-        }
-    }, CancellationToken.None);
-
     /// <summary>Das Hauptfenster des Programms zeigt die aktuelle Seite.</summary>
     private static Window Show(MainViewModel main)
     {
@@ -73,7 +72,7 @@ public sealed class AdminTests
     }
 
     [Fact]
-    public Task SetupWizardFinishMarksSetupCompletedAndOpensStartPage() => Run(async services =>
+    public Task SetupWizardFinishMarksSetupCompletedAndOpensStartPage() => HeadlessFotobox.Run(async services =>
     {
         var main = new MainViewModel(services);
         var setup = Assert.IsType<SetupViewModel>(main.Current);
@@ -121,7 +120,7 @@ public sealed class AdminTests
     });
 
     [Fact]
-    public Task WrongAdminPinIsRefusedAndTheDefaultPinOpensThePanel() => Run(async services =>
+    public Task WrongAdminPinIsRefusedAndTheDefaultPinOpensThePanel() => HeadlessFotobox.Run(async services =>
     {
         var main = StartPage(services);
         var start = Assert.IsType<StartViewModel>(main.Current);
@@ -139,7 +138,7 @@ public sealed class AdminTests
     });
 
     [Fact]
-    public Task AdminPanelBuildsEverySection() => Run(services =>
+    public Task AdminPanelBuildsEverySection() => HeadlessFotobox.Run(services =>
     {
         var main = StartPage(services);
         main.ShowAdmin();
@@ -169,7 +168,7 @@ public sealed class AdminTests
     });
 
     [Fact]
-    public Task PinPageRefusesAnEasyPinAndTheNewPinOpensThePanel() => Run(async services =>
+    public Task PinPageRefusesAnEasyPinAndTheNewPinOpensThePanel() => HeadlessFotobox.Run(async services =>
     {
         var main = StartPage(services);
         main.ShowAdmin();
@@ -202,7 +201,7 @@ public sealed class AdminTests
     });
 
     [Fact]
-    public Task ExpiredTrialKeepsTheGuestPageShutButNotThePanel() => Run(services =>
+    public Task ExpiredTrialKeepsTheGuestPageShutButNotThePanel() => HeadlessFotobox.Run(services =>
     {
         var main = StartPage(services);
         var start = Assert.IsType<StartViewModel>(main.Current);

@@ -8,18 +8,11 @@ using Xunit;
 namespace Fotobox.Tests;
 
 /// <summary>Die Kamera-Abläufe auf der Demo-Kamera, so wie AppServices die Teile verbindet.</summary>
-public sealed class CameraTests : IDisposable
+public sealed class CameraTests : TestFolder
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("fotobox-kamera-").FullName;
-
-    public void Dispose()
-    {
-        TestDataFolder.Remove(_folder);
-    }
-
     private AppServices Services(Action<AppSettings> settings, Func<ISonyPtpDevices?>? usb = null)
     {
-        var services = new AppServices(Path.Combine(_folder, "fotobox.db"), _folder, sonyPtp: usb, nikon: usb);
+        var services = new AppServices(Path.Combine(Folder, "fotobox.db"), Folder, sonyPtp: usb, nikon: usb);
         services.Settings.Update(settings);
         return services;
     }

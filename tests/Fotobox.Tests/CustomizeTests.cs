@@ -9,7 +9,6 @@ using Fotobox.App.Media;
 using Fotobox.App.ViewModels;
 using Fotobox.App.Views;
 using Fotobox.Core.Media;
-using Microsoft.Data.Sqlite;
 using SkiaSharp;
 using Xunit;
 
@@ -88,80 +87,60 @@ public sealed class CustomizeTests
     }
 
     [Fact]
-    public Task StartScreenEditorMovesOnBodyDragAndResizesOnHandleDrag() => HeadlessFotobox.Session.Dispatch(() =>
+    public Task StartScreenEditorMovesOnBodyDragAndResizesOnHandleDrag() => HeadlessFotobox.Run(services =>
     {
-        var folder = Directory.CreateTempSubdirectory("fotobox-start-").FullName;
-        var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"));
-        try
-        {
-            var editor = new StartScreenEditorViewModel(services, (1920, 1080), () => { }) { SnapEnabled = false };
-            var view = new StartScreenEditorView { DataContext = editor };
-            var window = new Window { Width = 1600, Height = 1000, Content = view };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            window.UpdateLayout();
+        var editor = new StartScreenEditorViewModel(services, (1920, 1080), () => { }) { SnapEnabled = false };
+        var view = new StartScreenEditorView { DataContext = editor };
+        var window = new Window { Width = 1600, Height = 1000, Content = view };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
 
-            var board = view.GetVisualDescendants().OfType<Canvas>().Single(c => c.Name == "Board");
-            // Das kleinste Element liegt obenauf; seine Mitte fasst niemand anderes.
-            var item = editor.Items.OrderBy(i => i.PixelWidth * i.PixelHeight).First();
-            var model = item.Model;
-            (double x, double y, double width) = (model.X, model.Y, model.Width);
-            Point At(double bx, double by) => board.TranslatePoint(new Point(bx, by), window)!.Value;
+        var board = view.GetVisualDescendants().OfType<Canvas>().Single(c => c.Name == "Board");
+        // Das kleinste Element liegt obenauf; seine Mitte fasst niemand anderes.
+        var item = editor.Items.OrderBy(i => i.PixelWidth * i.PixelHeight).First();
+        var model = item.Model;
+        (double x, double y, double width) = (model.X, model.Y, model.Width);
+        Point At(double bx, double by) => board.TranslatePoint(new Point(bx, by), window)!.Value;
 
-            var from = new Point(item.Left + item.PixelWidth / 2, item.Top + item.PixelHeight / 2);
-            window.MouseDown(At(from.X, from.Y), MouseButton.Left);
-            window.MouseMove(At(from.X - 60, from.Y + 40));
-            window.MouseUp(At(from.X - 60, from.Y + 40), MouseButton.Left);
-            Assert.Same(item, editor.Selected);
-            Assert.Equal(x - 60.0 / editor.BoardWidth, model.X, 3);
-            Assert.Equal(y + 40.0 / editor.BoardHeight, model.Y, 3);
-            Assert.Equal(width, model.Width, 6);
+        var from = new Point(item.Left + item.PixelWidth / 2, item.Top + item.PixelHeight / 2);
+        window.MouseDown(At(from.X, from.Y), MouseButton.Left);
+        window.MouseMove(At(from.X - 60, from.Y + 40));
+        window.MouseUp(At(from.X - 60, from.Y + 40), MouseButton.Left);
+        Assert.Same(item, editor.Selected);
+        Assert.Equal(x - 60.0 / editor.BoardWidth, model.X, 3);
+        Assert.Equal(y + 40.0 / editor.BoardHeight, model.Y, 3);
+        Assert.Equal(width, model.Width, 6);
 
-            window.UpdateLayout();
-            var handle = new Point(item.Left + item.PixelWidth, item.Top + item.PixelHeight / 2);
-            window.MouseDown(At(handle.X, handle.Y), MouseButton.Left);
-            window.MouseMove(At(handle.X + 80, handle.Y));
-            window.MouseUp(At(handle.X + 80, handle.Y), MouseButton.Left);
-            Assert.Equal(width + 80.0 / editor.BoardWidth, model.Width, 3);
-            Assert.Equal(x - 60.0 / editor.BoardWidth, model.X, 3);
-            window.Close();
-            editor.OnClosed();
-        }
-        finally
-        {
-            services.Dispose();
-            TestDataFolder.Remove(folder);
-        }
-    }, CancellationToken.None);
+        window.UpdateLayout();
+        var handle = new Point(item.Left + item.PixelWidth, item.Top + item.PixelHeight / 2);
+        window.MouseDown(At(handle.X, handle.Y), MouseButton.Left);
+        window.MouseMove(At(handle.X + 80, handle.Y));
+        window.MouseUp(At(handle.X + 80, handle.Y), MouseButton.Left);
+        Assert.Equal(width + 80.0 / editor.BoardWidth, model.Width, 3);
+        Assert.Equal(x - 60.0 / editor.BoardWidth, model.X, 3);
+        window.Close();
+        editor.OnClosed();
+        return Task.CompletedTask;
+    });
 
     [Fact]
-    public Task StartScreenEditorUndoesAWholeDragInOneStep() => HeadlessFotobox.Session.Dispatch(async () =>
+    public Task StartScreenEditorUndoesAWholeDragInOneStep() => HeadlessFotobox.Run(async services =>
     {
-        var folder = Directory.CreateTempSubdirectory("fotobox-start-").FullName;
-        var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"));
-        try
-        {
-            var editor = new StartScreenEditorViewModel(services, (1920, 1080), () => { }) { SnapEnabled = false };
-            var item = editor.Items[0];
-            (string id, double x) = (item.Model.Id, item.Model.X);
+        var editor = new StartScreenEditorViewModel(services, (1920, 1080), () => { }) { SnapEnabled = false };
+        var item = editor.Items[0];
+        (string id, double x) = (item.Model.Id, item.Model.X);
 
-            editor.BeginDrag(item, LayoutHandle.Move);
-            editor.DragTo(-40, 0);
-            await Task.Delay(700); // länger als die 400 ms bis zum Speichern: der Finger liegt noch
-            editor.DragTo(-80, 0);
-            editor.EndDrag();
-            Assert.Equal(x - 80.0 / editor.BoardWidth, item.Model.X, 3);
+        editor.BeginDrag(item, LayoutHandle.Move);
+        editor.DragTo(-40, 0);
+        await Task.Delay(700); // länger als die 400 ms bis zum Speichern: der Finger liegt noch
+        editor.DragTo(-80, 0);
+        editor.EndDrag();
+        Assert.Equal(x - 80.0 / editor.BoardWidth, item.Model.X, 3);
 
-            editor.UndoCommand.Execute(null);
-            Assert.Equal(x, editor.Items.Single(i => i.Model.Id == id).Model.X, 6);
-            Assert.Equal(x, services.Settings.Load().StartScreen.Elements.Single(e => e.Id == id).X, 6);
-            editor.OnClosed();
-            return true;
-        }
-        finally
-        {
-            services.Dispose();
-            TestDataFolder.Remove(folder);
-        }
-    }, CancellationToken.None);
+        editor.UndoCommand.Execute(null);
+        Assert.Equal(x, editor.Items.Single(i => i.Model.Id == id).Model.X, 6);
+        Assert.Equal(x, services.Settings.Load().StartScreen.Elements.Single(e => e.Id == id).X, 6);
+        editor.OnClosed();
+    });
 }

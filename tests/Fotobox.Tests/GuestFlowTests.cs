@@ -1,7 +1,6 @@
 using Fotobox.App;
 using Fotobox.App.ViewModels;
 using Fotobox.Core;
-using Microsoft.Data.Sqlite;
 using SkiaSharp;
 using Xunit;
 
@@ -20,30 +19,19 @@ public sealed class GuestFlowTests
 
     /// <summary>Jeder Test bekommt eine eigene Datenbank und einen eigenen Fotoordner, die Kamera ist die Demo-Kamera.</summary>
     private static Task Run(Action<AppSettings> settings, Func<AppServices, MainViewModel, Task> test) =>
-        HeadlessFotobox.Session.Dispatch(async () =>
+        HeadlessFotobox.Run(services =>
         {
-            var folder = Directory.CreateTempSubdirectory("fotobox-gaeste-").FullName;
-            var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"));
-            try
+            services.Settings.Update(s =>
             {
-                services.Settings.Update(s =>
-                {
-                    s.Camera = CameraKinds.Demo;
-                    s.CountdownSeconds = 1;
-                    s.SoundsEnabled = false;
-                    s.ShowTasks = false;
-                    s.ShotPauseEnabled = false;
-                    settings(s);
-                });
-                await test(services, new MainViewModel(services));
-                return true; // so wartet Dispatch auf das Ende des Tests
-            }
-            finally
-            {
-                services.Dispose();
-                TestDataFolder.Remove(folder);
-            }
-        }, CancellationToken.None);
+                s.Camera = CameraKinds.Demo;
+                s.CountdownSeconds = 1;
+                s.SoundsEnabled = false;
+                s.ShowTasks = false;
+                s.ShotPauseEnabled = false;
+                settings(s);
+            });
+            return test(services, new MainViewModel(services));
+        });
 
     private static async Task Until(Func<bool> condition)
     {

@@ -1,29 +1,22 @@
 using System.Security.Cryptography;
 using Fotobox.Core;
 using Fotobox.Core.Licensing;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Fotobox.Tests;
 
-public sealed class LicensingTests : IDisposable
+public sealed class LicensingTests : TestFolder
 {
     private static readonly DateTimeOffset FirstStart = new(2026, 3, 2, 10, 0, 0, TimeSpan.Zero);
 
-    private readonly string folder = Path.Combine(Path.GetTempPath(), "fotobox-tests-" + Guid.NewGuid().ToString("N"));
     private readonly SettingsStore settings;
     private readonly ECDsa ownKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly Dictionary<byte, ECDsa> ownTable;
 
     public LicensingTests()
     {
-        settings = new SettingsStore(new FotoboxDatabase(Path.Combine(folder, "fotobox.db")));
+        settings = new SettingsStore(new FotoboxDatabase(Path.Combine(Folder, "fotobox.db")));
         ownTable = new() { [1] = ownKey };
-    }
-
-    public void Dispose()
-    {
-        TestDataFolder.Remove(folder);
     }
 
     // ---- Testzeit ----

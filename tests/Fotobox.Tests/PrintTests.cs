@@ -9,21 +9,14 @@ using Xunit;
 namespace Fotobox.Tests;
 
 /// <summary>Drucken und Layouts, so wie AppServices die Teile verbindet; gedruckt wird auf dem Stellvertreter aus stubs/.</summary>
-public sealed class PrintTests : IDisposable
+public sealed class PrintTests : TestFolder
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("fotobox-druck-").FullName;
-
-    public void Dispose()
-    {
-        TestDataFolder.Remove(_folder);
-    }
-
-    private AppServices Services() => new(Path.Combine(_folder, "fotobox.db"), _folder);
+    private AppServices Services() => new(Path.Combine(Folder, "fotobox.db"), Folder);
 
     /// <summary>Ein einfarbiges Foto, wie es aus der Kamera käme.</summary>
     private string Photo(string name, SKColor color)
     {
-        var path = Path.Combine(_folder, name);
+        var path = Path.Combine(Folder, name);
         using var bitmap = new SKBitmap(1200, 800);
         bitmap.Erase(color);
         using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
@@ -49,7 +42,7 @@ public sealed class PrintTests : IDisposable
 
         foreach (var layout in new[] { LayoutPresets.Three, LayoutPresets.StripThree })
         {
-            var sheetPath = Path.Combine(_folder, layout.Id + ".jpg");
+            var sheetPath = Path.Combine(Folder, layout.Id + ".jpg");
             LayoutRenderer.RenderToFile(services.Layouts.Input(layout, photos, settings, DateTime.Today), sheetPath);
 
             using var sheet = SKBitmap.Decode(sheetPath);
@@ -78,7 +71,7 @@ public sealed class PrintTests : IDisposable
     public async Task PrintQueueTakesFromTheQuotaPrintsOnTheStandInAndRetriesAFailedJob()
     {
         using var services = Services();
-        var printer = Path.Combine(_folder, "Drucker");
+        var printer = Path.Combine(Folder, "Drucker");
         services.Settings.Update(s =>
         {
             s.PrintEnabled = true;
@@ -118,10 +111,10 @@ public sealed class PrintTests : IDisposable
     public async Task TestPageGoesToTheStandIn()
     {
         using var services = Services();
-        var printer = Path.Combine(_folder, "Drucker");
+        var printer = Path.Combine(Folder, "Drucker");
         services.Printing.TestPrinter = SpoolerStandIn.Print(printer);
 
-        var result = await services.Printing.PrintTestPageAsync(services.Settings.Load(), _folder);
+        var result = await services.Printing.PrintTestPageAsync(services.Settings.Load(), Folder);
         Assert.True(result.Printed);
         Assert.Contains("_Testdruck_", Path.GetFileName(Assert.Single(Directory.GetFiles(printer))));
     }
@@ -133,7 +126,7 @@ public sealed class PrintTests : IDisposable
         var format = PrintFormats.ById("10x15");
         var (width, height) = (format.LongPixels, format.ShortPixels);
         SKRectI[] holes = [new(100, 150, 850, 1000), new(990, 150, 1740, 1000)];
-        var png = Path.Combine(_folder, "Hochzeit Anna.png");
+        var png = Path.Combine(Folder, "Hochzeit Anna.png");
         using (var design = new SKBitmap(width, height))
         {
             using var canvas = new SKCanvas(design);
@@ -155,7 +148,7 @@ public sealed class PrintTests : IDisposable
         }
 
         var photos = new[] { Photo("rot.jpg", SKColors.Red), Photo("blau.jpg", SKColors.Blue) };
-        var target = Path.Combine(_folder, "eigen.jpg");
+        var target = Path.Combine(Folder, "eigen.jpg");
         LayoutRenderer.RenderToFile(services.Layouts.Input(layout.ToTemplate(), photos, services.Settings.Load(), DateTime.Today), target);
         using var sheet = SKBitmap.Decode(target);
         AssertColor(SKColors.Red, sheet.GetPixel(sheet.Width * 475 / width, sheet.Height * 575 / height));

@@ -3,69 +3,58 @@ using System.Net;
 using System.Net.Sockets;
 using Fotobox.App;
 using Fotobox.Core;
-using Microsoft.Data.Sqlite;
 using SkiaSharp;
 using Xunit;
 
 namespace Fotobox.Tests;
 
 /// <summary>Teilen-Server über echtes HTTP und der Wächter der App mit echten Prozessen.</summary>
-public sealed class StartAndShareTests
+public sealed class StartAndShareTests : TestFolder
 {
     [Fact]
     public async Task ShareServerServesASharedPhotoOnLocalhost()
     {
-        var folder = Directory.CreateTempSubdirectory("fotobox-teilen-").FullName;
-        var services = new AppServices(Path.Combine(folder, "fotobox.db"), Path.Combine(folder, "Fotos"));
-        try
+        using var services = new AppServices(Path.Combine(Folder, "fotobox.db"), Path.Combine(Folder, "Fotos"));
+        var photo = Path.Combine(Folder, "Foto.jpg");
+        using (var bitmap = new SKBitmap(600, 400))
         {
-            var photo = Path.Combine(folder, "Foto.jpg");
-            using (var bitmap = new SKBitmap(600, 400))
-            {
-                bitmap.Erase(SKColors.Peru);
-                File.WriteAllBytes(photo, bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
-            }
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var settings = services.Settings.Update(s =>
-            {
-                s.SharingEnabled = true;
-                s.SharePort = port;
-                s.Design.Line1 = "Anna & Max";
-            });
-            services.Sharing.Apply(settings);
-
-            // Die Adresse im QR-Code zeigt ins WLAN; geprüft wird über 127.0.0.1.
-            var url = services.Sharing.Share(photo, settings);
-            Assert.NotNull(url);
-            var token = url[(url.LastIndexOf('/') + 1)..];
-            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-
-            var page = await http.GetStringAsync($"/f/{token}");
-            Assert.Contains($"/m/{token}", page);
-            var image = await http.GetAsync($"/m/{token}");
-            Assert.Equal("image/jpeg", image.Content.Headers.ContentType?.MediaType);
-            using (var shared = SKBitmap.Decode(await image.Content.ReadAsByteArrayAsync()))
-                Assert.Equal((600, 400), (shared.Width, shared.Height));
-            var download = await http.GetAsync($"/d/{token}");
-            Assert.StartsWith("Anna-und-Max_", download.Content.Headers.ContentDisposition?.FileName?.Trim('"'));
-            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/f/unbekannt")).StatusCode);
-            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await http.PostAsync($"/f/{token}", null)).StatusCode);
+            bitmap.Erase(SKColors.Peru);
+            File.WriteAllBytes(photo, bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
         }
-        finally
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var settings = services.Settings.Update(s =>
         {
-            services.Dispose();
-            TestDataFolder.Remove(folder);
-        }
+            s.SharingEnabled = true;
+            s.SharePort = port;
+            s.Design.Line1 = "Anna & Max";
+        });
+        services.Sharing.Apply(settings);
+
+        // Die Adresse im QR-Code zeigt ins WLAN; geprüft wird über 127.0.0.1.
+        var url = services.Sharing.Share(photo, settings);
+        Assert.NotNull(url);
+        var token = url[(url.LastIndexOf('/') + 1)..];
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+
+        var page = await http.GetStringAsync($"/f/{token}");
+        Assert.Contains($"/m/{token}", page);
+        var image = await http.GetAsync($"/m/{token}");
+        Assert.Equal("image/jpeg", image.Content.Headers.ContentType?.MediaType);
+        using (var shared = SKBitmap.Decode(await image.Content.ReadAsByteArrayAsync()))
+            Assert.Equal((600, 400), (shared.Width, shared.Height));
+        var download = await http.GetAsync($"/d/{token}");
+        Assert.StartsWith("Anna-und-Max_", download.Content.Headers.ContentDisposition?.FileName?.Trim('"'));
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/f/unbekannt")).StatusCode);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await http.PostAsync($"/f/{token}", null)).StatusCode);
     }
 
     [Fact]
     public async Task WatchdogRestartsADeadMainProcessAndGivesUpAfterThree()
     {
-        var folder = Directory.CreateTempSubdirectory("fotobox-waechter-").FullName;
-        var files = new WatchdogFiles(folder);
+        var files = new WatchdogFiles(Folder);
         using var main = Process.Start("sleep", "0.2");
         var host = new ShortLivedRestarts(new WatchdogProcessHost(files, main.Id));
         var options = new WatchdogOptions { Poll = TimeSpan.FromMilliseconds(50), RestartDelay = TimeSpan.Zero };
@@ -78,7 +67,6 @@ public sealed class StartAndShareTests
         Assert.Contains($"Fotobox neu gestartet: Prozess {main.Id} beendet, ohne sich abzumelden (Absturz). Neustart 1", log[0]);
         Assert.Contains("in 5 Minuten 4-mal ausgefallen", File.ReadAllText(files.GaveUpPath));
         host.Started.ForEach(p => p.Dispose());
-        TestDataFolder.Remove(folder);
     }
 
     /// <summary>

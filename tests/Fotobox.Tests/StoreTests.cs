@@ -3,7 +3,6 @@ using Fotobox.Core;
 using Fotobox.Core.Events;
 using Fotobox.Core.Media;
 using Fotobox.Core.Sharing;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Fotobox.Tests;
@@ -263,15 +262,12 @@ public sealed class StoreTests : CoreTestFolder
 }
 
 /// <summary>Ein eigener Ordner mit frischer Datenbank für jeden Test.</summary>
-public abstract class CoreTestFolder : IDisposable
+public abstract class CoreTestFolder : TestFolder
 {
     protected CoreTestFolder()
     {
-        Folder = Directory.CreateTempSubdirectory("fotobox-core-").FullName;
         Database = new FotoboxDatabase(Path.Combine(Folder, "fotobox.db"));
     }
-
-    protected string Folder { get; }
 
     protected FotoboxDatabase Database { get; }
 
@@ -283,6 +279,4 @@ public abstract class CoreTestFolder : IDisposable
         File.WriteAllText(path, content);
         return path;
     }
-
-    public void Dispose() => TestDataFolder.Remove(Folder);
 }

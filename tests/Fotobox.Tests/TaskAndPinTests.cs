@@ -1,22 +1,15 @@
 using Fotobox.Core;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Fotobox.Tests;
 
-public sealed class TaskRepositoryTests : IDisposable
+public sealed class TaskRepositoryTests : TestFolder
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("fotobox-aufgaben-").FullName;
     private readonly TaskRepository _tasks;
 
     public TaskRepositoryTests()
     {
-        _tasks = new TaskRepository(new FotoboxDatabase(Path.Combine(_folder, "fotobox.db")));
-    }
-
-    public void Dispose()
-    {
-        TestDataFolder.Remove(_folder);
+        _tasks = new TaskRepository(new FotoboxDatabase(Path.Combine(Folder, "fotobox.db")));
     }
 
     [Fact]

@@ -28,3 +28,11 @@ internal static class TestDataFolder
         }
     }
 }
+
+/// <summary>Ein eigener Ordner für jeden Test; danach wird er weggeräumt.</summary>
+public abstract class TestFolder : IDisposable
+{
+    protected string Folder { get; } = Directory.CreateTempSubdirectory("fotobox-").FullName;
+
+    public void Dispose() => TestDataFolder.Remove(Folder);
+}

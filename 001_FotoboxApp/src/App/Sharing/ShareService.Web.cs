@@ -16,16 +16,10 @@ public sealed partial class ShareService
     /// <returns>Der Pfad der Kopie.</returns>
     public static string WebVersion(string path, int sharpening)
     {
-        if (Path.GetExtension(path).ToLowerInvariant() is not (".jpg" or ".jpeg" or ".png"))
-        {
-            return path;
-        }
+        if (Path.GetExtension(path).ToLowerInvariant() is not (".jpg" or ".jpeg" or ".png")) return path;
         var target = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, WebFolderName,
             Path.GetFileNameWithoutExtension(path) + ".jpg");
-        if (File.Exists(target) && File.GetLastWriteTimeUtc(target) >= File.GetLastWriteTimeUtc(path))
-        {
-            return target;
-        }
+        if (File.Exists(target) && File.GetLastWriteTimeUtc(target) >= File.GetLastWriteTimeUtc(path)) return target;
 
         int originalLongSide;
         using (var codec = SKCodec.Create(path) ?? throw new InvalidOperationException($"Bild nicht lesbar: {path}"))
@@ -44,10 +38,7 @@ public sealed partial class ShareService
             canvas.DrawImage(image, new SKRect(0, 0, width, height), ImageTools.Sampling(photo.Width, width));
         }
         // Geschärft wird wie beim Druck erst das verkleinerte Bild.
-        if (Sharpening.AfterResize(originalLongSide, Math.Max(width, height)))
-        {
-            Sharpener.Apply(web, sharpening);
-        }
+        if (Sharpening.AfterResize(originalLongSide, Math.Max(width, height))) Sharpener.Apply(web, sharpening);
 
         using var data = web.Encode(SKEncodedImageFormat.Jpeg, WebQuality);
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);

@@ -44,9 +44,9 @@ public static class ChromaKey
 
         var (keyCb, keyCr) = Chroma(settings.Key.Red, settings.Key.Green, settings.Key.Blue);
         var keyLength = MathF.Max(0.05f, MathF.Sqrt(keyCb * keyCb + keyCr * keyCr));
-        var inner = Math.Clamp(settings.Tolerance, 0, 100) / 100f * 0.6f;
-        var outer = inner + 0.02f + Math.Clamp(settings.Softness, 0, 100) / 100f * 0.4f;
-        var spill = settings.Despill ? Math.Clamp(settings.Spill, 0, 100) / 100f : 0f;
+        var inner = settings.Tolerance / 100f * 0.6f;
+        var outer = inner + 0.02f + settings.Softness / 100f * 0.4f;
+        var spill = settings.Despill ? settings.Spill / 100f : 0f;
         // Der Kanal, in dem der Stoff leuchtet: Blau beim blauen Stoff, sonst Grün.
         var blueKey = settings.Key.Blue > settings.Key.Green;
         var width = photo.Width;

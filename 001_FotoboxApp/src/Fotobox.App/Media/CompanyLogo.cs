@@ -74,16 +74,13 @@ public sealed class CompanyLogoImage : IDisposable
     private CompanyLogoImage(Bitmap image, bool dark)
     {
         Image = image;
-        NeedsPlate = dark;
+        OnPlate = dark;
     }
 
     public Bitmap Image { get; }
 
-    /// <summary>Ein dunkles Logo bekommt ein helles Feld.</summary>
-    public bool NeedsPlate { get; }
-
-    /// <summary>Das Logo steht auf seinem hellen Feld.</summary>
-    public bool OnPlate => NeedsPlate;
+    /// <summary>Ein dunkles Logo steht auf einem hellen Feld.</summary>
+    public bool OnPlate { get; }
 
     /// <summary>Das Logo für diese Stelle, in der gewünschten Höhe; null, wenn dort keines gezeigt wird.</summary>
     public static CompanyLogoImage? For(AppSettings settings, string assetsFolder, CompanyLogoPlace place, int height) =>

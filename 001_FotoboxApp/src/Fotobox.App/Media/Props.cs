@@ -120,57 +120,20 @@ public static class Props
                 break;
             case "schnurrbart":
                 fill.Color = Black;
-                using (var path = new SKPath())
-                {
-                    path.MoveTo(150, 30);
-                    path.CubicTo(185, 5, 235, 20, 250, 55);
-                    path.CubicTo(262, 80, 295, 70, 296, 48);
-                    path.CubicTo(300, 95, 230, 100, 195, 78);
-                    path.CubicTo(175, 66, 160, 66, 150, 74);
-                    path.CubicTo(140, 66, 125, 66, 105, 78);
-                    path.CubicTo(70, 100, 0, 95, 4, 48);
-                    path.CubicTo(5, 70, 38, 80, 50, 55);
-                    path.CubicTo(65, 20, 115, 5, 150, 30);
-                    path.Close();
-                    canvas.DrawPath(path, fill);
-                }
+                DrawPath(canvas, "M150 30 C185 5 235 20 250 55 C262 80 295 70 296 48 C300 95 230 100 195 78 " +
+                    "C175 66 160 66 150 74 C140 66 125 66 105 78 C70 100 0 95 4 48 C5 70 38 80 50 55 C65 20 115 5 150 30 Z", fill);
                 break;
             case "kussmund":
                 fill.Color = Red;
-                using (var path = new SKPath())
-                {
-                    path.MoveTo(4, 50);
-                    path.CubicTo(30, 20, 55, 5, 72, 12);
-                    path.CubicTo(80, 15, 85, 22, 85, 22);
-                    path.CubicTo(85, 22, 90, 15, 98, 12);
-                    path.CubicTo(115, 5, 140, 20, 166, 50);
-                    path.CubicTo(130, 95, 40, 95, 4, 50);
-                    path.Close();
-                    canvas.DrawPath(path, fill);
-                }
+                DrawPath(canvas, "M4 50 C30 20 55 5 72 12 C80 15 85 22 85 22 C85 22 90 15 98 12 C115 5 140 20 166 50 " +
+                    "C130 95 40 95 4 50 Z", fill);
                 stroke.Color = new SKColor(0x7A, 0x0E, 0x1E);
                 stroke.StrokeWidth = 4;
-                using (var line = new SKPath())
-                {
-                    line.MoveTo(14, 50);
-                    line.CubicTo(50, 58, 120, 58, 156, 50);
-                    canvas.DrawPath(line, stroke);
-                }
+                DrawPath(canvas, "M14 50 C50 58 120 58 156 50", stroke);
                 break;
             case "krone":
                 fill.Shader = SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(0, 100), [Gold, DeepGold], SKShaderTileMode.Clamp);
-                using (var path = new SKPath())
-                {
-                    path.MoveTo(10, 92);
-                    path.LineTo(4, 20);
-                    path.LineTo(40, 52);
-                    path.LineTo(75, 6);
-                    path.LineTo(110, 52);
-                    path.LineTo(146, 20);
-                    path.LineTo(140, 92);
-                    path.Close();
-                    canvas.DrawPath(path, fill);
-                }
+                DrawPath(canvas, "M10 92 L4 20 L40 52 L75 6 L110 52 L146 20 L140 92 Z", fill);
                 fill.Shader = null;
                 fill.Color = Red;
                 canvas.DrawCircle(75, 72, 9, fill);
@@ -180,12 +143,8 @@ public static class Props
                 break;
             case "partyhut":
                 fill.Color = SKColor.Parse("#7B4DFF");
-                using (var path = new SKPath())
+                using (var path = SKPath.ParseSvgPathData("M37.5 10 L72 96 L3 96 Z"))
                 {
-                    path.MoveTo(37.5f, 10);
-                    path.LineTo(72, 96);
-                    path.LineTo(3, 96);
-                    path.Close();
                     canvas.DrawPath(path, fill);
                     canvas.Save();
                     canvas.ClipPath(path, antialias: true);
@@ -199,18 +158,8 @@ public static class Props
                 break;
             case "fliege":
                 fill.Color = Red;
-                using (var path = new SKPath())
-                {
-                    path.MoveTo(100, 50);
-                    path.CubicTo(70, 20, 30, 5, 8, 12);
-                    path.CubicTo(0, 40, 0, 60, 8, 88);
-                    path.CubicTo(30, 95, 70, 80, 100, 50);
-                    path.CubicTo(130, 20, 170, 5, 192, 12);
-                    path.CubicTo(200, 40, 200, 60, 192, 88);
-                    path.CubicTo(170, 95, 130, 80, 100, 50);
-                    path.Close();
-                    canvas.DrawPath(path, fill);
-                }
+                DrawPath(canvas, "M100 50 C70 20 30 5 8 12 C0 40 0 60 8 88 C30 95 70 80 100 50 " +
+                    "C130 20 170 5 192 12 C200 40 200 60 192 88 C170 95 130 80 100 50 Z", fill);
                 fill.Color = new SKColor(0x9E, 0x12, 0x26);
                 canvas.DrawRoundRect(new SKRect(84, 30, 116, 70), 8, 8, fill);
                 break;
@@ -237,6 +186,13 @@ public static class Props
                 break;
         }
         canvas.Restore();
+    }
+
+    /// <summary>Zeichnet einen Umriss in SVG-Pfadschreibweise (M, L, C, Z) mit dem Pinsel.</summary>
+    private static void DrawPath(SKCanvas canvas, string data, SKPaint paint)
+    {
+        using var path = SKPath.ParseSvgPathData(data);
+        canvas.DrawPath(path, paint);
     }
 
     private static SKPath Heart(float centerX, float top, float width, float height)

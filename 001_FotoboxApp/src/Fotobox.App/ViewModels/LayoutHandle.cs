@@ -3,10 +3,8 @@ namespace Fotobox.App.ViewModels;
 /// <summary>Wo ein Element in den Editoren gegriffen wird; die Ansichten lesen den Namen aus dem <c>Tag</c> der Griffe.</summary>
 public enum LayoutHandle
 {
-    /// <summary>Das ganze Element verschieben (Layout-Editor).</summary>
+    /// <summary>Das ganze Element verschieben.</summary>
     Move,
-    /// <summary>Das ganze Element verschieben (Startbildschirm-Editor).</summary>
-    Inside,
     TopLeft,
     Top,
     TopRight,

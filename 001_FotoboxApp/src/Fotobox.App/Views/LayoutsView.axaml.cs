@@ -11,6 +11,12 @@ namespace Fotobox.App.Views
 {
     public partial class LayoutsView : UserControl
     {
+        protected override void OnInitialized()
+        {
+            base.OnInitialized();
+            CustomLayoutList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildCustomLayoutCard());
+        }
+
         /// <summary>Karte eines eigenen Layouts: links die Vorschau (oder der Hinweis,
         /// dass die Datei fehlt), rechts Name, Hinweise, Formatwahl, Schalter und Aktionen.</summary>
         private Control BuildCustomLayoutCard()

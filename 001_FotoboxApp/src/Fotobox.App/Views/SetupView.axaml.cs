@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Fotobox.App.ViewModels;
 
@@ -17,19 +16,6 @@ public partial class SetupView : UserControl
             return;
         }
 
-        string? text = null;
-        if (TopLevel.GetTopLevel(this)?.Clipboard is IClipboard clipboard)
-        {
-            try
-            {
-                text = await clipboard.TryGetTextAsync();
-            }
-            catch (System.Exception ex) when (ex is System.InvalidOperationException
-                || ex is System.Runtime.InteropServices.COMException)
-            {
-                // Zwischenablage nicht verfügbar.
-            }
-        }
-        viewModel.PasteKey(text);
+        viewModel.PasteKey(await LicenseView.ReadClipboardTextAsync(this));
     }
 }

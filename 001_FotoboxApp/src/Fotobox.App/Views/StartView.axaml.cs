@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Fotobox.App.ViewModels;
 
@@ -20,19 +19,6 @@ public partial class StartView : UserControl
             return;
         }
 
-        string? text = null;
-        if (TopLevel.GetTopLevel(this)?.Clipboard is IClipboard clipboard)
-        {
-            try
-            {
-                text = await clipboard.TryGetTextAsync();
-            }
-            catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException)
-            {
-                // Zwischenablage nicht verfügbar.
-            }
-        }
-
-        viewModel.PasteKey(text);
+        viewModel.PasteKey(await LicenseView.ReadClipboardTextAsync(this));
     }
 }

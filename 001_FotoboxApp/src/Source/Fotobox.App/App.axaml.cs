@@ -38,7 +38,7 @@ public partial class App : Application
             {
                 services.Sounds.Output = new WindowsSoundOutput();
             }
-            if (!OperatingSystem.IsWindows())
+            else
             {
                 // Ohne Windows-Spooler „druckt“ der Stellvertreter aus stubs/ in den Ordner „Drucker“.
                 services.Printing.TestPrinter = SpoolerStandIn.Print(Path.Combine(Path.GetDirectoryName(AppServices.DefaultDatabasePath)!, "Drucker"));

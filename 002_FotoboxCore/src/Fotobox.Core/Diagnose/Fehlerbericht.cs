@@ -1,3 +1,9 @@
+using System.Globalization;
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
 namespace Fotobox.Core;
 
 public sealed record FehlerberichtInfo(
@@ -20,11 +26,11 @@ public static class Fehlerbericht
     private const string Entfernt = "[entfernt]";
 
     public static string FileName(DateTime time) =>
-        $"Fotobox-Fehlerbericht_{time.ToString("yyyy-MM-dd_HHmm", System.Globalization.CultureInfo.InvariantCulture)}.zip";
+        $"Fotobox-Fehlerbericht_{time.ToString("yyyy-MM-dd_HHmm", CultureInfo.InvariantCulture)}.zip";
 
     public static string Text(FehlerberichtInfo info, IReadOnlyList<FehlerEintrag> entries, int total)
     {
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         builder.AppendLine("Fotobox – Fehlerbericht");
         builder.AppendLine($"Erstellt:      {info.Erstellt:dd.MM.yyyy HH:mm:ss}");
         builder.AppendLine($"Version:       {info.AppVersion}");
@@ -61,14 +67,14 @@ public static class Fehlerbericht
     /// <summary>Die Einstellungen als JSON, ohne PIN-Hashes, WLAN-Passwort und Lizenzschlüssel.</summary>
     public static string SafeSettings(AppSettings settings, int? licenseNumber)
     {
-        var json = System.Text.Json.Nodes.JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(settings))!.AsObject();
+        var json = JsonNode.Parse(JsonSerializer.Serialize(settings))!.AsObject();
         foreach (var secret in new[] { nameof(AppSettings.AdminPasswordHash), nameof(AppSettings.ExitPasswordHash),
                      nameof(AppSettings.ShareWifiPassword), nameof(AppSettings.LicenseKey) })
         {
             if (json[secret] is not null) json[secret] = Entfernt;
         }
         json["Lizenznummer"] = licenseNumber;
-        return json.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+        return json.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
     }
 
     /// <summary>Schreibt das ZIP. Fehlt ein Protokoll, fehlt es eben im ZIP; Geheimnisse werden auch dort ersetzt.</summary>
@@ -78,14 +84,13 @@ public static class Fehlerbericht
         var known = secrets.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s!).ToList();
         string Clean(string text) => known.Aggregate(text, (current, secret) => current.Replace(secret, Entfernt));
 
-        var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-        if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var temp = path + ".neu";
-        using (var zip = System.IO.Compression.ZipFile.Open(temp, System.IO.Compression.ZipArchiveMode.Create))
+        using (var zip = ZipFile.Open(temp, ZipArchiveMode.Create))
         {
             void Add(string name, string text)
             {
-                using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new System.Text.UTF8Encoding(false));
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
                 writer.Write(Clean(text));
             }
 

@@ -1,7 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-
-[assembly: InternalsVisibleTo("Fotobox.Tests")]
 
 namespace Fotobox.Core.Licensing;
 

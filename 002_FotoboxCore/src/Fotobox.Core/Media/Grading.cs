@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Fotobox.Core.Media;
 
 /// <summary>
-/// Ein eigenes Grading: die Werte der Schieberegler. Alles auf 0 laesst das Foto, wie es ist.
+/// Ein eigenes Grading: die Werte der Schieberegler. Alles auf 0 lässt das Foto, wie es ist.
 /// Belichtung in Blendenstufen (EV), alles andere von -100 bis 100.
 /// </summary>
 public sealed class Grading

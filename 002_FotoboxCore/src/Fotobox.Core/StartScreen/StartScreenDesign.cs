@@ -52,8 +52,7 @@ public sealed class StartScreenDesign
 
     /// <summary>
     /// Eine bereinigte Kopie: unbekannte Werte bekommen ihre Vorgabe, Zahlen bleiben in ihren
-    /// Grenzen, und die Elemente liegen auf der Fläche. Elemente unbekannter Art fallen weg,
-    /// ebenso ein zweiter Knopf, wo es nur einen gibt.
+    /// Grenzen, und die Elemente liegen auf der Fläche. Elemente unbekannter Art fallen weg.
     /// </summary>
     public StartScreenDesign Normalized()
     {
@@ -75,17 +74,10 @@ public sealed class StartScreenDesign
         design.Dim = Math.Clamp(Dim, -100, 100);
 
         var ids = new HashSet<string>();
-        var once = new HashSet<string>();
         design.Elements = [];
         foreach (var original in Elements ?? [])
         {
-            var single = original?.Kind switch
-            {
-                "start" or "karten" or "galerie" or "aufgabe" => original.Kind,
-                "auswahl" => "auswahl:" + original.Option,
-                _ => null,
-            };
-            if (original is null || !Kinds.Contains(original.Kind) || single is not null && !once.Add(single))
+            if (original is null || !Kinds.Contains(original.Kind))
             {
                 continue;
             }

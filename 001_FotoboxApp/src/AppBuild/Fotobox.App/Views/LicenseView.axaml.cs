@@ -26,8 +26,14 @@ public partial class LicenseView : UserControl
             return;
         }
 
+        viewModel.PasteKey(await ReadClipboardTextAsync(this));
+    }
+
+    /// <summary>Der Text der Zwischenablage; null, wenn keine verfügbar ist. Auch für Einrichtung und Startseite.</summary>
+    internal static async Task<string?> ReadClipboardTextAsync(Control control)
+    {
         string? text = null;
-        if (TopLevel.GetTopLevel(this)?.Clipboard is IClipboard clipboard)
+        if (TopLevel.GetTopLevel(control)?.Clipboard is IClipboard clipboard)
         {
             try
             {
@@ -39,7 +45,7 @@ public partial class LicenseView : UserControl
                 // Zwischenablage nicht verfügbar.
             }
         }
-        viewModel.PasteKey(text);
+        return text;
     }
 
     private async void OnLoadKeyFile(object? sender, RoutedEventArgs e)

@@ -22,6 +22,12 @@ public partial class StartScreenEditorView : UserControl
     public StartScreenEditorView()
     {
         InitializeComponent();
+        ElementList.ItemsPanel = CanvasItemsPanel;
+        ElementList.ItemTemplate = CreateCanvasItemTemplate();
+        OptionList.ItemsPanel = CreateWrapItemsPanel();
+        OptionList.ItemTemplate = CreateButtonEntryTemplate();
+        PresetList.ItemsPanel = CreateWrapItemsPanel();
+        ArrangementList.ItemsPanel = CreateWrapItemsPanel();
         Board.Pinch += OnPinch;
         Board.PinchEnded += (_, _) =>
         {
