@@ -77,9 +77,16 @@ internal sealed class WatchdogProcessHost : IWatchdogHost
     {
         try
         {
-            // Den eigenen Programmpfad benutzen; unter dem dotnet-Host kommt die DLL dazu.
-            var start = CrashGuard.SelfStart();
-            if (start is null) return null;
+            // Den eigenen Programmpfad benutzen, nicht den Namen der "DLL": Die .NET-Laufzeit ist
+            // keine zweite Datei, sondern in den Programmstart gelegt.
+            var path = Environment.ProcessPath;
+            if (path is null || !File.Exists(path)) return null;
+
+            var start = new ProcessStartInfo(path)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = AppContext.BaseDirectory
+            };
             start.ArgumentList.Add("--nach-absturz");
             start.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
             if (guestPage) start.ArgumentList.Add("--benutzerseite");

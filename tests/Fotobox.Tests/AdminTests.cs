@@ -201,6 +201,32 @@ public sealed class AdminTests
     });
 
     [Fact]
+    public Task PinResetAtStartOpensTheGateWithTheDefaultPinAgain() => HeadlessFotobox.Run(async services =>
+    {
+        var main = StartPage(services);
+        services.Settings.Update(s => s.AdminPasswordHash = PasswordHasher.Hash("9847"));
+        services.ResetPin(); // was der Start mit --pin-zuruecksetzen tut
+
+        var start = Assert.IsType<StartViewModel>(main.Current);
+        start.OpenAdminCommand.Execute(null);
+        var prompt = Assert.IsType<PasswordPromptViewModel>(start.Prompt);
+        prompt.Input = "9847";
+        await prompt.ConfirmCommand.ExecuteAsync(null);
+        Assert.Same(start, main.Current);
+        prompt.Input = "1611";
+        await prompt.ConfirmCommand.ExecuteAsync(null);
+        Assert.IsType<AdminViewModel>(main.Current);
+    });
+
+    [Fact]
+    public Task UpdateCheckOfAFotoboxNotSetUpByTheInstallerPointsToTheInstaller() => HeadlessFotobox.Run(async services =>
+    {
+        var check = await services.Updates.CheckAsync();
+        Assert.Equal("Updates gibt es nur für die mit dem Installer eingerichtete Fotobox.", check.Message);
+        Assert.Null(check.Available);
+    });
+
+    [Fact]
     public Task ExpiredTrialKeepsTheGuestPageShutButNotThePanel() => HeadlessFotobox.Run(services =>
     {
         var main = StartPage(services);

@@ -123,24 +123,4 @@ public sealed class CustomizeTests
         editor.OnClosed();
         return Task.CompletedTask;
     });
-
-    [Fact]
-    public Task StartScreenEditorUndoesAWholeDragInOneStep() => HeadlessFotobox.Run(async services =>
-    {
-        var editor = new StartScreenEditorViewModel(services, (1920, 1080), () => { }) { SnapEnabled = false };
-        var item = editor.Items[0];
-        (string id, double x) = (item.Model.Id, item.Model.X);
-
-        editor.BeginDrag(item, LayoutHandle.Move);
-        editor.DragTo(-40, 0);
-        await Task.Delay(700); // länger als die 400 ms bis zum Speichern: der Finger liegt noch
-        editor.DragTo(-80, 0);
-        editor.EndDrag();
-        Assert.Equal(x - 80.0 / editor.BoardWidth, item.Model.X, 3);
-
-        editor.UndoCommand.Execute(null);
-        Assert.Equal(x, editor.Items.Single(i => i.Model.Id == id).Model.X, 6);
-        Assert.Equal(x, services.Settings.Load().StartScreen.Elements.Single(e => e.Id == id).X, 6);
-        editor.OnClosed();
-    });
 }

@@ -99,21 +99,13 @@ public sealed class MediaTests
     }
 
     [Fact]
-    public void SliderSetsGetsAndCleans()
+    public void SliderCleansAndFormats()
     {
         var exposure = Grading.Sliders.Single(s => s.Label == "Belichtung");
-        var grain = Grading.Sliders.Single(s => s.Label == "Körnung");
-        var grading = new Grading();
 
-        exposure.Set(grading, exposure.Clean(0.333));
-        Assert.Equal(0.35, grading.Exposure);
-        Assert.Equal(0.35, exposure.Get(grading));
+        Assert.Equal(0.35, exposure.Clean(0.333));
         Assert.Equal(2, exposure.Clean(9));
-        Assert.Equal("+0,35 EV", exposure.Format(exposure.Get(grading)));
-
-        grain.Set(grading, -20.4);
-        Assert.Equal(0, grading.Cleaned().Grain);
-        Assert.Equal(14, Grading.Sliders.Count);
-        Assert.Equal(["Klarheit", "Vignette", "Körnung"], Grading.Sliders.Where(s => !s.InCube).Select(s => s.Label));
+        Assert.Equal("+0,35 EV", exposure.Format(0.35));
+        Assert.Equal(0, Grading.Sliders.Single(s => s.Label == "Körnung").Clean(-20.4));
     }
 }

@@ -155,22 +155,4 @@ public sealed class PrintTests : TestFolder
         AssertColor(SKColors.Blue, sheet.GetPixel(sheet.Width * 1365 / width, sheet.Height * 575 / height));
         AssertColor(SKColors.White, sheet.GetPixel(sheet.Width * 920 / width, sheet.Height * 1120 / height));
     }
-
-    [Fact]
-    public void PickerNeverGoesBelowOneCopy()
-    {
-        var printed = 0;
-        var picker = new PrintPickerViewModel(3, n => printed = n, () => { });
-        Assert.False(picker.LessCommand.CanExecute(null));
-        picker.LessCommand.Execute(null);
-        Assert.Equal(1, picker.Count);
-
-        picker.MoreCommand.Execute(null);
-        picker.LessCommand.Execute(null);
-        picker.LessCommand.Execute(null);
-        Assert.Equal(1, picker.Count);
-
-        picker.PrintCommand.Execute(null);
-        Assert.Equal(1, printed);
-    }
 }

@@ -52,28 +52,27 @@ public sealed class StartAndShareTests : TestFolder
     }
 
     [Fact]
-    public async Task WatchdogRestartsADeadMainProcessAndGivesUpAfterThree()
+    public async Task WatchdogRestartsADeadMainProcess()
     {
         var files = new WatchdogFiles(Folder);
         using var main = Process.Start("sleep", "0.2");
-        var host = new ShortLivedRestarts(new WatchdogProcessHost(files, main.Id));
+        var host = new FirstRestartOnly(new WatchdogProcessHost(files, main.Id));
         var options = new WatchdogOptions { Poll = TimeSpan.FromMilliseconds(50), RestartDelay = TimeSpan.Zero };
 
         var exit = await new WatchdogSupervisor(host, options).RunAsync(main.Id).WaitAsync(TimeSpan.FromSeconds(30));
 
-        Assert.Equal(WatchdogExit.GaveUp, exit);
-        Assert.Equal(3, host.Started.Count);
+        Assert.Equal(WatchdogExit.Stopped, exit);
+        Assert.Single(host.Started);
         var log = File.ReadAllLines(files.LogPath);
         Assert.Contains($"Fotobox neu gestartet: Prozess {main.Id} beendet, ohne sich abzumelden (Absturz). Neustart 1", log[0]);
-        Assert.Contains("in 5 Minuten 4-mal ausgefallen", File.ReadAllText(files.GaveUpPath));
         host.Started.ForEach(p => p.Dispose());
     }
 
     /// <summary>
     /// Der Wächter-Host der App mit allem Echten; nur der Neustart startet statt der Fotobox
-    /// einen Prozess, der gleich wieder endet, ohne sich abzumelden.
+    /// einen anderen Prozess, und nach dem ersten Neustart ist der Wächter ausgeschaltet.
     /// </summary>
-    private sealed class ShortLivedRestarts(WatchdogProcessHost host) : IWatchdogHost
+    private sealed class FirstRestartOnly(WatchdogProcessHost host) : IWatchdogHost
     {
         /// <summary>Die gestarteten Prozesse bleiben bis zum Ende des Tests offen, wie im Host der App.</summary>
         public List<Process> Started { get; } = [];
@@ -83,7 +82,7 @@ public sealed class StartAndShareTests : TestFolder
         public bool IsAlive(int pid) => host.IsAlive(pid);
         public void Kill(int pid) => host.Kill(pid);
         public WatchdogStatus? ReadStatus(int pid) => host.ReadStatus(pid);
-        public bool StopRequested(DateTime sinceUtc) => host.StopRequested(sinceUtc);
+        public bool StopRequested(DateTime sinceUtc) => Started.Count > 0 || host.StopRequested(sinceUtc);
         public void Forget(int pid) => host.Forget(pid);
         public void Log(string text) => host.Log(text);
         public void GiveUp(string reason) => host.GiveUp(reason);

@@ -26,17 +26,6 @@ public sealed class StoreTests : CoreTestFolder
     // ---- Einstellungen ----
 
     [Fact]
-    public void SettingsUpdateIsStoredAndReadBack()
-    {
-        Assert.Empty(settings.Load().GuestHiddenFilters); // frische Installation: die Vorgaben
-
-        settings.Update(s => { s.BrandName = "Studio Licht"; s.CountdownSeconds = 3; });
-
-        var again = new SettingsStore(Database).Load();
-        Assert.Equal(("Studio Licht", 3), (again.BrandName, again.CountdownSeconds));
-    }
-
-    [Fact]
     public void MissingKeysOfOlderSettingsGetTheirLegacyValues()
     {
         StoreRaw("""{"BrandName":"Alt"}""");

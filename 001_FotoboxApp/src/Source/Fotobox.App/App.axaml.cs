@@ -26,7 +26,7 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var services = new AppServices(AppServices.DefaultDatabasePath);
+            var services = new AppServices(AppServices.DefaultDatabasePath, trial: AppServices.TrialForThisComputer);
             // Auch Hintergrund-Threads, die nicht aus dem Start hervorgehen, melden an diesen Speicher.
             Fehlerspeicher.Global = services.Fehler;
             if (Program.ResetPinRequested)
@@ -46,9 +46,9 @@ public partial class App : Application
             services.PrintQueue.StartWorker();
 
             var main = new MainViewModel(services, services.Watchdog.TakeGaveUpNotice());
-            if (Program.Restart.GuestPage)
+            if (Program.Restart.GuestPage && main.Current is StartViewModel)
             {
-                // Nach einem Absturz auf der Benutzerseite geht es dort weiter.
+                // Nach einem Absturz auf der Benutzerseite geht es dort weiter – nur, wenn die Einrichtung fertig ist.
                 main.ShowUser();
             }
 

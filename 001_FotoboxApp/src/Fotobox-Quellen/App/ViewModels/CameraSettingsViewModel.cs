@@ -585,9 +585,6 @@ public partial class CameraSettingsViewModel : ViewModelBase
 	[ObservableProperty] private string? status;
 	[ObservableProperty] private bool isError;
 
-	/// <summary>Das zuletzt gemachte Testfoto, verkleinert für die Anzeige.</summary>
-	[ObservableProperty] public partial Bitmap? TestPhoto { get; private set; }
-
 	/// <summary>Macht eine Testaufnahme, ohne etwas zu drucken. Mit den eingestellten Belichtungswerten, wenn die Belichtungssteuerung aus ist ohne.</summary>
 	[RelayCommand(CanExecute = nameof(CanTest))]
 	private async Task TestPhotoAsync()
@@ -621,10 +618,6 @@ public partial class CameraSettingsViewModel : ViewModelBase
 				// Die Live-View-Werte wieder eintragen, auch wenn die Aufnahme schiefging.
 				if (settings.ExposureControl) await camera.RestoreExposureAsync();
 			}
-			byte[] shown = await Task.Run(() => ImageTools.LoadForDisplay(path, 520));
-			Bitmap? oldPhoto = TestPhoto;
-			TestPhoto = new Bitmap(new MemoryStream(shown));
-			oldPhoto?.Dispose();
 			Status = notes.Count == 0 ? "Testfoto gespeichert: " + path : "Testfoto gespeichert: " + path + "\nZur Belichtung: " + string.Join(" ", notes);
 			if (NikonActive)
 				Status += "\nDeine Nikon läuft. Sag uns gern kurz Bescheid, wie es klappt: „Rückmeldung zu Nikon geben …“.";

@@ -93,8 +93,7 @@ public sealed partial class StartScreenEditorViewModel : ViewModelBase
         _sample = StartScreenPreviewModel.From(services, saved);
         _savedJson = _startJson;
         _saveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-        // Während eines Zugs wartet das Speichern aufs Loslassen: ein Zug ist ein Schritt zum Rückgängigmachen.
-        _saveTimer.Tick += (_, _) => { if (_drag is null) Commit(); };
+        _saveTimer.Tick += (_, _) => Commit();
 
         _previewStart = false;
         RebuildItems();

@@ -167,10 +167,16 @@ public sealed class CrashGuard : IDisposable
         try
         {
             // Der Wächter ist dieselbe EXE, aus der diese Instanz läuft.
-            if (SelfStart() is not { } startInfo)
+            var exe = Environment.ProcessPath;
+            if (exe is null || !File.Exists(exe))
             {
                 return;
             }
+            var startInfo = new ProcessStartInfo(exe)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = AppContext.BaseDirectory,
+            };
             startInfo.ArgumentList.Add(WatchdogArgument);
             startInfo.ArgumentList.Add(_pid.ToString(CultureInfo.InvariantCulture));
             using var watchdog = Process.Start(startInfo);
@@ -180,29 +186,6 @@ public sealed class CrashGuard : IDisposable
         {
             App.LogError(ex);
         }
-    }
-
-    /// <summary>
-    /// Startangaben für eine weitere Instanz dieses Programms. Läuft es über den dotnet-Host
-    /// (<c>dotnet Fotobox.dll</c>), kommt die DLL als erstes Argument dazu.
-    /// </summary>
-    internal static ProcessStartInfo? SelfStart()
-    {
-        var exe = Environment.ProcessPath;
-        if (exe is null || !File.Exists(exe))
-        {
-            return null;
-        }
-        var startInfo = new ProcessStartInfo(exe)
-        {
-            UseShellExecute = false,
-            WorkingDirectory = AppContext.BaseDirectory,
-        };
-        if (Path.GetFileNameWithoutExtension(exe) == "dotnet")
-        {
-            startInfo.ArgumentList.Add(typeof(CrashGuard).Assembly.Location);
-        }
-        return startInfo;
     }
 
     private void StopWatchdog(bool wait)

@@ -63,7 +63,7 @@ public sealed partial class PrintPickerViewModel : ViewModelBase
     }
 
     // Nach dem Drucken ist der Picker gesperrt.
-    private bool CanLess() => Count > 1 && !_printed;
+    private bool CanLess() => Count > 0 && !_printed;
     private bool CanMore() => Count < Max && !_printed;
     private bool CanPrint() => Count > 0 && !_printed;
 }
