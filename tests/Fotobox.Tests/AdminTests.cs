@@ -71,6 +71,20 @@ public sealed class AdminTests
         return new MainViewModel(services);
     }
 
+    /// <summary>Die PIN-Abfrage der Startseite: die eine PIN bleibt draußen, die andere öffnet die Einstellungen.</summary>
+    private static async Task AssertGateOpensOnlyWith(MainViewModel main, string refused, string accepted)
+    {
+        var start = Assert.IsType<StartViewModel>(main.Current);
+        start.OpenAdminCommand.Execute(null);
+        var prompt = Assert.IsType<PasswordPromptViewModel>(start.Prompt);
+        prompt.Input = refused;
+        await prompt.ConfirmCommand.ExecuteAsync(null);
+        Assert.Same(start, main.Current);
+        prompt.Input = accepted;
+        await prompt.ConfirmCommand.ExecuteAsync(null);
+        Assert.IsType<AdminViewModel>(main.Current);
+    }
+
     [Fact]
     public Task SetupWizardFinishMarksSetupCompletedAndOpensStartPage() => HeadlessFotobox.Run(async services =>
     {
@@ -189,15 +203,7 @@ public sealed class AdminTests
         Assert.Equal("PIN gespeichert.", security.Message);
 
         main.ShowStart();
-        var start = Assert.IsType<StartViewModel>(main.Current);
-        start.OpenAdminCommand.Execute(null);
-        var prompt = Assert.IsType<PasswordPromptViewModel>(start.Prompt);
-        prompt.Input = "1611";
-        await prompt.ConfirmCommand.ExecuteAsync(null);
-        Assert.Same(start, main.Current);
-        prompt.Input = "9847";
-        await prompt.ConfirmCommand.ExecuteAsync(null);
-        Assert.IsType<AdminViewModel>(main.Current);
+        await AssertGateOpensOnlyWith(main, refused: "1611", accepted: "9847");
     });
 
     [Fact]
@@ -207,15 +213,7 @@ public sealed class AdminTests
         services.Settings.Update(s => s.AdminPasswordHash = PasswordHasher.Hash("9847"));
         services.ResetPin(); // was der Start mit --pin-zuruecksetzen tut
 
-        var start = Assert.IsType<StartViewModel>(main.Current);
-        start.OpenAdminCommand.Execute(null);
-        var prompt = Assert.IsType<PasswordPromptViewModel>(start.Prompt);
-        prompt.Input = "9847";
-        await prompt.ConfirmCommand.ExecuteAsync(null);
-        Assert.Same(start, main.Current);
-        prompt.Input = "1611";
-        await prompt.ConfirmCommand.ExecuteAsync(null);
-        Assert.IsType<AdminViewModel>(main.Current);
+        await AssertGateOpensOnlyWith(main, refused: "9847", accepted: "1611");
     });
 
     [Fact]
