@@ -234,11 +234,13 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         Func<Session, T> work, bool busyIsNormal = false)
     {
         var entered = 0;
+        var entrySignal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var worker = Task.Run(() =>
         {
             if (!Monitor.TryEnter(session.Gate, limit))
                 throw new GateBusyException();
             Volatile.Write(ref entered, 1);
+            entrySignal.TrySetResult();
             try
             {
                 if (session.Lost) throw new CameraException("Keine Verbindung zur Kamera.");
@@ -265,6 +267,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         // Verbindung unbrauchbar und wird geschlossen; kam er gar nicht erst dran, war die Kamera nur beschäftigt.
         try
         {
+            await Task.WhenAny(entrySignal.Task, worker).WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
             return await worker.WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
         }
         catch (GateBusyException) when (!busyIsNormal)
