@@ -421,7 +421,7 @@ public sealed class SonyPtpCamera : ICamera
 
     /// <summary>
     /// Führt einen Kamerabefehl im Hintergrund unter der Sperre der Sitzung aus und
-    /// wartet höchstens `limit` (plus eine Sekunde) auf das Ergebnis.
+    /// wartet höchstens `limit` auf die Sperre und danach `limit` (plus eine Sekunde) auf das Ergebnis.
     /// </summary>
     private async Task<T> Run<T>(
         Session session,
@@ -432,6 +432,7 @@ public sealed class SonyPtpCamera : ICamera
     {
         // ein Zugriff darf die Oberfläche nicht dauerhaft einsperren
         var entered = 0;
+        var entrySignal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var work2 = Task.Run(() =>
         {
             if (!Monitor.TryEnter(session.Gate, limit))
@@ -439,6 +440,7 @@ public sealed class SonyPtpCamera : ICamera
                 throw new GateBusyException();
             }
             Volatile.Write(ref entered, 1);
+            entrySignal.TrySetResult();
             try
             {
                 if (session.Lost)
@@ -466,6 +468,7 @@ public sealed class SonyPtpCamera : ICamera
 
         try
         {
+            await Task.WhenAny(entrySignal.Task, work2).WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
             return await work2.WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
         }
         catch (GateBusyException) when (!busyIsNormal)
@@ -603,7 +606,7 @@ public sealed class SonyPtpCamera : ICamera
             var shutter = RetryBusy(() => Button(s, SonyPtpCodes.ButtonS2, SonyPtpCodes.ButtonDown));
             Thread.Sleep(50);
             // das Freigeben muss ankommen, sonst läuft eine Serie beim ersten Foto fest
-            Button(s, SonyPtpCodes.ButtonS2, SonyPtpCodes.ButtonUp);
+            RetryBusy(() => Button(s, SonyPtpCodes.ButtonS2, SonyPtpCodes.ButtonUp));
             if (!shutter.IsOk)
             {
                 throw new CameraException("Auslösen fehlgeschlagen (Sony-Kamera meldet: "
