@@ -119,7 +119,7 @@ public sealed class SonyWpdTransport : ISonyPtpTransport, IDisposable
             while ((ulong)buffer.Length < total)
             {
                 var request = (uint)Math.Min(chunk, total - (ulong)buffer.Length);
-                var values = NewValues();
+                IPortableDeviceValues? values = NewValues();
                 IPortableDeviceValues? part = null;
                 try
                 {
@@ -127,7 +127,9 @@ public sealed class SonyWpdTransport : ISonyPtpTransport, IDisposable
                     values.SetStringValue(Keys.TransferContext, context);
                     values.SetUnsignedIntegerValue(Keys.TransferNumBytesToRead, request);
                     values.SetBufferValue(Keys.TransferData, new byte[request], request);
-                    part = Send(values);
+                    var sending = values;
+                    values = null;
+                    part = Send(sending);
                     part.GetUnsignedIntegerValue(Keys.TransferNumBytesRead, out var read);
                     if (read == 0)
                     {
@@ -178,7 +180,7 @@ public sealed class SonyWpdTransport : ISonyPtpTransport, IDisposable
             Release(armed);
         }
 
-        var block = NewValues();
+        IPortableDeviceValues? block = NewValues();
         IPortableDeviceValues? finished = null;
         try
         {
@@ -186,7 +188,9 @@ public sealed class SonyWpdTransport : ISonyPtpTransport, IDisposable
             block.SetStringValue(Keys.TransferContext, context);
             block.SetUnsignedIntegerValue(Keys.TransferNumBytesToWrite, (uint)data.Length);
             block.SetBufferValue(Keys.TransferData, data, (uint)data.Length);
-            finished = Send(block);
+            var sending = block;
+            block = null;
+            finished = Send(sending);
         }
         catch
         {
