@@ -149,9 +149,13 @@ public partial class ErrorReportViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanMarkRead))]
     private void MarkRead()
     {
+        MessageIsProblem = false;
         Run(() => _services.Fehler.AlleGelesen());
         Reload();
-        Show("Alle Einträge sind als gelesen markiert. Neue Warnungen und Fehler zeigt die Startauswahl wieder an.", false);
+        if (!MessageIsProblem)
+        {
+            Show("Alle Einträge sind als gelesen markiert. Neue Warnungen und Fehler zeigt die Startauswahl wieder an.", false);
+        }
     }
 
     private bool CanClear() => TotalCount > 0;
@@ -160,9 +164,13 @@ public partial class ErrorReportViewModel : ViewModelBase
     private void Clear()
     {
         var count = TotalCount;
+        MessageIsProblem = false;
         Run(() => _services.Fehler.Leeren());
         Reload();
-        Show((count == 1 ? "1 Eintrag" : $"{count} Einträge") + " gelöscht. fehler.log bleibt als Protokoll erhalten.", false);
+        if (!MessageIsProblem)
+        {
+            Show((count == 1 ? "1 Eintrag" : $"{count} Einträge") + " gelöscht. fehler.log bleibt als Protokoll erhalten.", false);
+        }
     }
 
     [RelayCommand]
@@ -201,6 +209,12 @@ public partial class ErrorReportViewModel : ViewModelBase
             // Ein misslungener Bericht wird als Warnung festgehalten und im Fenster gemeldet.
             App.LogError(ex, FehlerBereich.Sonstiges, FehlerSchwere.Warnung,
                 "Fehlerbericht ließ sich nicht speichern: " + ex.Message);
+            Show("Der Bericht ließ sich nicht speichern: " + ex.Message, true);
+        }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException)
+        {
+            // Das eigene Versagen des Fehlerspeichers landet nur in fehler.log.
+            App.LogToFile(ex);
             Show("Der Bericht ließ sich nicht speichern: " + ex.Message, true);
         }
         finally
