@@ -303,7 +303,7 @@ public partial class EffectsViewModel : ViewModelBase
         finally
         {
             // Bei einer abgelösten Probe läuft Live-View schon für die neue weiter — nicht abstellen.
-            if (!token.IsCancellationRequested)
+            if (ReferenceEquals(_probe, probe))
             {
                 try
                 {
