@@ -108,8 +108,8 @@ public static class SonyPtpData
         var code = reader.U16();
         var type = reader.U16();
 
-        reader.U8();                                  // Aenderungsrechte (0 = RO, 1 = RW)
-        var writable = reader.U8() == 1;
+        var writable = reader.U8() == 1;              // Aenderungsrechte (0 = RO, 1 = RW)
+        writable &= reader.U8() == 1;                 // Freigabe
 
         reader.Value(type);                           // Vorgabewert
         var current  = reader.Value(type);
