@@ -1,6 +1,8 @@
 using Fotobox.App;
 using Fotobox.App.Camera;
+using Fotobox.App.Media;
 using Fotobox.Core;
+using Fotobox.Core.Layouts;
 using Fotobox.Core.Media;
 using SkiaSharp;
 using Xunit;
@@ -25,7 +27,11 @@ public sealed class CameraTests : TestFolder
         Assert.IsType<DemoCamera>(Assert.IsType<RotatedCamera>(camera).Inner);
 
         await CameraRetry.EnsureConnectedAsync(camera, CancellationToken.None);
-        Assert.NotNull(await camera.GetLiveViewFrameAsync());
+        using var live = SKBitmap.Decode(await camera.GetLiveViewFrameAsync());
+        // Hochkant: ohne Overlay steht auch der Live-Tipp des randlosen Einzelfotos hochkant.
+        var input = services.Layouts.Input(LayoutPresets.SingleBorderless, [], services.Settings.Load(), DateTime.Today);
+        using var guide = SKBitmap.Decode(LiveGuide.Render(input, 0, live.Width, live.Height));
+        Assert.Equal(0, guide.GetPixel(live.Width / 2, live.Height / 8).Alpha);
         string NextPath() => PhotoStorage.NextPhotoPath(services.EnsurePhotoFolder(), DateTime.Now);
         var path = await CameraRetry.CaptureAsync(camera, NextPath(), NextPath, CancellationToken.None);
 

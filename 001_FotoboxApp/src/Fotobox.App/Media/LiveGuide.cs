@@ -44,7 +44,7 @@ public static class LiveGuide
     public static byte[] Render(LayoutInput input, int slot, int frameWidth, int frameHeight)
     {
         using var overlay = LoadOverlay(input, Math.Max(frameWidth, frameHeight) * 2);
-        var field = FieldInFrame(input, slot, frameWidth, frameHeight, overlay?.Height > overlay?.Width, out var area, out var canvas);
+        var field = FieldInFrame(input, slot, frameWidth, frameHeight, overlay is null ? (bool?)null : overlay.Height > overlay.Width, out var area, out var canvas);
 
         using var surface = SKSurface.Create(new SKImageInfo(frameWidth, frameHeight, SKColorType.Rgba8888, SKAlphaType.Premul));
         var c = surface.Canvas;
