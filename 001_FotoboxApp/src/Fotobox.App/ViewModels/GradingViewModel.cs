@@ -351,6 +351,7 @@ public partial class GradingViewModel : ViewModelBase
         finally
         {
             _rendering = false;
+            _pending = false;
             if (_closed)
             {
                 _source.Dispose();
