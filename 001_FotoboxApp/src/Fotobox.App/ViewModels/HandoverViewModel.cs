@@ -126,7 +126,7 @@ public partial class HandoverViewModel : ViewModelBase
             Show("Abgebrochen. Was schon kopiert war, ist geprüft und bleibt auf dem Ziel; " +
                  "an der Fotobox ist nichts verändert.", problem: true);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             Show(ex.Message, problem: true);
         }
@@ -159,7 +159,7 @@ public partial class HandoverViewModel : ViewModelBase
             await File.WriteAllTextAsync(path, text, new UTF8Encoding(false));
             Show($"Statistik von {folders.Count} {(folders.Count == 1 ? "Feier" : "Feiern")} gespeichert: {path}", problem: false);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             Show("Die CSV-Datei ließ sich nicht speichern: " + ex.Message, problem: true);
         }
