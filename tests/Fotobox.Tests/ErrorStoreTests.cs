@@ -97,6 +97,9 @@ public sealed class ErrorStoreTests : CoreTestFolder
             Path.Combine(Folder, "Fotos"), Database.Path, now);
         var path = Path.Combine(Folder, "Stick", Fehlerbericht.FileName(now));
 
+        // Ein abgebrochener Versuch hat seine halbe Datei liegen lassen.
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path + ".neu", "abgebrochen");
         Fehlerbericht.WriteZip(path,
             Fehlerbericht.Text(info, store.Eintraege(new FehlerFilter(Limit: 1)), store.Anzahl()),
             Fehlerbericht.SafeSettings(settings, 7),

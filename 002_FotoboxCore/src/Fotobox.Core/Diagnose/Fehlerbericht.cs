@@ -86,6 +86,7 @@ public static class Fehlerbericht
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var temp = path + ".neu";
+        File.Delete(temp);
         using (var zip = ZipFile.Open(temp, ZipArchiveMode.Create))
         {
             void Add(string name, string text)
