@@ -1,196 +1,164 @@
-using Avalonia;
+using System.Linq;
 using Avalonia.Controls;
-using Avalonia.Controls.Templates;
-using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Media.Immutable;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Fotobox.App.ViewModels;
 
-namespace Fotobox.App.Views
+namespace Fotobox.App.Views;
+
+public partial class LayoutsView : UserControl
 {
-    public partial class LayoutsView : UserControl
+    private static readonly FilePickerFileType Images = new("Bilder")
     {
-        protected override void OnInitialized()
+        Patterns = ["*.png", "*.jpg", "*.jpeg"],
+    };
+
+    private static readonly FilePickerFileType Png = new("PNG mit Transparenz")
+    {
+        Patterns = ["*.png"],
+    };
+
+    private static readonly FilePickerFileType LayoutFiles = new("Layout (PNG, JPG oder Photoshop)")
+    {
+        Patterns = ["*.png", "*.jpg", "*.jpeg", "*.psd"],
+    };
+
+    public LayoutsView()
+    {
+        InitializeComponent();
+    }
+
+    private void OnChooseBackground(object? sender, RoutedEventArgs e)
+        => Choose("Hintergrundbild wählen", Images, "hintergrund");
+
+    private void OnChooseLogo(object? sender, RoutedEventArgs e)
+        => Choose("Logo wählen (PNG mit Transparenz am schönsten)", Images, "logo");
+
+    private void OnChooseOverlay(object? sender, RoutedEventArgs e)
+        => Choose("Rahmen-Grafik wählen", Png, "rahmen");
+
+    private async void Choose(string title, FilePickerFileType type, string kind)
+    {
+        if (DataContext is not LayoutsViewModel viewModel)
         {
-            base.OnInitialized();
-            CustomLayoutList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildCustomLayoutCard());
+            return;
         }
 
-        /// <summary>Karte eines eigenen Layouts: links die Vorschau (oder der Hinweis,
-        /// dass die Datei fehlt), rechts Name, Hinweise, Formatwahl, Schalter und Aktionen.</summary>
-        private Control BuildCustomLayoutCard()
+        var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
+        if (provider is null)
         {
-            var card = new Border
-            {
-                Background = new ImmutableSolidColorBrush(Color.FromUInt32(0x0AFFFFFF)),
-                BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(14),
-                Padding = new Thickness(14),
-                Margin = new Thickness(0, 4, 0, 8)
-            };
-            card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("OutlineBrush"));
-
-            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("210,18,*") };
-            card.Child = grid;
-
-            // Vorschau
-            var previewImage = new Image { Stretch = Stretch.Uniform };
-            previewImage.Bind(Image.SourceProperty, new Binding("Preview"));
-
-            var missingText = new TextBlock
-            {
-                Classes = { "muted" },
-                FontSize = 13,
-                TextWrapping = TextWrapping.Wrap,
-                TextAlignment = TextAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center,
-                Margin = new Thickness(8),
-                Text = "Datei fehlt auf dieser Box"
-            };
-            missingText.Bind(Visual.IsVisibleProperty, new Binding("Missing"));
-
-            var previewPanel = new Panel();
-            previewPanel.Children.Add(previewImage);
-            previewPanel.Children.Add(missingText);
-
-            var previewBorder = new Border
-            {
-                Background = new ImmutableSolidColorBrush(Color.FromUInt32(0x14FFFFFF)),
-                CornerRadius = new CornerRadius(10),
-                Padding = new Thickness(8),
-                Height = 170,
-                VerticalAlignment = VerticalAlignment.Top,
-                Child = previewPanel
-            };
-            Grid.SetColumn(previewBorder, 0);
-            grid.Children.Add(previewBorder);
-
-            // Angaben und Aktionen
-            var details = new StackPanel { Spacing = 8 };
-            Grid.SetColumn(details, 2);
-            grid.Children.Add(details);
-
-            var nameBox = new TextBox
-            {
-                MaxLength = 40,
-                PlaceholderText = "Name des Layouts",
-                MaxWidth = 420,
-                HorizontalAlignment = HorizontalAlignment.Left,
-                Width = 420
-            };
-            nameBox.Bind(TextBox.TextProperty, new Binding("Name"));
-            details.Children.Add(nameBox);
-
-            var summaryText = new TextBlock
-            {
-                FontWeight = FontWeight.SemiBold,
-                TextWrapping = TextWrapping.Wrap
-            };
-            summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
-            summaryText.Bind(TextBlock.ForegroundProperty, summaryText.GetResourceObservable("AccentBrush"));
-            details.Children.Add(summaryText);
-
-            var errorText = new TextBlock
-            {
-                FontSize = 13,
-                TextWrapping = TextWrapping.Wrap
-            };
-            errorText.Bind(TextBlock.TextProperty, new Binding("Warning"));
-            errorText.Bind(TextBlock.ForegroundProperty, errorText.GetResourceObservable("ErrorBrush"));
-            errorText.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
-            details.Children.Add(errorText);
-
-            // Formatwahl
-            var formatRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            formatRow.Bind(Visual.IsVisibleProperty, new Binding("HasFormatChoice"));
-            formatRow.Children.Add(new TextBlock
-            {
-                Classes = { "muted" },
-                FontSize = 13,
-                Text = "Format",
-                VerticalAlignment = VerticalAlignment.Center,
-                Margin = new Thickness(0, 0, 0, 8)
-            });
-
-            var formatList = new ListBox
-            {
-                AutoScrollToSelectedItem = false,
-                Classes = { "pills" },
-                SelectionMode = SelectionMode.AlwaysSelected,
-                ItemsPanel = new FuncTemplate<Panel?>(BuildFormatPillsPanel)
-            };
-            formatList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FormatChoices"));
-            formatList.Bind(ListBox.SelectedItemProperty, new Binding("SelectedFormat"));
-            formatRow.Children.Add(formatList);
-            details.Children.Add(formatRow);
-
-            var doubleStripBox = new CheckBox
-            {
-                Content = new TextBlock
-                {
-                    TextWrapping = TextWrapping.Wrap,
-                    Text = "Fotostreifen (2 gleiche Streifen): rechts dieselben Fotos wie links, der Bogen wird geschnitten"
-                }
-            };
-            doubleStripBox.Bind(CheckBox.IsCheckedProperty, new Binding("Strip"));
-            doubleStripBox.Bind(Visual.IsVisibleProperty, new Binding("StripPossible"));
-            doubleStripBox.Bind(InputElement.IsEnabledProperty, new Binding("CanChangeStrip"));
-            details.Children.Add(doubleStripBox);
-
-            var actions = new WrapPanel
-            {
-                Orientation = Orientation.Horizontal,
-                Margin = new Thickness(0, 2, 0, 0)
-            };
-
-            var guestBox = new CheckBox
-            {
-                Content = "Für Gäste wählbar",
-                Margin = new Thickness(0, 0, 18, 8)
-            };
-            guestBox.Bind(CheckBox.IsCheckedProperty, new Binding("Enabled"));
-            guestBox.Bind(InputElement.IsEnabledProperty, new Binding("CanToggle"));
-            actions.Children.Add(guestBox);
-
-            var editButton = new Button
-            {
-                Classes = { "ghost" },
-                FontSize = 13,
-                Content = "Bearbeiten …",
-                Margin = new Thickness(0, 0, 10, 8)
-            };
-            editButton.Bind(Button.CommandProperty, new Binding("EditCommand"));
-            ToolTip.SetTip(editButton, "Design, Fotofelder und Grafiken mit der Maus verschieben");
-            actions.Children.Add(editButton);
-
-            var replaceButton = new Button
-            {
-                Classes = { "ghost" },
-                FontSize = 13,
-                Margin = new Thickness(0, 0, 10, 8)
-            };
-            replaceButton.Bind(ContentControl.ContentProperty, new Binding("ReplaceLabel"));
-            replaceButton.Click += OnReplaceCustomLayout;
-            actions.Children.Add(replaceButton);
-
-            var removeButton = new Button
-            {
-                Classes = { "ghost" },
-                FontSize = 13,
-                Content = "Entfernen",
-                Margin = new Thickness(0, 0, 10, 8)
-            };
-            removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
-            ToolTip.SetTip(removeButton, "Nimmt das Layout aus der Liste; die Datei bleibt im Ordner der Feier");
-            actions.Children.Add(removeButton);
-
-            details.Children.Add(actions);
-
-            return card;
+            return;
         }
 
-        /// <summary>Die Format-Pillen nebeneinander, bei Platzmangel umgebrochen.</summary>
-        private static Panel? BuildFormatPillsPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
+        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = title,
+            AllowMultiple = false,
+            FileTypeFilter = [type],
+        });
+
+        var path = files.FirstOrDefault()?.TryGetLocalPath();
+        if (path is not null)
+        {
+            viewModel.ImportImage(path, kind);
+        }
+    }
+
+    private async void OnUploadCustomLayout(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is LayoutsViewModel viewModel)
+        {
+            var path = await PickLayoutFile("Eigenes Layout hochladen (am besten PNG mit durchsichtigen Fotofeldern)");
+            if (path is not null)
+            {
+                viewModel.ImportCustomLayout(path);
+            }
+        }
+    }
+
+    private async void OnReplaceCustomLayout(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not LayoutsViewModel viewModel || (sender as Control)?.DataContext is not CustomLayoutItem item)
+        {
+            return;
+        }
+
+        var path = await PickLayoutFile("Neue Datei für „" + item.Name + "“ wählen");
+        if (path is not null)
+        {
+            viewModel.ReplaceCustomLayout(item, path);
+        }
+    }
+
+    private async System.Threading.Tasks.Task<string?> PickLayoutFile(string title)
+    {
+        var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
+        if (provider is null)
+        {
+            return null;
+        }
+
+        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = title,
+            AllowMultiple = false,
+            FileTypeFilter = [LayoutFiles],
+        });
+
+        return files.FirstOrDefault()?.TryGetLocalPath();
+    }
+
+    private async void OnSaveTemplates(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not LayoutsViewModel viewModel)
+        {
+            return;
+        }
+
+        var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
+        if (provider is null)
+        {
+            return;
+        }
+
+        var folders = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = "Ordner für die Layout-Vorlagen wählen",
+            AllowMultiple = false,
+        });
+
+        var folder = folders.FirstOrDefault()?.TryGetLocalPath();
+        if (folder is not null)
+        {
+            viewModel.WriteTemplates(folder);
+        }
+    }
+
+    private async void OnSaveGuide(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not LayoutsViewModel viewModel)
+        {
+            return;
+        }
+
+        var provider = TopLevel.GetTopLevel(this)?.StorageProvider;
+        if (provider is null)
+        {
+            return;
+        }
+
+        var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Vorlage für Grafiker speichern",
+            SuggestedFileName = viewModel.GuideFileName,
+            DefaultExtension = "png",
+            FileTypeChoices = [Png],
+        });
+
+        var path = file?.TryGetLocalPath();
+        if (path is not null)
+        {
+            viewModel.WriteGuide(path);
+        }
     }
 }
