@@ -6,7 +6,7 @@ namespace Fotobox.App.Camera;
 /// <summary>
 /// Automatische Belichtung (Testaufnahme → Messung → Korrektur) in mehreren Stufen:
 /// die Werte werden solange angepasst und erneut geprüft, bis das Foto passt oder die einstellbaren
-/// Grenzen erreicht sind (#38).
+/// Grenzen erreicht sind.
 /// </summary>
 public static class AutoExposureCalibration
 {
@@ -38,13 +38,13 @@ public static class AutoExposureCalibration
                 iso = "400";
                 notes.Add("Die ISO stand auf Auto; die Fotobox stellt jetzt eine feste ISO ein.");
             }
-            var schutter = settings.PhotoShutter ?? state?.Shutter;
-            if (limits.MitBlitz && BelichtungsRegler.Sekunden(schutter) is { } blitzSek && blitzSek < 0.00495)
+            var shutter = settings.PhotoShutter ?? state?.Shutter;
+            if (limits.MitBlitz && BelichtungsRegler.Sekunden(shutter) is { } blitzSek && blitzSek < 0.00495)
             {
-                notes.Add($"Mit Blitz höchstens 1/200 s (Blitzsynchronzeit); {schutter} ist zu kurz, die Fotobox nimmt 1/200 s.");
-                schutter = "1/200 s";
+                notes.Add($"Mit Blitz höchstens 1/200 s (Blitzsynchronzeit); {shutter} ist zu kurz, die Fotobox nimmt 1/200 s.");
+                shutter = "1/200 s";
             }
-            start = new BelichtungsStand(true, iso, schutter,
+            start = new BelichtungsStand(true, iso, shutter,
                 settings.PhotoAperture ?? state?.Aperture, null);
         }
         else if (state?.UsesCompensation == true)

@@ -54,13 +54,13 @@ public sealed partial class ExposureTuner
         var result = Shifted(basis, _regler.Versatz, limits);
         if (decision is not null)
         {
-            string below = $"die letzten {3} Fotos waren im Mittel " +
+            string reason = $"die letzten {Nachregler.Fenster} Fotos waren im Mittel " +
                 $"{BelichtungsRegler.Blenden(Math.Abs(decision.MittlererFehlerEv))} " +
                 $"Blenden zu {(decision.MittlererFehlerEv > 0 ? "dunkel" : "hell")}";
             string note = decision.AnGrenze
-                ? $"Belichtung: Grenze erreicht ({Describe(result)}), {below}. " +
+                ? $"Belichtung: Grenze erreicht ({Describe(result)}), {reason}. " +
                   $"{(decision.MittlererFehlerEv > 0 ? "Mehr Licht nötig." : "Weniger Licht nötig.")}"
-                : $"Belichtung nachgeregelt: {Describe(before)} → {Describe(result)} ({below}).";
+                : $"Belichtung nachgeregelt: {Describe(before)} → {Describe(result)} ({reason}).";
             Remember(note);
         }
 
@@ -104,7 +104,7 @@ public sealed partial class ExposureTuner
         {
             // A camera works to a third a step, and it is asked from the labels it says, not from arithmetic: 1.3 does not exist.
             // The target stays within ±3.
-            double target = Math.Clamp(compensation + thirds / 3.0, -3.0, 3.0);
+            double target = Math.Clamp(compensation + thirds / 3.0, -BelichtungsGrenzen.GroessteKorrektur, BelichtungsGrenzen.GroessteKorrektur);
             var label = CanonExposure.StandardLabels(ExposureProperty.Compensation)
                 .Select(l => (l, ev: BelichtungsRegler.KorrekturEv(l) ?? double.NaN))
                 .Where(c => !double.IsNaN(c.ev) && (thirds > 0 ? c.ev >= compensation : c.ev <= compensation))

@@ -30,10 +30,10 @@ public static class NikonExposure
     private static string CompensationLabel(short thousandths)
     {
         // SDK speaks 1/1000 EV; print the nearest sixth of a step.
-        var thirds = (int)Math.Round(thousandths * 6 / 1000.0);
-        if (thirds == 0) return "0";
-        var sign = thirds > 0 ? "+" : "−";
-        var abs = Math.Abs(thirds);
+        var sixths = (int)Math.Round(thousandths * 6 / 1000.0);
+        if (sixths == 0) return "0";
+        var sign = sixths > 0 ? "+" : "−";
+        var abs = Math.Abs(sixths);
         var ev = abs / 6;
         var frac = (abs % 6) switch { 2 => "1/3", 3 => "1/2", 4 => "2/3", 1 => "1/6", 5 => "5/6", _ => "" };
         return ev == 0 ? $"{sign}{frac}" : frac.Length == 0 ? $"{sign}{ev}" : $"{sign}{ev} {frac}";

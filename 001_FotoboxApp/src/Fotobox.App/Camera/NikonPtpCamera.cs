@@ -61,9 +61,9 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
 
     private const int MaxCaptureFiles = 8;
 
-    private const ushort ResponseNotSupported = 0x2005;
-    private const ushort ResponseDeviceBusy = 0x2019;
-    private const uint SdramHandle = 0xFFFF0001;
+    private const ushort ResponseNotSupported = NikonPtpCodes.OperationNotSupported;
+    private const ushort ResponseDeviceBusy = NikonPtpCodes.DeviceBusy;
+    private const uint SdramHandle = NikonPtpCodes.SdramObject;
 
     public event Action? Disconnected;
 
@@ -101,18 +101,18 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
     {
         switch (code)
         {
-            case 0xA002:
+            case NikonPtpCodes.OutOfFocus:
                 return new CameraException(
                     "Die Nikon hat nicht ausgelöst, weil sie nicht scharfstellen konnte. Tipp: einmal auf die Stelle " +
                     "scharfstellen, an der die Gäste stehen, und das Objektiv auf M (manueller Fokus) stellen.")
                 {
                     GuestMessage = "Kurz nicht scharf. Bitte noch einmal!"
                 };
-            case 0x200C:
+            case NikonPtpCodes.StoreFull:
                 return new CameraException("Der Zwischenspeicher der Nikon ist voll. Kamera aus- und wieder einschalten.");
-            case 0xA008:
+            case NikonPtpCodes.ShutterSpeedBulb:
                 return new CameraException("An der Nikon ist Langzeitbelichtung (Bulb oder Time) eingestellt. Bitte eine Verschlusszeit wählen.");
-            case 0xA009:
+            case NikonPtpCodes.MirrorUpSequence:
                 return new CameraException("An der Nikon ist Spiegelvorauslösung eingestellt. Bitte im Aufnahmemenü ausschalten.");
             default:
                 return new CameraException(
@@ -190,7 +190,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         PtpResponse response;
         try
         {
-            response = RetryBusy(() => s.Transport.Read(0x1001, Array.Empty<uint>(), out info));
+            response = RetryBusy(() => s.Transport.Read(NikonPtpCodes.GetDeviceInfo, Array.Empty<uint>(), out info));
         }
         catch (PtpTransportException ex)
         {
@@ -210,7 +210,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         }
 
         // 0x90C0: Auslösen in den Zwischenspeicher.
-        if (s.Operations.Count > 0 && !s.Operations.Contains(0x90C0))
+        if (s.Operations.Count > 0 && !s.Operations.Contains(NikonPtpCodes.InitiateCaptureRecInSdram))
             throw new CameraException("Die " + NikonModels.DisplayName(model) + " lässt sich über USB nicht auslösen. Die Fotobox steuert Nikon-Spiegelreflexkameras wie D3300, D5300, D5600 oder D7200.");
 
         // 0x90C8: warten, bis die Kamera bereit ist, dann die Einstellungen lesen.
@@ -380,12 +380,12 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
     /// <summary>0x90C8: fragt, bis die Kamera nicht mehr „beschäftigt“ meldet oder die Zeit um ist.</summary>
     private static PtpResponse WaitReady(Session s, TimeSpan timeout)
     {
-        if (!Supports(s, 0x90C8)) return PtpResponse.Ok;
+        if (!Supports(s, NikonPtpCodes.DeviceReady)) return PtpResponse.Ok;
 
         var deadline = DateTime.UtcNow + timeout;
         while (true)
         {
-            var response = s.Transport.Execute(0x90C8, Array.Empty<uint>());
+            var response = s.Transport.Execute(NikonPtpCodes.DeviceReady, Array.Empty<uint>());
             if (response.Code == ResponseNotSupported) return PtpResponse.Ok;
             if (response.Code != ResponseDeviceBusy || DateTime.UtcNow >= deadline) return response;
             Thread.Sleep(PollInterval);
@@ -398,7 +398,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         var fresh = new Dictionary<ushort, NikonPtpProperty>();
         foreach (var code in Session.Needed)
         {
-            if (s.Transport.Read(0x1014, new uint[] { code }, out var data).IsOk
+            if (s.Transport.Read(NikonPtpCodes.GetDevicePropDesc, new uint[] { code }, out var data).IsOk
                 && NikonPtpData.ParseProperty(data) is { } property)
             {
                 fresh[code] = property;
@@ -458,7 +458,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
 
     private static void StartLive(Session s)
     {
-        if (!Supports(s, 0x9201) || !Supports(s, 0x9203))
+        if (!Supports(s, NikonPtpCodes.StartLiveView) || !Supports(s, NikonPtpCodes.GetLiveViewImage))
         {
             ReportLiveView(s, "Diese Nikon liefert über USB kein Live-Bild. Fotos klappen trotzdem.");
             return;
@@ -466,7 +466,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
 
         s.LastLiveStart = DateTime.UtcNow;
         UseSdram(s);
-        var response = RetryBusy(() => s.Transport.Execute(0x9201, Array.Empty<uint>()));
+        var response = RetryBusy(() => s.Transport.Execute(NikonPtpCodes.StartLiveView, Array.Empty<uint>()));
         if (response.IsOk)
         {
             WaitReady(s, TimeSpan.FromSeconds(5));
@@ -477,7 +477,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         s.LiveViewRunning = false;
         var reason = "";
         // 0xD1A4: warum die Kamera das Live-Bild sperrt.
-        if (s.Transport.Read(0x1015, new uint[] { 0xD1A4 }, out var data).IsOk && data.Length >= 4)
+        if (s.Transport.Read(NikonPtpCodes.GetDevicePropValue, new uint[] { NikonPtpCodes.LiveViewProhibitCondition }, out var data).IsOk && data.Length >= 4)
             reason = $", Sperrgrund 0x{BitConverter.ToUInt32(data, 0):X8}";
         ReportLiveView(s, "Das Live-Bild der Nikon startet nicht (" + NikonPtpCodes.Describe(response.Code) + reason +
             "). Ist ein Menü offen, der Akku schwach oder die Kamera zu warm? Fotos klappen trotzdem.");
@@ -489,18 +489,18 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         if (s.RecordingMediaSet) return;
         s.RecordingMediaSet = true;
 
-        if (s.Transport.Read(0x1015, new uint[] { 0xD10B }, out var data).IsOk && data.Length >= 1)
+        if (s.Transport.Read(NikonPtpCodes.GetDevicePropValue, new uint[] { NikonPtpCodes.RecordingMedia }, out var data).IsOk && data.Length >= 1)
         {
             if (data[0] == 1) return;
             s.RecordingMediaOriginal = data[0];
         }
-        s.Transport.Write(0x1016, new uint[] { 0xD10B }, new byte[] { 1 });
+        s.Transport.Write(NikonPtpCodes.SetDevicePropValue, new uint[] { NikonPtpCodes.RecordingMedia }, new byte[] { 1 });
     }
 
     private static void RestoreRecordingMedia(Session s)
     {
         if (s.RecordingMediaOriginal is { } original)
-            s.Transport.Write(0x1016, new uint[] { 0xD10B }, new[] { original });
+            s.Transport.Write(NikonPtpCodes.SetDevicePropValue, new uint[] { NikonPtpCodes.RecordingMedia }, new[] { original });
         s.RecordingMediaOriginal = null;
     }
 
@@ -515,7 +515,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
     {
         if (!s.LiveViewRunning) return;
         s.LiveViewRunning = false;
-        s.Transport.Execute(0x9202, Array.Empty<uint>());
+        s.Transport.Execute(NikonPtpCodes.EndLiveView, Array.Empty<uint>());
         WaitReady(s, TimeSpan.FromSeconds(3));
     }
 
@@ -528,10 +528,10 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
             if (!s.LiveViewRunning) return null;
         }
 
-        var response = s.Transport.Read(0x9203, Array.Empty<uint>(), out var data);
+        var response = s.Transport.Read(NikonPtpCodes.GetLiveViewImage, Array.Empty<uint>(), out var data);
         if (response.IsOk) return SonyPtpData.ExtractJpeg(data);
         // 0xA00B: das Live-Bild ist nicht mehr an.
-        if (response.Code == 0xA00B) s.LiveViewRunning = false;
+        if (response.Code == NikonPtpCodes.NotLiveView) s.LiveViewRunning = false;
         return null;
     }
 
@@ -567,11 +567,11 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         }
 
         // 0x90C1: Autofokus.
-        if (Supports(s, 0x90C1) && RetryBusy(() => s.Transport.Execute(0x90C1, Array.Empty<uint>())).IsOk)
+        if (Supports(s, NikonPtpCodes.AfDrive) && RetryBusy(() => s.Transport.Execute(NikonPtpCodes.AfDrive, Array.Empty<uint>())).IsOk)
             WaitReady(s, FocusWait);
 
         var response = Shoot(s);
-        if (!response.IsOk && response.Code != ResponseDeviceBusy && s.LiveViewRunning && response.Code != 0xA002)
+        if (!response.IsOk && response.Code != ResponseDeviceBusy && s.LiveViewRunning && response.Code != NikonPtpCodes.OutOfFocus)
         {
             EndLive(s);
             response = Shoot(s);
@@ -580,7 +580,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
             throw CaptureFailed(response.Code);
 
         // 0x5004: Bildqualität; 5 bis 8 sind RAW+JPEG.
-        var rawPlusJpeg = s.Property(0x5004)?.Current is >= 5ul and <= 8ul;
+        var rawPlusJpeg = s.Property(NikonPtpCodes.CompressionSetting)?.Current is >= 5ul and <= 8ul;
         string? saved = null;
         var rawSaved = false;
         for (var i = 0; i < 4; i++)
@@ -623,7 +623,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
     /// <summary>0x90C0: Auslösen in den Zwischenspeicher, dann warten, bis die Kamera fertig ist.</summary>
     private static PtpResponse Shoot(Session s)
     {
-        var response = RetryBusy(() => s.Transport.Execute(0x90C0, new[] { uint.MaxValue }));
+        var response = RetryBusy(() => s.Transport.Execute(NikonPtpCodes.InitiateCaptureRecInSdram, new[] { NikonPtpCodes.CaptureNormal }));
         if (!response.IsOk) return response;
         return WaitReady(s, DownloadTimeout);
     }
@@ -634,20 +634,20 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
     /// </summary>
     private static void DrainEvents(Session s, List<uint>? added = null)
     {
-        if (!Supports(s, 0x90C7)) return;
+        if (!Supports(s, NikonPtpCodes.GetEvent)) return;
 
         for (var round = 0; round < 5; round++)
         {
-            if (!s.Transport.Read(0x90C7, Array.Empty<uint>(), out var data).IsOk) return;
+            if (!s.Transport.Read(NikonPtpCodes.GetEvent, Array.Empty<uint>(), out var data).IsOk) return;
             var events = NikonPtpData.ParseEvents(data);
             if (events.Count == 0) return;
 
             foreach (var (code, parameter) in events)
             {
                 if (added == null) continue;
-                if (code == 0xC101)
+                if (code == NikonPtpCodes.EventObjectAddedInSdram)
                     added.Add(parameter == 0 ? SdramHandle : parameter);
-                else if (code == 0x4002 && parameter != 0)
+                else if (code == NikonPtpCodes.EventObjectAdded && parameter != 0)
                     added.Add(parameter);
             }
         }
@@ -668,7 +668,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
 
             foreach (var handle in handles.Distinct())
             {
-                if (!s.Transport.Read(0x1008, new[] { handle }, out var infoData).IsOk) continue;
+                if (!s.Transport.Read(NikonPtpCodes.GetObjectInfo, new[] { handle }, out var infoData).IsOk) continue;
 
                 PtpObjectInfo info;
                 try
@@ -683,16 +683,16 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
                 if (!seen.Add($"{info.FileName}|{info.Size}")) continue;
 
                 var bytes = Array.Empty<byte>();
-                if (!RetryBusy(() => s.Transport.Read(0x1009, new[] { handle }, out bytes)).IsOk || bytes.Length == 0)
+                if (!RetryBusy(() => s.Transport.Read(NikonPtpCodes.GetObject, new[] { handle }, out bytes)).IsOk || bytes.Length == 0)
                     continue;
 
-                if (handle == SdramHandle && s.Transport.Read(0x1008, new[] { handle }, out var againData).IsOk)
+                if (handle == SdramHandle && s.Transport.Read(NikonPtpCodes.GetObjectInfo, new[] { handle }, out var againData).IsOk)
                 {
                     try
                     {
                         var again = SonyPtpData.ParseObjectInfo(againData);
                         if (again.Size == info.Size && again.FileName == info.FileName)
-                            s.Transport.Execute(0x100B, new[] { handle });
+                            s.Transport.Execute(NikonPtpCodes.DeleteObject, new[] { handle });
                     }
                     catch (EndOfStreamException) { }
                 }
@@ -795,7 +795,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         {
             Refresh(s);
             // 0x500E: Belichtungsprogramm.
-            var mode = s.Property(0x500E);
+            var mode = s.Property(NikonPtpCodes.ExposureProgramMode);
             return new CameraExposureState(
                 mode is null ? "Automatik" : NikonExposure.Mode(mode.Current),
                 Display(ExposureProperty.Iso),
@@ -891,7 +891,7 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         if (failed)
         {
             // 0x500E: Belichtungsprogramm; 1 ist M.
-            var mode = s.Property(0x500E);
+            var mode = s.Property(NikonPtpCodes.ExposureProgramMode);
             if (mode != null && mode.Current != 1)
                 problems.Insert(0, "Die Kamera steht nicht im Modus M. Für die Belichtung aus der Software das Moduswahlrad auf M stellen.");
         }
@@ -926,10 +926,10 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
             return false;
         }
 
-        if (!RetryBusy(() => s.Transport.Write(0x1016, new uint[] { current.Code }, data)).IsOk)
+        if (!RetryBusy(() => s.Transport.Write(NikonPtpCodes.SetDevicePropValue, new uint[] { current.Code }, data)).IsOk)
             return false;
 
-        if (s.Transport.Read(0x1014, new uint[] { current.Code }, out var read).IsOk
+        if (s.Transport.Read(NikonPtpCodes.GetDevicePropDesc, new uint[] { current.Code }, out var read).IsOk
             && NikonPtpData.ParseProperty(read) is { } fresh)
         {
             s.Properties[current.Code] = fresh;
@@ -997,6 +997,6 @@ public sealed class NikonPtpCamera : ICamera, IDisposable
         public NikonPtpProperty? Property(ushort code) => Properties.GetValueOrDefault(code);
 
         /// <summary>Bildqualität, Belichtungsprogramm, ISO, Verschlusszeit, Blende, Belichtungskorrektur.</summary>
-        public static readonly ushort[] Needed = { 0x5004, 0x500E, 0x500F, 0xD100, 0x5007, 0x5010 };
+        public static readonly ushort[] Needed = { NikonPtpCodes.CompressionSetting, NikonPtpCodes.ExposureProgramMode, NikonPtpCodes.ExposureIndex, NikonPtpCodes.ShutterSpeed, NikonPtpCodes.FNumber, NikonPtpCodes.ExposureBiasCompensation };
     }
 }

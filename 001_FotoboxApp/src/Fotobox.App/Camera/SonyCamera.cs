@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using CoreCam = Fotobox.Core.ICamera;
 
 namespace Fotobox.App.Camera;
 
@@ -15,7 +14,7 @@ namespace Fotobox.App.Camera;
 /// an earlier picture), and in RAW+JPEG mode the RAW companion is kept next to the JPEG.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class SonyCamera : CoreCam, IDisposable, ISonyEvents
+public sealed class SonyCamera : Core.ICamera, IDisposable, ISonyEvents
 {
     /// <summary>Sub-folder of the photo folder that the SDK writes into.</summary>
     public const string IncomingFolder = ".sony-eingang";
@@ -36,26 +35,26 @@ public sealed class SonyCamera : CoreCam, IDisposable, ISonyEvents
         "Energiesparen/Automatische Abschaltung aus, Netzteil statt Akku. Imaging Edge muss geschlossen sein.";
 
     // Sony Camera Remote SDK codes used by this driver.
-    private const uint SettingLiveView = 0;
-    private const uint LiveViewOn = 1;
-    private const uint LiveViewOff = 0;
-    private const uint PropHalfPress = 1;
-    private const ulong HalfPressLocked = 2;
-    private const ulong HalfPressUnlocked = 1;
-    private const uint HalfPressType = 2;
-    private const uint PropShootingMode = 261;
-    private const ulong ShootingModeManual = 1;
-    private const uint PropSaveDestination = 281;
-    private const ulong SaveDestinationPc = 1;
-    private const ulong SaveDestinationBoth = 3;
-    private const uint SaveDestinationType = 8194;
-    private const uint PropFocusIndication = 1799;
-    private const uint CommandRelease = 0;
-    private const int ShutterDown = 1;
-    private const int ShutterUp = 0;
-    private const int ErrorBusy = 0x870C;
-    private const int ErrorDisconnected = 0x8207;
-    private const int ErrorConnectionLost = 0x8209;
+    private const uint SettingLiveView = SonyCodes.SettingEnableLiveView;
+    private const uint LiveViewOn = SonyCodes.SettingEnable;
+    private const uint LiveViewOff = SonyCodes.SettingDisable;
+    private const uint PropHalfPress = SonyCodes.S1;
+    private const ulong HalfPressLocked = SonyCodes.Locked;
+    private const ulong HalfPressUnlocked = SonyCodes.Unlocked;
+    private const uint HalfPressType = SonyCodes.TypeUInt16;
+    private const uint PropShootingMode = SonyCodes.ExposureProgramMode;
+    private const ulong ShootingModeManual = SonyCodes.ExposureManual;
+    private const uint PropSaveDestination = SonyCodes.StillImageStoreDestination;
+    private const ulong SaveDestinationPc = SonyCodes.StoreHostPc;
+    private const ulong SaveDestinationBoth = SonyCodes.StoreHostPcAndMemoryCard;
+    private const uint SaveDestinationType = SonyCodes.TypeUInt16Array;
+    private const uint PropFocusIndication = SonyCodes.FocusIndication;
+    private const uint CommandRelease = SonyCodes.CommandRelease;
+    private const int ShutterDown = SonyCodes.ParamDown;
+    private const int ShutterUp = SonyCodes.ParamUp;
+    private const int ErrorBusy = SonyCodes.ErrorAdaptorDeviceBusy;
+    private const int ErrorDisconnected = SonyCodes.ErrorConnectDisconnected;
+    private const int ErrorConnectionLost = SonyCodes.ErrorReconnectTimeOut;
 
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(20);
     private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(10);
@@ -304,31 +303,31 @@ public sealed class SonyCamera : CoreCam, IDisposable, ISonyEvents
     {
         var message = error switch
         {
-            0x8201 or 0x820A =>
+            SonyCodes.ErrorConnectConnect or SonyCodes.ErrorConnectFailRejected =>
                 "Verbindung zur Sony-Kamera abgelehnt. Kamera nicht im PC-Fernsteuerungsmodus: Menü › Netzwerk › " +
                 "PC-Fernbedienung › USB (bzw. beim Einstecken „Fernaufnahme (PC-Fernbedienung)“ wählen).",
-            0x820B or 0x8210 =>
+            SonyCodes.ErrorConnectFailBusy or SonyCodes.ErrorConnectSessionAlreadyOpened =>
                 "Die Sony-Kamera wird von einem anderen Programm benutzt (z. B. Imaging Edge Desktop/Remote). " +
                 "Bitte dieses Programm schließen und die Kamera einmal aus- und einschalten.",
-            0x8208 or 0x820C =>
+            SonyCodes.ErrorConnectTimeOut or SonyCodes.ErrorConnectFailUnspecified =>
                 "Die Sony-Kamera antwortet nicht. Ist sie eingeschaltet? Kamera nicht im PC-Fernsteuerungsmodus: " +
                 "Menü › Netzwerk › PC-Fernbedienung › USB (bzw. beim Einstecken „Fernaufnahme (PC-Fernbedienung)“ wählen).",
-            0x8206 or 0x8705 =>
+            SonyCodes.ErrorConnectHandlePlugin or SonyCodes.ErrorAdaptorHandlePlugin =>
                 "Die Sony-Dateien sind unvollständig (Ordner CrAdapter neben Fotobox.exe). Bitte die Fotobox neu installieren.",
-            0x8404 or 0x8405 =>
+            SonyCodes.ErrorApiOutOfModelList or SonyCodes.ErrorApiNotSupportModelOfUsb =>
                 "Dieses Sony-Modell lässt sich über USB nicht fernsteuern (nicht vom Sony Camera Remote SDK " +
                 "unterstützt). Liste der Modelle: README bzw. Shop.",
-            0x8203 or 0x8207 or 0x8209 =>
+            SonyCodes.ErrorConnectRelease or SonyCodes.ErrorConnectDisconnected or SonyCodes.ErrorReconnectTimeOut =>
                 "Die Sony-Kamera wurde getrennt oder ausgeschaltet. Kabel prüfen; beim nächsten Foto verbindet die Fotobox neu.",
-            0x870C => "Die Kamera ist beschäftigt. Bitte gleich noch einmal versuchen.",
-            0x8710 or 0x8712 or 0x20003 =>
+            SonyCodes.ErrorAdaptorDeviceBusy => "Die Kamera ist beschäftigt. Bitte gleich noch einmal versuchen.",
+            SonyCodes.ErrorAdaptorTemporaryStorageFull or SonyCodes.ErrorAdaptorStoreFull or SonyCodes.WarningFileStorageFull =>
                 "Der Speicher der Kamera ist voll (Speicherkarte oder Puffer). Speicherziel „Nur PC“ wählen oder Karte leeren.",
-            0x8109 => "Auf dem PC ist kein Platz mehr für das Foto.",
-            0x8108 =>
+            SonyCodes.ErrorFileStorageFull => "Auf dem PC ist kein Platz mehr für das Foto.",
+            SonyCodes.ErrorFilePermissionDenied =>
                 "Die Sony-Software darf in den Fotoordner nicht schreiben (Virenscanner, „Überwachter Ordnerzugriff“?).",
-            0x8711 => "Die Kamera ist gerade nicht bereit (Menü offen, Wiedergabe oder Videomodus?).",
-            0x8500 => "Das Sony-SDK ist nicht gestartet. Bitte die Fotobox neu starten.",
-            0x20004 or 0x20005 => "Das Foto kam nicht vollständig von der Kamera. Bitte noch einmal versuchen.",
+            SonyCodes.ErrorAdaptorCameraStatusError => "Die Kamera ist gerade nicht bereit (Menü offen, Wiedergabe oder Videomodus?).",
+            SonyCodes.ErrorInit => "Das Sony-SDK ist nicht gestartet. Bitte die Fotobox neu starten.",
+            SonyCodes.WarningSetFileNameFailed or SonyCodes.WarningGetImageFailed => "Das Foto kam nicht vollständig von der Kamera. Bitte noch einmal versuchen.",
             _ => $"{step} fehlgeschlagen (Sony-Fehler 0x{error:X}).",
         };
         return new Core.CameraException(message);
@@ -533,7 +532,7 @@ public sealed class SonyCamera : CoreCam, IDisposable, ISonyEvents
         {
             var state = Property(PropFocusIndication)?.Current;
             // The focus indicator's "focused" states.
-            if (state is 258 or 259 or 514 or 515)
+            if (state is SonyCodes.FocusedAfS or SonyCodes.FocusedAfC or SonyCodes.NotFocusedAfS or SonyCodes.NotFocusedAfC)
                 return;
             Thread.Sleep(50);
         }
@@ -812,7 +811,7 @@ public sealed class SonyCamera : CoreCam, IDisposable, ISonyEvents
     {
         var code = unchecked((int)warning);
         // Camera storage full or an incomplete download: the picture in flight is lost.
-        if (code is >= 0x20003 and <= 0x20005)
+        if (code is >= SonyCodes.WarningFileStorageFull and <= SonyCodes.WarningGetImageFailed)
             Post(() =>
             {
                 var shot = _pendingPhoto;

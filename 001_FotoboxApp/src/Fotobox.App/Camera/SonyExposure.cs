@@ -31,10 +31,10 @@ public static class SonyExposure
     /// <summary>SDK-Eigenschaftscode der jeweiligen Dimension.</summary>
     public static uint PropertyCode(ExposureProperty property) => property switch
     {
-        ExposureProperty.Iso => 0x104,
-        ExposureProperty.Shutter => 0x103,
-        ExposureProperty.Compensation => 0x101,
-        _ => 0x100,
+        ExposureProperty.Iso => SonyCodes.IsoSensitivity,
+        ExposureProperty.Shutter => SonyCodes.ShutterSpeed,
+        ExposureProperty.Compensation => SonyCodes.ExposureBiasCompensation,
+        _ => SonyCodes.FNumber,
     };
 
     /// <summary>SDK-Datentyp einer gesetzten Eigenschaft.</summary>
@@ -63,24 +63,24 @@ public static class SonyExposure
     {
         var value = code & 0xFFFFFF;
         if ((code >> 24 & 0xF) != 0) return null; // andere Multiplikatoren als ganz nicht benutzt
-        return value == 0xFFFFFF ? "Auto" : value == 0 ? null : value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        return value == SonyCodes.IsoAuto ? "Auto" : value == 0 ? null : value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public static string? ShutterLabel(ulong code)
     {
-        if (code == 0 || code == 0xFFFFFFFF || code > 0xFFFFFFFF) return null;
+        if (code == 0 || code == SonyCodes.ShutterNothing || code > 0xFFFFFFFF) return null;
         var numerator = (code >> 16) & 0xFFFF;
         var denominator = code & 0xFFFF;
         if (numerator == 0 || denominator == 0) return null;
         if (numerator == 1 && denominator > 1) return "1/" + denominator + " s";
         if (numerator % denominator == 0) return numerator / denominator + " s";
-        return ((double)numerator / denominator).ToString("0.#", System.Globalization.CultureInfo.GetCultureInfo("de-DE")) + " s";
+        return ((double)numerator / denominator).ToString("0.#", German) + " s";
     }
 
     public static string? ApertureLabel(ulong code)
     {
-        if (code >= 0xFFFD || code == 0) return null;
-        return "f/" + Math.Round(code / 100d, 1).ToString("0.#", System.Globalization.CultureInfo.GetCultureInfo("de-DE"));
+        if (code >= SonyCodes.FNumberIrisClose || code == 0) return null;
+        return "f/" + Math.Round(code / 100d, 1).ToString("0.#", German);
     }
 
     /// <summary>Belichtungskorrektur als „+1 2/3" bzw. „0".</summary>
@@ -121,7 +121,7 @@ public static class SonyExposure
         offered.Select(code => Label(property, code)).OfType<string>().Distinct().ToList();
 
     /// <summary>Kurzname des aktuellen Programm-Modus.</summary>
-    public static string Mode(ulong program) => program switch { 1 => "M", 2 => "P", 3 => "Av", 4 => "Tv", _ => "Automatik" };
+    public static string Mode(ulong program) => program switch { SonyCodes.ExposureManual => "M", SonyCodes.ExposureProgramAuto => "P", SonyCodes.ExposureAperturePriority => "Av", SonyCodes.ExposureShutterPriority => "Tv", _ => "Automatik" };
 
     /// <summary>ISO-Werte; Standard sind die Werte ab 100 und „Auto“.</summary>
     public static IReadOnlyList<ExposureValue> Iso { get; } = new int[]

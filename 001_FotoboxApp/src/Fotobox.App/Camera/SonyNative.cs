@@ -22,7 +22,7 @@ public sealed class SonyNative : ISonySdk
     public static IReadOnlyList<string> RequiredFiles { get; } =
         new[]
         {
-            "Cr_Core.dll",
+            CoreDll,
             Path.Combine(AdapterFolder, "Cr_PTP_USB.dll"),
             Path.Combine(AdapterFolder, "Cr_PTP_IP.dll"),
             Path.Combine(AdapterFolder, "libusb-1.0.dll"),
@@ -160,8 +160,8 @@ public sealed class SonyNative : ISonySdk
             camera.Native,
             _callback.Pointer,
             out handle,
-            openMode: 0,                // CrSdkControlMode_Remote
-            reconnect: 0,               // CrReconnecting_OFF
+            openMode: SonyCodes.ControlModeRemote,
+            reconnect: SonyCodes.ReconnectingOff,
             userId: nint.Zero,
             userPassword: nint.Zero,
             fingerprint: nint.Zero,
@@ -271,7 +271,7 @@ public sealed class SonyNative : ISonySdk
             return [];
         }
 
-        bool signed = (dataType & 0x1000) != 0;
+        bool signed = (dataType & SonyCodes.TypeSignBit) != 0;
         var values = new List<ulong>();
         for (int i = 0; i + stride <= bytes.Length; i += stride)
         {
@@ -340,7 +340,7 @@ public sealed class SonyNative : ISonySdk
                 uint size = _api.GetBufferSize(info);
                 if (size == 0)
                 {
-                    return 0x20017;
+                    return SonyCodes.WarningFrameNotUpdated;
                 }
 
                 buffer = new LiveViewBuffer(_api, size);
@@ -356,7 +356,7 @@ public sealed class SonyNative : ISonySdk
         _api.SetSize(buffer.Block, buffer.Size);
         int result = _api.GetLiveViewImage(handle, buffer.Block);
         // 0x8303: the buffer no longer fits, so it is dropped and built anew on the next call.
-        if (result == 0x8303)
+        if (result == SonyCodes.ErrorMemoryInsufficient)
         {
             _liveView.Remove(handle);
             buffer.Dispose();
@@ -372,7 +372,7 @@ public sealed class SonyNative : ISonySdk
         nint data = _api.GetImageData(buffer.Block);
         if (len <= 0 || data == nint.Zero)
         {
-            return 0x20017;
+            return SonyCodes.WarningFrameNotUpdated;
         }
 
         var bytes = new byte[len];

@@ -26,11 +26,11 @@ public sealed class SonyPtpCamera : ICamera
 
     public const string IncomingFolder = ".sony-eingang";
 
-    private const ushort OperationGetObject = 0x1009;
-    private const ushort OperationConnect = 0x9201;
-    private const ushort PropCompression = 0x5004;
-    private const ushort PropExposureMode = 0x500E;
-    private const ushort FormatSonyRaw = 0xB101;
+    private const ushort OperationGetObject = SonyPtpCodes.GetObject;
+    private const ushort OperationConnect = SonyPtpCodes.SdioConnect;
+    private const ushort PropCompression = SonyPtpCodes.ImageQuality;
+    private const ushort PropExposureMode = SonyPtpCodes.ExposureProgramMode;
+    private const ushort FormatSonyRaw = SonyPtpCodes.FormatArw;
     private const ulong ExposureModeManual = 1;
 
     private readonly Func<ISonyPtpDevices> _devicesFactory;
@@ -433,7 +433,7 @@ public sealed class SonyPtpCamera : ICamera
         // ein Zugriff darf die Oberfläche nicht dauerhaft einsperren
         var entered = 0;
         var entrySignal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var work2 = Task.Run(() =>
+        var worker = Task.Run(() =>
         {
             if (!Monitor.TryEnter(session.Gate, limit))
             {
@@ -468,8 +468,8 @@ public sealed class SonyPtpCamera : ICamera
 
         try
         {
-            await Task.WhenAny(entrySignal.Task, work2).WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
-            return await work2.WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
+            await Task.WhenAny(entrySignal.Task, worker).WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
+            return await worker.WaitAsync(limit + TimeSpan.FromSeconds(1), cancellationToken);
         }
         catch (GateBusyException) when (!busyIsNormal)
         {
@@ -477,7 +477,7 @@ public sealed class SonyPtpCamera : ICamera
         }
         catch (TimeoutException)
         {
-            _ = work2.ContinueWith(static t => t.Exception, TaskScheduler.Default);
+            _ = worker.ContinueWith(static t => t.Exception, TaskScheduler.Default);
             // war die Kamera zu beschäftigt, ist die Verbindung sonst heil: nur dieses
             // eine Vorhaben geht nicht, der nächste Zugriff probiert es erneut
             if (Volatile.Read(ref entered) == 0)
@@ -600,7 +600,6 @@ public sealed class SonyPtpCamera : ICamera
             WaitForFocus(s);
         }
 
-        bool shutterOpen;
         try
         {
             var shutter = RetryBusy(() => Button(s, SonyPtpCodes.ButtonS2, SonyPtpCodes.ButtonDown));
@@ -631,8 +630,8 @@ public sealed class SonyPtpCamera : ICamera
                 + "Speicherziel „PC“ eingestellt?");
         }
 
-        var rawPossible = s.Property(PropCompression) is { } extensions
-            && (extensions.Current & 16) != 0;   // Bit 4: RAW in der Bildqualität
+        var rawPossible = s.Property(PropCompression) is { } quality
+            && (quality.Current & 16) != 0;   // Bit 4: RAW in der Bildqualität
         var saved = false;
         var rawSaved = false;
         string? heifName = null;
@@ -798,7 +797,7 @@ public sealed class SonyPtpCamera : ICamera
 
     private sealed class Session(ISonyPtpTransport transport)
     {
-        public static readonly ushort[] Needed = [0xD215, 0xD213, 0x5004, 0x500E, 0xD21E, 0xD20D, 0x5007, 0x5010];
+        public static readonly ushort[] Needed = [SonyPtpCodes.PropPendingChunkCount, SonyPtpCodes.PropFocusIndication, PropCompression, PropExposureMode, SonyPtpCodes.IsoSensitivity, SonyPtpCodes.ShutterSpeed, SonyPtpCodes.FNumber, SonyPtpCodes.ExposureBiasCompensation];
 
         public volatile bool Lost;
         public volatile bool LiveView;
@@ -1001,12 +1000,12 @@ public sealed class SonyPtpCamera : ICamera
     /// </summary>
     private static bool SetValue(Session s, ExposureProperty property, SonyPtpProperty current, ulong target)
     {
-        var was = SonyExposure.Label(property, target);
+        var targetLabel = SonyExposure.Label(property, target);
         if (RetryBusy(() => s.Transport.Write(SonyPtpCodes.OperationSetProperty, [current.Code],
                 SonyPtpData.Encode(current.DataType, target))).IsOk)
         {
             ulong? changed = WaitForChange(s, property, current.Code, current.Current, TimeSpan.FromMilliseconds(1000));
-            if (changed is { } c && SonyExposure.Label(property, c) == was)
+            if (changed is { } c && SonyExposure.Label(property, c) == targetLabel)
             {
                 return true;
             }
@@ -1020,7 +1019,7 @@ public sealed class SonyPtpCamera : ICamera
     /// </summary>
     private static bool Step(Session s, ExposureProperty property, ushort code, ulong target)
     {
-        var was = SonyExposure.Label(property, target);
+        var targetLabel = SonyExposure.Label(property, target);
         if (Position(property, target) is not { } wanted)
         {
             return false;
@@ -1035,7 +1034,7 @@ public sealed class SonyPtpCamera : ICamera
             {
                 return false;
             }
-            if (SonyExposure.Label(property, camera.Current) == was)
+            if (SonyExposure.Label(property, camera.Current) == targetLabel)
             {
                 return true;
             }
@@ -1050,7 +1049,7 @@ public sealed class SonyPtpCamera : ICamera
             if (WaitForChange(s, property, code, camera.Current, TimeSpan.FromMilliseconds(700)) is { } moved
                 && Position(property, moved) is { } landed)
             {
-                if (SonyExposure.Label(property, moved) == was)
+                if (SonyExposure.Label(property, moved) == targetLabel)
                 {
                     return true;
                 }

@@ -173,7 +173,7 @@ public static class SonyPtpData
         return steps;
     }
 
-    private static bool IsSigned(ushort type) => type is 0x0001 or 0x0003 or 0x0005 or 0x0007;
+    private static bool IsSigned(ushort type) => type is SonyPtpCodes.TypeInt8 or SonyPtpCodes.TypeInt16 or SonyPtpCodes.TypeInt32 or SonyPtpCodes.TypeInt64;
 
     public static PtpObjectInfo ParseObjectInfo(byte[] data)
     {
@@ -210,10 +210,10 @@ public static class SonyPtpData
     /// </summary>
     public static byte[] Encode(ushort type, ulong value) => type switch
     {
-        0x0001 or 0x0002 => [(byte) value],
-        0x0003 or 0x0004 => BitConverter.GetBytes((ushort) value),
-        0x0005 or 0x0006 => BitConverter.GetBytes((uint) value),
-        0x0007 or 0x0008 => BitConverter.GetBytes(value),
+        SonyPtpCodes.TypeInt8 or SonyPtpCodes.TypeUInt8 => [(byte) value],
+        SonyPtpCodes.TypeInt16 or SonyPtpCodes.TypeUInt16 => BitConverter.GetBytes((ushort) value),
+        SonyPtpCodes.TypeInt32 or SonyPtpCodes.TypeUInt32 => BitConverter.GetBytes((uint) value),
+        SonyPtpCodes.TypeInt64 or SonyPtpCodes.TypeUInt64 => BitConverter.GetBytes(value),
         _ => throw new NotSupportedException($"Datentyp 0x{type:X4} lässt sich nicht setzen."),
     };
 
@@ -327,19 +327,19 @@ public static class SonyPtpData
 
         public ulong Value(ushort type) => type switch
         {
-            0x0001 => (ulong) (sbyte)  U8(),
-            0x0002 => U8(),
-            0x0003 => (ulong) (short) U16(),
-            0x0004 => U16(),
-            0x0005 => (ulong) (int)  U32(),
-            0x0006 => U32(),
-            0x0007 or 0x0008 => U64(),
+            SonyPtpCodes.TypeInt8 => (ulong) (sbyte)  U8(),
+            SonyPtpCodes.TypeUInt8 => U8(),
+            SonyPtpCodes.TypeInt16 => (ulong) (short) U16(),
+            SonyPtpCodes.TypeUInt16 => U16(),
+            SonyPtpCodes.TypeInt32 => (ulong) (int)  U32(),
+            SonyPtpCodes.TypeUInt32 => U32(),
+            SonyPtpCodes.TypeInt64 or SonyPtpCodes.TypeUInt64 => U64(),
             // 128-Bit-Werte werden uebersprungen
-            0x0009 or 0x000A => Skipped16(),
-            0xFFFF => SkipLen(),
+            SonyPtpCodes.TypeInt128 or SonyPtpCodes.TypeUInt128 => Skipped16(),
+            SonyPtpCodes.TypeString => SkipText(),
 
             // Felder (0x4000-Bit) werden gelesen, aber nicht ausgewertet
-            _ when (type & 0x4000) != 0 => Skip16x((ushort) (type & ~0x4000)),
+            _ when (type & SonyPtpCodes.TypeArray) != 0 => SkipArray((ushort) (type & ~SonyPtpCodes.TypeArray)),
             _ => throw new NotSupportedException($"Unbekannter Datentyp 0x{type:X4}"),
         };
 
@@ -349,13 +349,13 @@ public static class SonyPtpData
             return 0;
         }
 
-        private ulong SkipLen()
+        private ulong SkipText()
         {
             Text();
             return 0;
         }
 
-        private ulong Skip16x(ushort type)
+        private ulong SkipArray(ushort type)
         {
             // Jeder Eintrag nimmt mindestens ein Byte ein, sodass eine angekuendigte Menge,
             // groesser als der Rest des Satzes, ein abgeschnittener Satz sein muss.

@@ -102,10 +102,10 @@ public sealed class SonyWpdTransport : ISonyPtpTransport, IDisposable
         try
         {
             context = String(results, Keys.TransferContext);
-            total = results.GetUnsignedLargeIntegerValue(Keys.TransferTotalDataSize, out var size) >= 0 ? (ulong)size : ulong.MaxValue;
+            total = results.GetUnsignedLargeIntegerValue(Keys.TransferTotalDataSize, out var size) >= 0 ? size : ulong.MaxValue;
             chunk = results.GetUnsignedIntegerValue(
                         Keys.OptimalTransferBufferSize, out var optimal) >= 0 && optimal > 0
-                    ? (uint)Math.Min(optimal * 4, 4 * 1024 * 1024)
+                    ? Math.Min(optimal * 4, 4 * 1024 * 1024)
                     : DefaultChunk;
         }
         finally
