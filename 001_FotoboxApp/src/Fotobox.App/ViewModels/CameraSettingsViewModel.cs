@@ -139,8 +139,8 @@ public partial class CameraSettingsViewModel : ViewModelBase
 	{
 		ExposureTuner tuner = _services.AutoExposure;
 		List<string> lines = [];
-		string? heute = tuner.LastMeasurement;
-		if (heute != null) lines.Add("Letztes Foto: " + heute);
+		string? lastMeasurement = tuner.LastMeasurement;
+		if (lastMeasurement != null) lines.Add("Letztes Foto: " + lastMeasurement);
 		if (tuner.Offset != 0)
 			lines.Add($"Zurzeit {Math.Abs(tuner.Offset)} Drittelstufe{(Math.Abs(tuner.Offset) == 1 ? "" : "n")} {(tuner.Offset > 0 ? "heller" : "dunkler")} als eingestellt.");
 		lines.AddRange(tuner.Protocol.Take(5));
@@ -302,7 +302,7 @@ public partial class CameraSettingsViewModel : ViewModelBase
 
 	/// <summary>Die ISO-Grenzen für die Belichtungs-Automatik: die üblichen ISO-Stufen.</summary>
 	public IReadOnlyList<Choice<int>> IsoLimitOptions { get; } = CanonExposure.StandardLabels(ExposureProperty.Iso)
-		.Select(l => Core.BelichtungsRegler.IsoZahl(l) is { } v ? new Choice<int>((int)v, "ISO " + l) : (Choice<int>?)null)
+		.Select(l => Core.BelichtungsRegler.IsoZahl(l) is { } v ? new Choice<int>((int)v, "ISO " + l) : null)
 		.OfType<Choice<int>>()
 		.ToList();
 

@@ -11,7 +11,7 @@ public partial class BackgroundItem : ObservableObject, IDisposable
 {
     private readonly EffectsViewModel _owner;
     private readonly Func<byte[]> _thumbnail;
-    private Bitmap? _thumbnail_;
+    private Bitmap? _thumbnailImage;
 
     public BackgroundItem(EffectsViewModel owner, string id, string name, Func<byte[]> thumbnail)
     {
@@ -30,7 +30,7 @@ public partial class BackgroundItem : ObservableObject, IDisposable
     /// <summary>Eigener Hintergrund des Chefs – den gibt es auch als Datei zum Ersetzen.</summary>
     public bool IsOwn { get; }
 
-    public Bitmap Thumbnail => _thumbnail_ ??= new Bitmap(new MemoryStream(_thumbnail()));
+    public Bitmap Thumbnail => _thumbnailImage ??= new Bitmap(new MemoryStream(_thumbnail()));
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanToggle))]
@@ -45,7 +45,7 @@ public partial class BackgroundItem : ObservableObject, IDisposable
 
     internal void RefreshCanToggle() => OnPropertyChanged(nameof(CanToggle));
 
-    public void Dispose() => _thumbnail_?.Dispose();
+    public void Dispose() => _thumbnailImage?.Dispose();
 }
 
 /// <summary>Ein Filter aus der Auswahl.</summary>
@@ -53,7 +53,7 @@ public sealed partial class FilterItem : ObservableObject, IDisposable
 {
     private readonly Func<byte[]> _preview;
     private readonly Action<FilterItem>? _guestToggled;
-    private Bitmap? _preview_;
+    private Bitmap? _previewImage;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanToggleGuests))]
@@ -84,13 +84,13 @@ public sealed partial class FilterItem : ObservableObject, IDisposable
     /// <summary>Der letzte Filter kann nicht aus dem Mitmach-Menü fliegen.</summary>
     public bool CanToggleGuests => !ForGuests || !IsLastForGuests;
 
-    public Bitmap Preview => _preview_ ??= new Bitmap(new MemoryStream(_preview()));
+    public Bitmap Preview => _previewImage ??= new Bitmap(new MemoryStream(_preview()));
 
     /// <summary>Beim nächsten Öffnen aus dem bekannten Foto neu berechnen (die Vorschau wirkt über Helligkeit und Kontrast).</summary>
     public void RefreshPreview()
     {
-        Bitmap? old = _preview_;
-        _preview_ = null;
+        Bitmap? old = _previewImage;
+        _previewImage = null;
         OnPropertyChanged(nameof(Preview));
         old?.Dispose();
     }
@@ -99,7 +99,7 @@ public sealed partial class FilterItem : ObservableObject, IDisposable
 
     partial void OnIsLastForGuestsChanged(bool value) => OnPropertyChanged(nameof(CanToggleGuests));
 
-    public void Dispose() => _preview_?.Dispose();
+    public void Dispose() => _previewImage?.Dispose();
 }
 
 /// <summary>Eine Farbstimmung <c>.cube</c> aus den eigenen.</summary>

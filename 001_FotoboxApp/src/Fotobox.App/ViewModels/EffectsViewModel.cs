@@ -42,7 +42,7 @@ public partial class EffectsViewModel : ViewModelBase
             Filters.Add(NewFilterItem(id, label, settings));
         RefreshLastForGuests();
         SelectedFilter = Filters.FirstOrDefault(f => f.Id == EffectsService.ResolveFilter(settings, null)) ?? Filters[0];
-        SelectedSharpening = SharpeningChoices.FirstOrDefault(c => c.Value == Math.Clamp(settings.Sharpening, 0, 3))
+        SelectedSharpening = SharpeningChoices.FirstOrDefault(c => c.Value == Math.Clamp(settings.Sharpening, Sharpening.Off, Sharpening.Strong))
                              ?? SharpeningChoices[0];
         LoadLooks(settings);
         LoadBackgrounds(settings);
@@ -367,7 +367,7 @@ public partial class EffectsViewModel : ViewModelBase
             _updatingGuests = false;
             RefreshLastForGuests();
         }
-        var level = Math.Clamp(settings.Sharpening, 0, 3);
+        var level = Math.Clamp(settings.Sharpening, Sharpening.Off, Sharpening.Strong);
         if (SelectedSharpening is null || SelectedSharpening.Value != level)
             SelectedSharpening = SharpeningChoices.First(c => c.Value == level);
     }
@@ -559,7 +559,7 @@ public partial class EffectsViewModel : ViewModelBase
         {
             s.CustomLooks.RemoveAll(l => l.File == item.File);
             s.GuestHiddenFilters.Remove(item.File);
-            if (s.PhotoFilter == item.File) s.PhotoFilter = "keiner";
+            if (s.PhotoFilter == item.File) s.PhotoFilter = PhotoFilters.None;
         });
         if (filter is not null)
         {
@@ -673,9 +673,9 @@ public partial class EffectsViewModel : ViewModelBase
             EffectsService.GradingOf(_services.Settings.Load(), filter.Id) is not { } grading) return;
         var preset = GradingPresets.Find(filter.Id);
         var name = preset is null ? filter.Label
-            : preset.Id == "keiner" ? "Eigenes Grading"
+            : preset.Id == GradingPresets.None ? "Eigenes Grading"
             : filter.Label + " (angepasst)";
-        ShowGrading(grading, name, preset is null || preset.Id == "keiner"
+        ShowGrading(grading, name, preset is null || preset.Id == GradingPresets.None
             ? null : $"Ausgangspunkt: Vorlage „{filter.Label}“", null);
     }
 

@@ -65,7 +65,7 @@ public partial class EventsViewModel : ViewModelBase
     [ObservableProperty]
     private string newName = "";
 
-    public int MaxNameLength => 80;
+    public int MaxNameLength => EventStore.MaxNameLength;
 
     // --- Messages and page lifecycle ----------------------------------------
 
@@ -132,8 +132,8 @@ public partial class EventsViewModel : ViewModelBase
         NewName = !string.IsNullOrWhiteSpace(design.Line1)
             ? design.Line1.Trim()
             : $"Veranstaltung vom {_services.Events.Now():dd.MM.yyyy}";
-        if (NewName.Length > 80)
-            NewName = NewName[..80];
+        if (NewName.Length > MaxNameLength)
+            NewName = NewName[..MaxNameLength];
         IsNaming = true;
     }
 
@@ -254,7 +254,7 @@ public partial class EventsViewModel : ViewModelBase
     {
         var invalid = Path.GetInvalidFileNameChars().Concat(['/', '\\', ':', '*', '?', '"', '<', '>', '|']).ToHashSet();
         var clean = new string(item.Name.Select(c => invalid.Contains(c) ? '-' : c).ToArray()).Trim(' ', '.');
-        return (clean.Length > 0 ? clean : "Veranstaltung") + ".fotobox-event";
+        return (clean.Length > 0 ? clean : "Veranstaltung") + EventStore.FileExtension;
     }
 
     /// <summary>Exports a saved event to <paramref name="path"/>, including its own images.</summary>

@@ -220,7 +220,7 @@ public sealed partial class GalleryViewModel : ViewModelBase, IDisposable
         // kein knopf, den das limit gleich wieder ausgraut
         var remaining = _services.RemainingPrints();
         if (remaining == 0) { PrintStatus = AppServices.QuotaUsedUp(_settings); return; }
-        var max = Math.Min(Math.Clamp(_settings.PrintMaxCopies, 1, 10), remaining ?? int.MaxValue);
+        var max = Math.Min(Math.Clamp(_settings.PrintMaxCopies, 1, PrintRun.MaxCopies), remaining ?? int.MaxValue);
         // hier widerfährt niemandem etwas gerade; der bildschirm antwortet sofort und wartet danach
         Picker = new PrintPickerViewModel(max, copies => Printing = ReprintAsync(item, copies), _touched);
     }

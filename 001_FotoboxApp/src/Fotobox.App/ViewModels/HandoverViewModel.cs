@@ -231,10 +231,10 @@ public partial class HandoverViewModel : ViewModelBase
     private void LoadFolders()
     {
         var settings = _services.Settings.Load();
-        var today = PrintLog_Normalize(_services.SessionFolder.Path);
+        var today = NormalizeFolder(_services.SessionFolder.Path);
         var folders = new[] { _services.Storage.RootFor(settings), _services.Storage.DefaultRoot, Path.GetDirectoryName(today) }
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .SelectMany(r => SafeDayFolders(r!)).Select(PrintLog_Normalize)
+            .SelectMany(r => SafeDayFolders(r!)).Select(NormalizeFolder)
             .Prepend(today).Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(f => f == today).ThenByDescending(f => Path.GetFileName(f), StringComparer.Ordinal).ToList();
         var previous = SelectedFolder?.Value;
@@ -262,7 +262,7 @@ public partial class HandoverViewModel : ViewModelBase
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return Array.Empty<string>(); }
     }
 
-    static string PrintLog_Normalize(string folder) =>
+    static string NormalizeFolder(string folder) =>
         Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
     /// Alle Wechseldatenträger, die gerade bereit sind.

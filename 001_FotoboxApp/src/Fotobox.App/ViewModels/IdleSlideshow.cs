@@ -26,14 +26,12 @@ public sealed partial class IdleSlideshow : ObservableObject, IDisposable
     private readonly AppSettings _settings;
 
     /// <summary>Updated the instant the user acts, so the clock you are waiting on is never stale.</summary>
-    private readonly Inactivity _idle = new((TimeProvider?)null);
+    private readonly Inactivity _idle = new(null);
 
     private readonly CancellationTokenSource _closed = new();
 
     /// <summary>
-    /// Collapses the wait to a handful of milliseconds when a test asks for it.
-    /// An antipattern, admittedly; a test shortcut in place of a real seam.
-    /// It stays null in production (i.e. when DelayOverride isn't set), so the app's behaviour is unchanged.
+    /// Collapses the wait to a handful of milliseconds when a test asks for it; null in production.
     /// </summary>
     public static TimeSpan? DelayOverride { get; set; }
 

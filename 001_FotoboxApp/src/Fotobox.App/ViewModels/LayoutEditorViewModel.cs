@@ -245,7 +245,7 @@ namespace Fotobox.App.ViewModels
 
         public bool CanAddField => FieldCount < MaxFields;
 
-        public bool CanAddGraphic => Graphics.Count() < 12;
+        public bool CanAddGraphic => Graphics.Count() < CustomLayoutGraphic.MaxCount;
 
         /// <summary>
         /// Eine Grafik lässt sich immer löschen, ein Fotofeld nur, solange
@@ -391,7 +391,7 @@ namespace Fotobox.App.ViewModels
         /// <summary>
         /// Höchstzahl der Fotofelder.
         /// </summary>
-        public int MaxFields => 6;
+        public int MaxFields => CustomLayout.MaxPhotos;
 
         [RelayCommand]
         private void AddField()
@@ -597,20 +597,20 @@ namespace Fotobox.App.ViewModels
         {
             if (_drag is not { } drag) return;
             var (element, handle, start) = drag;
-            var d = dx / BoardWidth;
+            var dxRel = dx / BoardWidth;
             var dyRel = dy / BoardHeight;
             GuideX = GuideY = null;
             RelRect next;
             if (handle == LayoutHandle.Move)
             {
-                next = new RelRect(start.X + d, start.Y + dyRel, start.Width, start.Height);
+                next = new RelRect(start.X + dxRel, start.Y + dyRel, start.Width, start.Height);
                 if (SnapEnabled) next = SnapMove(element, next);
                 next = element.IsField ? ClampField(next) : KeepOnSheet(next);
             }
             else if (element.Proportional)
-                next = ResizeProportional(element, handle, start, d, dyRel);
+                next = ResizeProportional(element, handle, start, dxRel, dyRel);
             else
-                next = ResizeField(element, handle, start, d, dyRel);
+                next = ResizeField(element, handle, start, dxRel, dyRel);
             element.Set(next);
             OnPropertyChanged(nameof(SelectionSize));
             OnPropertyChanged(nameof(SelectedScale));
@@ -880,10 +880,10 @@ namespace Fotobox.App.ViewModels
             get
             {
                 var (w, h) = CustomLayoutPlacement.SheetSize(Format, IsPortrait);
-                var inset = (IsPortrait ? Format.ShortBleed : Format.LongBleed) * BoardWidth / w;
-                var inset2 = (IsPortrait ? Format.LongBleed : Format.ShortBleed) * BoardHeight / h;
-                return new Avalonia.Rect(BoardPadding + inset, BoardPadding + inset2,
-                    BoardWidth - 2 * inset, BoardHeight - 2 * inset2);
+                var insetX = (IsPortrait ? Format.ShortBleed : Format.LongBleed) * BoardWidth / w;
+                var insetY = (IsPortrait ? Format.LongBleed : Format.ShortBleed) * BoardHeight / h;
+                return new Avalonia.Rect(BoardPadding + insetX, BoardPadding + insetY,
+                    BoardWidth - 2 * insetX, BoardHeight - 2 * insetY);
             }
         }
 
@@ -942,7 +942,7 @@ namespace Fotobox.App.ViewModels
                 }
                 // Mehr als sechs Felder in einem Layout, das kein Streifen war:
                 // es bleibt kein Streifenlayout.
-                if (_start.UsesStrip && !_start.Strip && layout.Fields.Count > 6) layout.Strip = false;
+                if (_start.UsesStrip && !_start.Strip && layout.Fields.Count > CustomLayout.MaxPhotos) layout.Strip = false;
             }
             else CustomLayoutPlacement.UpdateStripRows(layout);
 
@@ -988,7 +988,7 @@ namespace Fotobox.App.ViewModels
             return graphic.Height <= 0 ? 1 : graphic.Width * w / (graphic.Height * h);
         }
 
-        partial void OnNameChanged(string? value) { if (value is { Length: > 40 }) Name = value[..40]; }
+        partial void OnNameChanged(string? value) { if (value is { Length: > CustomLayout.MaxNameLength }) Name = value[..CustomLayout.MaxNameLength]; }
 
         partial void OnStripModeChanged(bool value)
         {

@@ -504,7 +504,7 @@ public partial class LayoutsViewModel : ViewModelBase
 
     public ObservableCollection<CustomLayoutItem> CustomLayouts { get; } = new();
     public bool HasCustomLayouts => CustomLayouts.Count > 0;
-    public bool CanAddCustomLayout => CustomLayouts.Count < 12;
+    public bool CanAddCustomLayout => CustomLayouts.Count < CustomLayout.MaxCount;
 
     [ObservableProperty] private string? customMessage;
     [ObservableProperty] private bool customIsError;
@@ -636,7 +636,7 @@ public partial class LayoutsViewModel : ViewModelBase
             var format = PrintFormats.ById(s.PrintFormat);
             if (!s.EnabledLayouts.Select(id => _services.Layouts.Find(s, id))
                     .Any(l => l is not null && LayoutPresets.FitsFormat(l, format)))
-                s.EnabledLayouts.Add("einzel-randlos");
+                s.EnabledLayouts.Add(LayoutPresets.SingleBorderlessId);
         });
         CustomLayouts.Remove(item);
         item.Dispose();

@@ -22,8 +22,8 @@ public sealed partial class PendingPrintItemViewModel(PrinterHealthViewModel own
         get
         {
             string queued = Pending.Queued.Date == DateTime.Today ? $"seit {Pending.Queued:HH:mm} Uhr" : "seit " + Pending.Queued.ToString("dd.MM. HH:mm", German) + " Uhr";
-            string attempts = $"Versuch {Pending.Attempts} von höchstens 6";
-            string done = Pending.Attempts >= 6 ? " · wird nicht mehr von selbst versucht, „Jetzt drucken“ geht weiter" : "";
+            string attempts = $"Versuch {Pending.Attempts} von höchstens {Printing.PrintQueueService.MaxAutoAttempts}";
+            string done = Pending.Attempts >= Printing.PrintQueueService.MaxAutoAttempts ? " · wird nicht mehr von selbst versucht, „Jetzt drucken“ geht weiter" : "";
             string detail = $"Wartet {queued} · {attempts}{done}";
             return detail + (string.IsNullOrEmpty(Pending.LastError) ? "" : " · " + Pending.LastError);
         }

@@ -60,7 +60,7 @@ public partial class PrinterHealthViewModel : ViewModelBase
     /// <summary>Die Wiederhol-Regel -- den Gästen auf dem Bildschirm.</summary>
     public static string RetryRule =>
         $"Sie kommen von selbst, sobald der Drucker bereit ist: Die Fotobox prüft alle {PrintQueueService.CheckInterval.TotalSeconds:0} Sekunden "
-        + $"und versucht jeden Auftrag bis zu {6}-mal. Jeder Versuch steht im Fehlerbericht. Verwerfen löscht nur den Auftrag, nie das Bild.";
+        + $"und versucht jeden Auftrag bis zu {PrintQueueService.MaxAutoAttempts}-mal. Jeder Versuch steht im Fehlerbericht. Verwerfen löscht nur den Auftrag, nie das Bild.";
 
     [ObservableProperty]
     private string message = "";

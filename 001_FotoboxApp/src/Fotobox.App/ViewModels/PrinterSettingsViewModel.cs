@@ -25,7 +25,7 @@ public partial class PrinterSettingsViewModel : ViewModelBase
     };
 
     /// <summary>Obergrenze für eine Gastwahl, bis 10.</summary>
-    public IReadOnlyList<Choice<int>> MaxCopyOptions { get; } = Enumerable.Range(1, 10)
+    public IReadOnlyList<Choice<int>> MaxCopyOptions { get; } = Enumerable.Range(1, PrintRun.MaxCopies)
         .Select(n => new Choice<int>(n, n == 1 ? "1 Abzug" : $"{n} Abzüge")).ToList();
 
     /// <summary>Erkannte Drucker zur Auswahl.</summary>
@@ -169,7 +169,7 @@ public partial class PrinterSettingsViewModel : ViewModelBase
         Mode = settings.PrintEnabled ? settings.PrintGuestChoice ? PrintMode.GuestChoice : PrintMode.Automatic : PrintMode.Off;
         SelectedFormat = Formats.First(f => f.Value == PrintFormats.ById(settings.PrintFormat).Id);
         SelectedCopies = CopyOptions.FirstOrDefault(c => c.Value == settings.PrintCopies) ?? CopyOptions[0];
-        SelectedMaxCopies = MaxCopyOptions.FirstOrDefault(c => c.Value == Math.Clamp(settings.PrintMaxCopies, 1, 10))
+        SelectedMaxCopies = MaxCopyOptions.FirstOrDefault(c => c.Value == Math.Clamp(settings.PrintMaxCopies, 1, PrintRun.MaxCopies))
             ?? MaxCopyOptions[1];
         GalleryEnabled = settings.GalleryEnabled;
         GalleryReprints = settings.GalleryReprints;
@@ -357,7 +357,7 @@ public partial class PrinterSettingsViewModel : ViewModelBase
             s.PrintQuotaEnabled = QuotaEnabled;
             if (QuotaLimit is decimal n)
             {
-                s.PrintQuotaLimit = (int)Math.Clamp(Math.Round(n), 1, 9999);
+                s.PrintQuotaLimit = (int)Math.Clamp(Math.Round(n), 1, MaxQuota);
             }
         });
         UpdateQuotaText(settings);

@@ -199,7 +199,7 @@ public partial class SetupAppearanceViewModel : ViewModelBase
                 .Concat(LayoutPresets.All.Select(l => l.Id).Where(enabled.Contains))
                 .ToList();
 
-            s.EnabledLayouts = stored.Count > 0 ? stored : ["einzel-randlos"];
+            s.EnabledLayouts = stored.Count > 0 ? stored : [LayoutPresets.SingleBorderlessId];
         });
         UpdateLayouts(settings);
     }

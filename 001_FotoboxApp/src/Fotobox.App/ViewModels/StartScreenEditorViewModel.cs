@@ -710,14 +710,14 @@ public sealed partial class StartScreenEditorViewModel : ViewModelBase
     /// <summary>Von der Ecke gezogen: das Element wird im Verhältnis größer oder kleiner.</summary>
     private void ResizeCorner(StartElement m, LayoutHandle handle, StartElement start, double dx, double dy)
     {
-        var left = handle is LayoutHandle.TopLeft or LayoutHandle.BottomLeft ? -1 : 1;
-        var up = handle is LayoutHandle.TopLeft or LayoutHandle.TopRight ? -1 : 1;
+        var signX = handle is LayoutHandle.TopLeft or LayoutHandle.BottomLeft ? -1 : 1;
+        var signY = handle is LayoutHandle.TopLeft or LayoutHandle.TopRight ? -1 : 1;
         // Gezählt wird in Bildpunkten, nicht auf der Fläche, sonst hinge die Empfindlichkeit vom
         // Seitenverhältnis ab und jede Richtung ginge anders schnell.
         var width = start.Width * BoardWidth;
         var height = start.Height * BoardHeight;
-        var factor = 1 + (left * dx * width + up * dy * height) / (width * width + height * height);
-        ScaleFrom(m, start, factor, left == 1 ? 0 : 1, up == 1 ? 0 : 1);
+        var factor = 1 + (signX * dx * width + signY * dy * height) / (width * width + height * height);
+        ScaleFrom(m, start, factor, signX == 1 ? 0 : 1, signY == 1 ? 0 : 1);
     }
 
     private void ScaleFrom(StartElement m, StartElement start, double factor, double ax, double ay)

@@ -30,7 +30,7 @@ public partial class TasksAdminViewModel : ViewModelBase
     public partial string? SearchText { get; set; } = "";
 
     [ObservableProperty]
-    public partial string? SelectedCategory { get; set; } = "Alle Kategorien";
+    public partial string? SelectedCategory { get; set; } = AllCategories;
 
     [ObservableProperty]
     public partial string NewText { get; set; } = "";

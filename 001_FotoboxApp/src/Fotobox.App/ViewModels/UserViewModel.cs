@@ -362,8 +362,8 @@ public partial class UserViewModel : ViewModelBase
     [ObservableProperty]
     private PasswordPromptViewModel? _prompt;
 
-    public TimeSpan PinPromptTimeout => TimeSpan.FromSeconds((int)TimeSettings.PinPrompt.Clamp(_settings.PinPromptTimeoutSeconds));
-    public TimeSpan GalleryTimeout => TimeSpan.FromSeconds((int)TimeSettings.Gallery.Clamp(_settings.GalleryTimeoutSeconds));
+    public TimeSpan PinPromptTimeout => TimeSpan.FromSeconds(TimeSettings.PinPrompt.Clamp(_settings.PinPromptTimeoutSeconds));
+    public TimeSpan GalleryTimeout => TimeSpan.FromSeconds(TimeSettings.Gallery.Clamp(_settings.GalleryTimeoutSeconds));
 
     [ObservableProperty]
     [NotifyPropertyChangedFor("HasReturnHint", nameof(ReturnHint))]
@@ -502,13 +502,13 @@ public partial class UserViewModel : ViewModelBase
         ReplaceResultAnimation(null);
         ReplaceShareQr(null);
         ReplaceWifiQr(null);
-        _liveFilter = _settings.FilterGuestChoice ? "keiner" : _settings.PhotoFilter;
+        _liveFilter = _settings.FilterGuestChoice ? PhotoFilters.None : _settings.PhotoFilter;
         _guide = null;
         var exposure = _settings.ExposureControl;
         var exposureTouched = false;
         var photoExposure = _services.AutoExposure.ForRound(_settings);
         var pause = _settings.ShotPauseEnabled
-            ? TimeSpan.FromSeconds(Math.Clamp(_settings.ShotPauseSeconds, 1, 10))
+            ? TimeSpan.FromSeconds(TimeSettings.ShotPause.Clamp(_settings.ShotPauseSeconds))
             : ReviewTime;
         var reviewShots = _settings.ShotReviewEnabled;
         var retakes = new ShotRetakes(_settings.ShotReviewRetakes);
@@ -768,7 +768,7 @@ public partial class UserViewModel : ViewModelBase
         _services.Sounds.Play(GuestSound.Done, _settings);
         if (offerPrint && !_settings.PrintGuestChoice)
         {
-            _ = PrintAsync(entry, Math.Clamp(_settings.PrintCopies, 1, 10), session);
+            _ = PrintAsync(entry, Math.Clamp(_settings.PrintCopies, 1, PrintRun.MaxCopies), session);
         }
 
         // Robust gegen das Schlafen des Rechners: Die Gesamtzeit wird nach jedem Warten neu gerechnet.
@@ -930,9 +930,8 @@ public partial class UserViewModel : ViewModelBase
     {
         try
         {
-            var setting = _services.Camera;
             var warnings = await camera.SetExposureAsync(values).WaitAsync(TimeSpan.FromSeconds(12));
-            setting.ReportExposure(warnings);
+            _services.Camera.ReportExposure(warnings);
         }
         catch (Exception ex) when (ex is CameraException or TimeoutException)
         {
@@ -1102,7 +1101,7 @@ public partial class UserViewModel : ViewModelBase
             return;
         }
 
-        var maxCopies = Math.Min(Math.Clamp(_settings.PrintMaxCopies, 1, 10), remaining ?? int.MaxValue);
+        var maxCopies = Math.Min(Math.Clamp(_settings.PrintMaxCopies, 1, PrintRun.MaxCopies), remaining ?? int.MaxValue);
         ReplaceResultPrint(new PrintPickerViewModel(maxCopies,
             copies => { ReplaceResultPrint(null); _ = PrintAsync(result, copies, session); },
             KeepResult));
@@ -1543,7 +1542,7 @@ public partial class UserViewModel : ViewModelBase
 
     private async Task<bool> DecideAsync(CaptureMode mode, bool canRetake, bool more, CancellationToken token)
     {
-        var wait = ShotReviewTime ?? TimeSpan.FromSeconds(Math.Clamp(_settings.ShotReviewSeconds, 3, 8));
+        var wait = ShotReviewTime ?? TimeSpan.FromSeconds(TimeSettings.ShotReview.Clamp(_settings.ShotReviewSeconds));
         ReviewMode = mode;
         ReviewHasMore = more;
         CanRetake = canRetake;

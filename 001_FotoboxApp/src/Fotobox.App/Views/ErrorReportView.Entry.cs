@@ -105,13 +105,13 @@ public partial class ErrorReportView : UserControl
         countPill.Child = countText;
         countText.Bind(TextBlock.TextProperty, new Binding("CountText"));
 
-        var sourcePill = new Border();
-        pillRow.Children.Add(sourcePill);
-        sourcePill.Classes.Add("pill");
-        sourcePill.Bind(IsVisibleProperty, new Binding("HasAttempts"));
-        var sourceText = new TextBlock();
-        sourcePill.Child = sourceText;
-        sourceText.Bind(TextBlock.TextProperty, new Binding("AttemptsText"));
+        var attemptsPill = new Border();
+        pillRow.Children.Add(attemptsPill);
+        attemptsPill.Classes.Add("pill");
+        attemptsPill.Bind(IsVisibleProperty, new Binding("HasAttempts"));
+        var attemptsText = new TextBlock();
+        attemptsPill.Child = attemptsText;
+        attemptsText.Bind(TextBlock.TextProperty, new Binding("AttemptsText"));
 
         var resolvedPill = new Border();
         pillRow.Children.Add(resolvedPill);

@@ -73,19 +73,19 @@ public partial class EventsView : UserControl
         var details = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         info.Children.Add(details);
 
-        var created = new TextBlock { FontSize = 14 };
-        created.Classes.Add("muted");
-        created.Bind(TextBlock.TextProperty, new Binding("DateText"));
-        details.Children.Add(created);
+        var dateText = new TextBlock { FontSize = 14 };
+        dateText.Classes.Add("muted");
+        dateText.Bind(TextBlock.TextProperty, new Binding("DateText"));
+        details.Children.Add(dateText);
 
         var separator = new TextBlock { FontSize = 14, Text = "·" };
         separator.Classes.Add("muted");
         details.Children.Add(separator);
 
-        var photoCount = new TextBlock { FontSize = 14 };
-        photoCount.Classes.Add("muted");
-        photoCount.Bind(TextBlock.TextProperty, new Binding("ChangedText"));
-        details.Children.Add(photoCount);
+        var changedText = new TextBlock { FontSize = 14 };
+        changedText.Classes.Add("muted");
+        changedText.Bind(TextBlock.TextProperty, new Binding("ChangedText"));
+        details.Children.Add(changedText);
 
         // Umbenennen
         var renameGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
@@ -94,7 +94,7 @@ public partial class EventsView : UserControl
         renameGrid.Bind(Visual.IsVisibleProperty, new Binding("IsRenaming"));
         grid.Children.Add(renameGrid);
 
-        var nameBox = new TextBox { MaxLength = 80, VerticalAlignment = VerticalAlignment.Center };
+        var nameBox = new TextBox { MaxLength = Fotobox.Core.Events.EventStore.MaxNameLength, VerticalAlignment = VerticalAlignment.Center };
         nameBox.Bind(TextBox.TextProperty, new Binding("RenameText"));
         var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
         enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.ConfirmRenameCommand") { Source = nameBox });

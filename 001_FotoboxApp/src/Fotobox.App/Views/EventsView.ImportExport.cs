@@ -11,7 +11,7 @@ public partial class EventsView : UserControl
 {
     private static readonly FilePickerFileType EventFiles = new("Veranstaltung der Fotobox")
     {
-        Patterns = ["*.fotobox-event"],
+        Patterns = ["*" + Fotobox.Core.Events.EventStore.FileExtension],
     };
 
     private async void OnImport(object? sender, RoutedEventArgs e)
@@ -47,7 +47,7 @@ public partial class EventsView : UserControl
         {
             Title = "Veranstaltung exportieren",
             SuggestedFileName = EventsViewModel.ExportFileName(item),
-            DefaultExtension = ".fotobox-event".TrimStart('.'),
+            DefaultExtension = Fotobox.Core.Events.EventStore.FileExtension.TrimStart('.'),
             FileTypeChoices = [EventFiles],
         };
 

@@ -73,7 +73,7 @@ namespace Fotobox.App.Views
 
             var nameBox = new TextBox
             {
-                MaxLength = 40,
+                MaxLength = Fotobox.Core.Layouts.CustomLayout.MaxNameLength,
                 PlaceholderText = "Name des Layouts",
                 MaxWidth = 420,
                 HorizontalAlignment = HorizontalAlignment.Left,

@@ -103,7 +103,7 @@ public partial class StartScreenEditorView : UserControl
     private void OnHandlePressed(object? sender, PointerPressedEventArgs e)
     {
         e.Handled = true;
-        if (sender is Control { DataContext: StartEditorItem item, Tag: string tag } control
+        if (sender is Control { DataContext: StartEditorItem item, Tag: string tag }
             && Enum.TryParse(tag, out LayoutHandle handle))
             Begin(item, handle, sender as IInputElement, e);
     }

@@ -12,11 +12,11 @@ public partial class StorageSettingsView : UserControl
 
     private async void OnChooseFolder(object? sender, RoutedEventArgs e)
     {
-        var files = (TopLevel.GetTopLevel(this))?.StorageProvider;
-        if (files is null || DataContext is not StorageSettingsViewModel vm)
+        var storage = TopLevel.GetTopLevel(this)?.StorageProvider;
+        if (storage is null || DataContext is not StorageSettingsViewModel vm)
             return;
 
-        var result = await files.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+        var result = await storage.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
         {
             Title = "Ordner für die Fotos wählen",
             AllowMultiple = false

@@ -58,10 +58,10 @@ public partial class UserView : UserControl
         "GuestLiveAccentBrush",
     };
 
-    private void OnDevelopingPressed(object? _, PointerPressedEventArgs _2)
+    private void OnDevelopingPressed(object? _, PointerPressedEventArgs e)
         => _viewModel?.KeepResultCommand.Execute(null);
 
-    private void OnToushed(object? _, PointerPressedEventArgs _2)
+    private void OnTouched(object? _, PointerPressedEventArgs e)
         => (DataContext as UserViewModel)?.Idle.Touch();
 
     /// <summary>
@@ -70,13 +70,13 @@ public partial class UserView : UserControl
     private void NoteActivity()
         => (DataContext as UserViewModel)?.NoteActivity();
 
-    private void ActivityPressed(object? _, PointerPressedEventArgs _2) => NoteActivity();
+    private void ActivityPressed(object? _, PointerPressedEventArgs e) => NoteActivity();
 
-    private void ActivityMoved(object? _, PointerEventArgs _2) => NoteActivity();
+    private void ActivityMoved(object? _, PointerEventArgs e) => NoteActivity();
 
-    private void ActivityScrolled(object? _, PointerWheelEventArgs _2) => NoteActivity();
+    private void ActivityScrolled(object? _, PointerWheelEventArgs e) => NoteActivity();
 
-    private void ActivityKeyed(object? _, KeyEventArgs _2) => NoteActivity();
+    private void ActivityKeyed(object? _, KeyEventArgs e) => NoteActivity();
 
     private void OnSizeChanged(object? _, SizeChangedEventArgs e)
         => Classes.Set("portrait", e.NewSize.Height > e.NewSize.Width);
