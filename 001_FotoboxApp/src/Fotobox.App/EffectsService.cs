@@ -3,7 +3,6 @@ using Fotobox.App.Printing;
 using Fotobox.Core;
 using Fotobox.Core.Media;
 using SkiaSharp;
-using SkiaMath = System.Math;
 
 namespace Fotobox.App;
 
@@ -49,7 +48,7 @@ public sealed partial class EffectsService(string assetsFolder)
     public static string ResolveFilter(AppSettings settings, string? chosen)
     {
         if (IsKnownFilter(settings, chosen)) return chosen!;
-        return IsKnownFilter(settings, settings.PhotoFilter) ? settings.PhotoFilter : "keiner";
+        return IsKnownFilter(settings, settings.PhotoFilter) ? settings.PhotoFilter : PhotoFilters.None;
     }
 
     /// <summary>True when the id is a built-in mood or one of the configured custom looks.</summary>
@@ -83,12 +82,12 @@ public sealed partial class EffectsService(string assetsFolder)
         var custom = settings.CustomLooks.FirstOrDefault(l => l.File == id);
         if (custom is not null)
         {
-            double amount = SkiaMath.Clamp(custom.Strength, 0, 100) / 100.0;
+            double amount = Math.Clamp(custom.Strength, 0, 100) / 100.0;
             if (custom.Grading is not null)
                 return GradingRenderer.Apply(photo, custom.Grading.Scaled(amount));
             var lut = PreparedLook(id);
             return lut is null
-                ? PhotoFilters.Apply(photo, "keiner")
+                ? PhotoFilters.Apply(photo, PhotoFilters.None)
                 : LutRenderer.Apply(photo, lut, amount);
         }
         return PhotoFilters.Apply(photo, id);
@@ -96,7 +95,7 @@ public sealed partial class EffectsService(string assetsFolder)
 
     /// <summary>True when computing an adjusted image is needed; idle preview frames should avoid this work.</summary>
     public static bool Changes(AppSettings settings, string? filter)
-        => settings.GreenScreenEnabled || ResolveFilter(settings, filter) != "keiner";
+        => settings.GreenScreenEnabled || ResolveFilter(settings, filter) != PhotoFilters.None;
 
     /// <summary>Like <see cref="Changes"/> but counts the configurable brightness lift as well.</summary>
     public static bool ChangesPhoto(AppSettings settings, string? filter)
@@ -104,10 +103,10 @@ public sealed partial class EffectsService(string assetsFolder)
 
     public static ChromaKeySettings KeySettings(AppSettings settings) => new(
         LayoutRenderer.ParseColor(settings.GreenScreenColor, new SKColor(0, 177, 64)),
-        SkiaMath.Clamp(settings.GreenScreenTolerance, 0, 100),
-        SkiaMath.Clamp(settings.GreenScreenSoftness, 0, 100),
+        Math.Clamp(settings.GreenScreenTolerance, 0, 100),
+        Math.Clamp(settings.GreenScreenSoftness, 0, 100),
         true,
-        SkiaMath.Clamp(settings.GreenScreenSpill, 0, 100));
+        Math.Clamp(settings.GreenScreenSpill, 0, 100));
 
     /// <summary>
     /// Background source scaled down to its preview size. Only its dimensions decide the size —
@@ -120,7 +119,7 @@ public sealed partial class EffectsService(string assetsFolder)
             string path = Path.Combine(AssetsFolder, Path.GetFileName(id));
             try
             {
-                return ImageTools.LoadUpright(path, SkiaMath.Min(MaxBackgroundSide, SkiaMath.Max(width, height)));
+                return ImageTools.LoadUpright(path, Math.Min(MaxBackgroundSide, Math.Max(width, height)));
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
             {
@@ -128,8 +127,8 @@ public sealed partial class EffectsService(string assetsFolder)
                 id = BuiltInBackgrounds.All[0].Id;
             }
         }
-        double keep = SkiaMath.Min(1, 3000.0 / SkiaMath.Max(width, height));
-        return BuiltInBackgrounds.Render(id, SkiaMath.Max(1, (int)(width * keep)), SkiaMath.Max(1, (int)(height * keep)));
+        double scale = Math.Min(1, (double)MaxBackgroundSide / Math.Max(width, height));
+        return BuiltInBackgrounds.Render(id, Math.Max(1, (int)(width * scale)), Math.Max(1, (int)(height * scale)));
     }
 
     /// <summary>
@@ -368,7 +367,7 @@ public sealed partial class EffectsService(string assetsFolder)
             if (Media.Props.IsBuiltIn(id)) return Media.Props.RenderPng(id, width);
             using var photo = LoadOwnProp(id, width * 2);
             if (photo is null) return Media.Props.RenderPng(Media.Props.All[0].Id, width);
-            int height = SkiaMath.Max(1, photo.Height * width / photo.Width);
+            int height = Math.Max(1, photo.Height * width / photo.Width);
             using var small = photo.Resize(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul), ImageTools.Sampling(photo.Width, width))!;
             using var data = small.Encode(SKEncodedImageFormat.Png, 100);
             return data.ToArray();
@@ -384,7 +383,7 @@ public sealed partial class EffectsService(string assetsFolder)
         if (areas is null)
         {
             Media.Props.Apply(canvas, photo.Width, photo.Height, props, id =>
-                LoadOwnProp(id, SkiaMath.Max(photo.Width, photo.Height)));
+                LoadOwnProp(id, Math.Max(photo.Width, photo.Height)));
         }
         else
         {
@@ -395,8 +394,8 @@ public sealed partial class EffectsService(string assetsFolder)
                 canvas.Save();
                 canvas.ClipRect(area);
                 canvas.Translate(area.Left, area.Top);
-                Media.Props.Apply(canvas, (int)SkiaMath.Round(area.Width), (int)SkiaMath.Round(area.Height), props, id =>
-                    LoadOwnProp(id, SkiaMath.Max(photo.Width, photo.Height)));
+                Media.Props.Apply(canvas, (int)Math.Round(area.Width), (int)Math.Round(area.Height), props, id =>
+                    LoadOwnProp(id, Math.Max(photo.Width, photo.Height)));
                 canvas.Restore();
             }
         }

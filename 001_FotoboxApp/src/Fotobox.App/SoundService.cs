@@ -117,20 +117,20 @@ public sealed class SoundService : IDisposable
         if (info.Length > 2 * 1024 * 1024)
             throw new InvalidDataException("Die Datei ist zu groß. Für einen Klick oder Pieps reicht eine kurze WAV-Datei (höchstens 2 MB).");
         var bytes = File.ReadAllBytes(sourcePath);
-        var describes = GuestSounds.Describe(bytes);
-        if (describes is null)
+        var wavInfo = GuestSounds.Describe(bytes);
+        if (wavInfo is null)
             throw new InvalidDataException("Die Datei lässt sich nicht als WAV-Ton lesen.");
-        if (describes.Duration > TimeSpan.FromSeconds(3))
+        if (wavInfo.Duration > TimeSpan.FromSeconds(3))
             throw new InvalidDataException("Der Ton ist länger als 3 Sekunden. Bitte einen kurzen Klick oder Pieps wählen.");
 
         Directory.CreateDirectory(_soundsFolder);
         // Name aus Art und Zeitstempel; ist er schon vergeben, wird hochgezählt.
-        var freier = $"{kind}-{DateTime.Now:yyyyMMdd-HHmmss}";
-        var name = freier + ".wav";
+        var baseName = $"{kind}-{DateTime.Now:yyyyMMdd-HHmmss}";
+        var name = baseName + ".wav";
         var zähler = 2;
         while (File.Exists(Path.Combine(_soundsFolder, name)))
         {
-            name = $"{freier}-{zähler}.wav";
+            name = $"{baseName}-{zähler}.wav";
             zähler++;
         }
         File.WriteAllBytes(Path.Combine(_soundsFolder, name), bytes);

@@ -47,8 +47,7 @@ internal sealed class WatchdogProcessHost : IWatchdogHost
     {
         try
         {
-            var process = Get(pid);
-            return process is { HasExited: false };
+            return Get(pid) is { HasExited: false };
         }
         catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
         {
@@ -87,9 +86,9 @@ internal sealed class WatchdogProcessHost : IWatchdogHost
                 UseShellExecute = false,
                 WorkingDirectory = AppContext.BaseDirectory
             };
-            start.ArgumentList.Add("--nach-absturz");
+            start.ArgumentList.Add(CrashGuard.RestartedArgument);
             start.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
-            if (guestPage) start.ArgumentList.Add("--benutzerseite");
+            if (guestPage) start.ArgumentList.Add(CrashGuard.GuestPageArgument);
             var process = Process.Start(start);
             if (process is null) return null;
             _processes[process.Id] = process;

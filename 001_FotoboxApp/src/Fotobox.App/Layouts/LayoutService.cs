@@ -84,7 +84,7 @@ public sealed class LayoutService
             return Directory.EnumerateFiles(folder, "Foto_*.jpg")
                 .Where(f => OriginalPhoto.IsMatch(Path.GetFileName(f)))
                 .OrderByDescending(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase)
-                .Take(Math.Max(LayoutPresets.All.Max(l => l.PhotoCount), 6))
+                .Take(Math.Max(LayoutPresets.All.Max(l => l.PhotoCount), CustomLayout.MaxPhotos))
                 .ToList();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -174,7 +174,7 @@ public sealed class LayoutService
 
         // Ein umgewandeltes Photoshop-Bild wird als PNG gespeichert, ein JPG bleibt JPG.
         string ext = png != null || extension == ".png" ? ".png" : ".jpg";
-        string baseName = $"{"eigenes-layout"}-{DateTime.Now:yyyyMMdd-HHmmss}";
+        string baseName = $"{CustomLayout.FilePrefix}-{DateTime.Now:yyyyMMdd-HHmmss}";
         string name = baseName + ext;
         for (int attempt = 2; File.Exists(Path.Combine(AssetsFolder, name)); attempt++)
             name = $"{baseName}-{attempt}{ext}";
@@ -187,7 +187,7 @@ public sealed class LayoutService
 
         CustomLayout layout = analysis?.ToLayout() ?? placed!.Layout;
         layout.File = name;
-        layout.Id = "eigen-" + Path.GetFileNameWithoutExtension(name).Substring("eigenes-layout".Length + 1);
+        layout.Id = CustomLayout.IdPrefix + Path.GetFileNameWithoutExtension(name).Substring(CustomLayout.FilePrefix.Length + 1);
         layout.Name = NameFromFile(sourcePath);
 
         // Ein vorgeschlagener Streifen bekommt seine Kopien dazu.
@@ -205,7 +205,7 @@ public sealed class LayoutService
     {
         var layout = new CustomLayout
         {
-            Id = $"{"eigen-"}blatt-{DateTime.Now:yyyyMMdd-HHmmss}",
+            Id = $"{CustomLayout.IdPrefix}blatt-{DateTime.Now:yyyyMMdd-HHmmss}",
             Name = "Eigenes Layout",
             Format = format.Id,
             SheetPortrait = portrait,
@@ -225,11 +225,11 @@ public sealed class LayoutService
     /// </summary>
     public (string File, int Width, int Height) ImportLayoutGraphic(string sourcePath)
     {
-        string name = Import(sourcePath, "layout-grafik");
+        string name = Import(sourcePath, CustomLayoutGraphic.FilePrefix);
         using SKCodec? codec = SKCodec.Create(Path.Combine(AssetsFolder, name))
             ?? throw new InvalidDataException("Die Datei lässt sich nicht als Bild lesen.");
         int width = codec.Info.Width, height = codec.Info.Height;
-        if ((long)width * height > 40000000L)
+        if ((long)width * height > CustomLayoutAnalyzer.MaxPixels)
             throw new InvalidDataException($"Die Grafik ist mit {width} × {height} Pixeln zu groß.");
         return codec.EncodedOrigin is SKEncodedOrigin.RightTop or SKEncodedOrigin.LeftBottom
             ? (name, height, width)                      // Drehung → Breite und Höhe tauschen
@@ -242,7 +242,7 @@ public sealed class LayoutService
         name = string.Join(' ', name.Split(' ', StringSplitOptions.RemoveEmptyEntries));
         if (name.Length == 0)
             return "Eigenes Layout";
-        return name.Length <= 40 ? name : name[..40].TrimEnd();
+        return name.Length <= CustomLayout.MaxNameLength ? name : name[..CustomLayout.MaxNameLength].TrimEnd();
     }
 
     /// <summary>Liest ein PNG; die Pixel nur, wenn es einen Alpha-Kanal hat.</summary>
@@ -253,7 +253,7 @@ public sealed class LayoutService
         int width = codec.Info.Width, height = codec.Info.Height;
         if (width <= 0 || height <= 0)
             throw new InvalidDataException("Die Datei lässt sich nicht als PNG lesen.");
-        if ((long)width * height > 40000000L)
+        if ((long)width * height > CustomLayoutAnalyzer.MaxPixels)
             throw new InvalidDataException($"Die Datei ist mit {width} × {height} Pixeln zu groß. {CustomLayoutAnalyzer.SizeHelp()}");
 
         // Ohne Alpha-Kanal gibt es keine durchsichtigen Felder.
@@ -282,7 +282,7 @@ public sealed class LayoutService
 
     private static (int, int, byte[] Rgba, byte[]? Png, bool HasTransparency) ReadPsd(string path)
     {
-        PsdImage psd = PsdReader.Read(File.ReadAllBytes(path), 40000000L);
+        PsdImage psd = PsdReader.Read(File.ReadAllBytes(path), CustomLayoutAnalyzer.MaxPixels);
         return (psd.Width, psd.Height, psd.Rgba, EncodePng(psd.Rgba, psd.Width, psd.Height), psd.HasTransparency && HasTransparency(psd.Rgba));
     }
 
@@ -293,7 +293,7 @@ public sealed class LayoutService
         int width = codec.Info.Width, height = codec.Info.Height;
         if (width <= 0 || height <= 0)
             throw new InvalidDataException("Die Datei lässt sich nicht als JPG lesen.");
-        if ((long)width * height > 40000000L)
+        if ((long)width * height > CustomLayoutAnalyzer.MaxPixels)
             throw new InvalidDataException($"Die Datei ist mit {width} × {height} Pixeln zu groß. {CustomLayoutAnalyzer.SizeHelp()}");
         // Gedrehte Aufnahmen: Breite und Höhe tauschen.
         bool turned = codec.EncodedOrigin is SKEncodedOrigin.RightTop or SKEncodedOrigin.LeftBottom;
@@ -310,7 +310,7 @@ public sealed class LayoutService
         {
             bitmap.InstallPixels(info, pixels.AddrOfPinnedObject(), info.RowBytes);
             using SKData png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-            return Printing.PngDpi.WithDpi(png.ToArray(), 300);
+            return Printing.PngDpi.WithDpi(png.ToArray(), PrintFormat.Dpi);
         }
         finally { pixels.Free(); }
     }

@@ -550,9 +550,9 @@ public static class BuiltInBackgrounds
         // dann die Zweige darüber, deren Mitte von den Blüten überstrahlt wird.
         foreach (bool shadow in new[] { true, false })
         {
-            var strand = new Random(7);
+            var branchRandom = new Random(7);
             foreach (var (a, b, c, d, leaf, round) in branches)
-                Branch(canvas, strand, a, b, c, d, leaf * unit, round, unit, shadow);
+                Branch(canvas, branchRandom, a, b, c, d, leaf * unit, round, unit, shadow);
         }
 
         // Blüten an den Enden, wie aus dem Ast geschnitten.
@@ -1032,11 +1032,11 @@ public static class BuiltInBackgrounds
         using (var path = SteppedFrame(margin, margin, w - margin, h - margin, 0.035f * h))
             canvas.DrawPath(path, gold);
 
-        using var stipple2 = new SKPaint { IsAntialias = true, Shader = gold.Shader };
+        using var goldFill = new SKPaint { IsAntialias = true, Shader = gold.Shader };
         foreach (var (x, y, angle) in new[] { (margin, margin, 0f), (w - margin, margin, 90f), (w - margin, h - margin, 180f), (margin, h - margin, 270f) })
-            Fan(canvas, gold, stipple2, x, y, angle, 90, 1f, unit);
+            Fan(canvas, gold, goldFill, x, y, angle, 90, 1f, unit);
 
-        Fan(canvas, gold, stipple2, w * 0.5f, margin, 0, 180, 0.8f, unit);
+        Fan(canvas, gold, goldFill, w * 0.5f, margin, 0, 180, 0.8f, unit);
         using (var path = new SKPath())
         {
             float cy = margin + 82 * unit;
@@ -1045,7 +1045,7 @@ public static class BuiltInBackgrounds
             path.LineTo(w * 0.5f, cy + 9 * unit);
             path.LineTo(w * 0.5f - 6 * unit, cy);
             path.Close();
-            canvas.DrawPath(path, stipple2);
+            canvas.DrawPath(path, goldFill);
         }
 
         foreach (float x in new[] { margin + 26 * unit, w - margin - 26 * unit })
@@ -1059,7 +1059,7 @@ public static class BuiltInBackgrounds
             path.LineTo(x, h * 0.5f + 14 * unit);
             path.LineTo(x - 8 * unit, h * 0.5f);
             path.Close();
-            canvas.DrawPath(path, stipple2);
+            canvas.DrawPath(path, goldFill);
         }
 
         Grain(canvas, width, height, 16);
@@ -1316,12 +1316,12 @@ public static class BuiltInBackgrounds
 
         // Die Tannen liegen gemeinsam auf einer weich unscharf gezogenen,
         // leicht aufgehellten Ebene — so entsteht die Tiefenstaffelung.
-        var unblur = new SKPaint { IsAntialias = true };
-        unblur.ImageFilter = SKImageFilter.CreateBlur(4 * unit, 4 * unit);
-        unblur.Color = SKColors.White.WithAlpha(215);
-        using (unblur)
+        var blurLayer = new SKPaint { IsAntialias = true };
+        blurLayer.ImageFilter = SKImageFilter.CreateBlur(4 * unit, 4 * unit);
+        blurLayer.Color = SKColors.White.WithAlpha(215);
+        using (blurLayer)
         {
-            canvas.SaveLayer(unblur);
+            canvas.SaveLayer(blurLayer);
             var branches = new[] { (0.2f, 0.22f), (0.81f, 0.25f), (0.12f, 0.34f),
                 (0.9f, 0.4f), (0.03f, 0.48f), (0.99f, 0.54f) };
             foreach (var (lean, size) in branches)

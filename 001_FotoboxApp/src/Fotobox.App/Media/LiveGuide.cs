@@ -23,15 +23,15 @@ public static class LiveGuide
 
     private static SKRect FieldInFrame(
         LayoutInput input, int slot, int frameWidth, int frameHeight,
-        bool? overlayPortrait, out SKRect field, out SKSize canvas)
+        bool? overlayPortrait, out SKRect field, out SKSize canvasSize)
     {
         var layout = input.Layout;
         var (width, height) = LayoutRenderer.CanvasSize(layout, input.Format, overlayPortrait ?? frameHeight > frameWidth);
-        canvas = new SKSize(width, height);
+        canvasSize = new SKSize(width, height);
 
         // Eigene Layouts nutzen die ganze Fläche, sonst der erste Bereich des Formats.
-        var areaAt = layout.IsCustom ? new SKRect(0, 0, 1, 1) : LayoutRenderer.RelativeAreas(layout, input.Format)[0];
-        var outer = new SKRect(areaAt.Left * width, areaAt.Top * height, areaAt.Right * width, areaAt.Bottom * height);
+        var relativeArea = layout.IsCustom ? new SKRect(0, 0, 1, 1) : LayoutRenderer.RelativeAreas(layout, input.Format)[0];
+        var outer = new SKRect(relativeArea.Left * width, relativeArea.Top * height, relativeArea.Right * width, relativeArea.Bottom * height);
 
         var s = layout.Slots[layout.IsCustom ? layout.SlotFor(slot) : Math.Clamp(slot, 0, layout.Slots.Count - 1)];
         field = new SKRect(outer.Left + (float)(s.X * outer.Width), outer.Top + (float)(s.Y * outer.Height), outer.Left + (float)(s.Right * outer.Width), outer.Top + (float)(s.Bottom * outer.Height));
@@ -44,7 +44,7 @@ public static class LiveGuide
     public static byte[] Render(LayoutInput input, int slot, int frameWidth, int frameHeight)
     {
         using var overlay = LoadOverlay(input, Math.Max(frameWidth, frameHeight) * 2);
-        var field = FieldInFrame(input, slot, frameWidth, frameHeight, overlay is null ? (bool?)null : overlay.Height > overlay.Width, out var area, out var canvas);
+        var field = FieldInFrame(input, slot, frameWidth, frameHeight, overlay is null ? null : overlay.Height > overlay.Width, out var area, out var canvasSize);
 
         using var surface = SKSurface.Create(new SKImageInfo(frameWidth, frameHeight, SKColorType.Rgba8888, SKAlphaType.Premul));
         var c = surface.Canvas;
@@ -58,8 +58,8 @@ public static class LiveGuide
 
         if (overlay is not null)
         {
-            var fill = field.Width / area.Width;
-            var drawn = SKRect.Create(field.Left - area.Left * fill, field.Top - area.Top * fill, canvas.Width * fill, canvas.Height * fill);
+            var scale = field.Width / area.Width;
+            var drawn = SKRect.Create(field.Left - area.Left * scale, field.Top - area.Top * scale, canvasSize.Width * scale, canvasSize.Height * scale);
             c.Save();
             c.ClipRect(field);
             overlay.SetImmutable();

@@ -31,12 +31,10 @@ public static class StartFonts
     {
         try
         {
-            var names = FontManager.Current.SystemFonts.Select(f => f.Name)
+            return FontManager.Current.SystemFonts.Select(f => f.Name)
                 .Where(n => !string.IsNullOrWhiteSpace(n) && !n.StartsWith('.') && !n.StartsWith('@'))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToList();
-
-            return names;
         }
         catch (Exception ex)
         {

@@ -175,7 +175,7 @@ public static class ImageTools
         using var body = new SKFont(SKTypeface.Default, 34, 1, 0);
         using var text = new SKPaint { Color = SKColors.Black, IsAntialias = true };
         canvas.DrawText("Fotobox – Testdruck", width / 2f, height * 0.30f, SKTextAlign.Center, title, text);
-        canvas.DrawText($"{format.Label} · {width} × {height} Pixel bei {300} dpi", width / 2f, height * 0.40f, SKTextAlign.Center, body, text);
+        canvas.DrawText($"{format.Label} · {width} × {height} Pixel bei {PrintFormat.Dpi} dpi", width / 2f, height * 0.40f, SKTextAlign.Center, body, text);
         canvas.DrawText(printerName, width / 2f, height * 0.47f, SKTextAlign.Center, body, text);
         canvas.DrawText("Linien: rot 1 mm, grün 2 mm, blau 3 mm vom Bildrand.", width / 2f, height * 0.62f, SKTextAlign.Center, body, text);
         canvas.DrawText("Rund 1,8 mm je Seite liegen absichtlich hinter dem Papierrand.", width / 2f, height * 0.68f, SKTextAlign.Center, body, text);

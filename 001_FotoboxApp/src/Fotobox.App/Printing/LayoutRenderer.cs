@@ -94,13 +94,13 @@ public static partial class LayoutRenderer
         var canvas = surface.Canvas;
         canvas.Clear(SKColors.White);
 
-        const float pixelsPerMillimeter = 300f / 25.4f;
+        const float pixelsPerMillimeter = PrintFormat.Dpi / 25.4f;
         var portrait = height > width;
         var shortBleed = portrait ? format.ShortBleed : format.LongBleed;
         var longBleed = portrait ? format.LongBleed : format.ShortBleed;
         var areas = Areas(layout, format, width, height, 1);
 
-        using var implement = new SKPaint { Color = new SKColor(224, 79, 138, 85) };
+        using var slotFill = new SKPaint { Color = new SKColor(224, 79, 138, 85) };
         using var stroke = new SKPaint { Color = new SKColor(224, 79, 138), IsStroke = true, StrokeWidth = 3 };
         using var text = new SKFont(Typeface("modern", true), 42);
         using var muted = new SKFont(Typeface("modern", false), 26);
@@ -110,15 +110,15 @@ public static partial class LayoutRenderer
             for (var position = 0; position < layout.Slots.Count; position++)
             {
                 var slot = Map(layout.Slots[position], area);
-                canvas.DrawRect(slot, implement);
+                canvas.DrawRect(slot, slotFill);
                 canvas.DrawRect(slot, stroke);
                 canvas.DrawText($"Foto {position + 1}", slot.MidX, slot.MidY + 14, SKTextAlign.Center, text, ink);
             }
             if (layout.TextArea is { } region)
             {
                 var rect = Map(region, area);
-                using var text1 = new SKPaint { Color = new SKColor(43, 122, 208), IsStroke = true, StrokeWidth = 3, PathEffect = SKPathEffect.CreateDash([18, 10], 0) };
-                canvas.DrawRect(rect, text1);
+                using var textFrame = new SKPaint { Color = new SKColor(43, 122, 208), IsStroke = true, StrokeWidth = 3, PathEffect = SKPathEffect.CreateDash([18, 10], 0) };
+                canvas.DrawRect(rect, textFrame);
                 canvas.DrawText("Text / Logo", rect.MidX, rect.MidY + 10, SKTextAlign.Center, muted, ink);
             }
         }
@@ -230,8 +230,8 @@ public static partial class LayoutRenderer
                     var photo = photoIndex < photos.Count ? photos[photoIndex] : null;
                     // Geschärft wird nur auf Wunsch — die Vorschau bleibt weich (sharpen: false)
                     var slot = Map(input.Layout.Slots[position], area);
-                    if (level > 0 && photo != null && SharpenedFit(photo, slot, photoIndex, level, cache, decoded) is { } acute)
-                        canvas.DrawImage(acute, MathF.Round(slot.Left), MathF.Round(slot.Top));
+                    if (level > 0 && photo != null && SharpenedFit(photo, slot, photoIndex, level, cache, decoded) is { } sharpened)
+                        canvas.DrawImage(sharpened, MathF.Round(slot.Left), MathF.Round(slot.Top));
                     else
                         DrawPhoto(canvas, photo, slot, photoIndex);
                 }
@@ -269,7 +269,7 @@ public static partial class LayoutRenderer
             var image = LoadAsset(folder, item.File, Math.Max(1, (int)Math.Ceiling(Math.Max(target.Width, target.Height))));
             if (image == null) continue;
             // Streifen: schmale Grafiken auf ihre Hälfte beschneiden
-            var onStrip = strip && item.Area.Width <= 0.55;
+            var onStrip = strip && item.Area.Width <= CustomLayoutPlacement.MaxStripLayerWidth;
             if (onStrip)
             {
                 canvas.Save();

@@ -78,11 +78,11 @@ public static class PhotographerTemplates
         canvas.Clear(new SKColor(246, 242, 235));
 
         const float cut = 11.811024f; // 1 mm at 300 dpi
-        var bleed = sheet.Portrait ? f.ShortBleed : f.LongBleed;
-        var bleed2 = sheet.Portrait ? f.LongBleed : f.ShortBleed;
+        var bleedX = sheet.Portrait ? f.ShortBleed : f.LongBleed;
+        var bleedY = sheet.Portrait ? f.LongBleed : f.ShortBleed;
         SKRect[] pages = sheet.Strip
-            ? [new SKRect(bleed, bleed2, width / 2f, height - bleed2), new SKRect(width / 2f, bleed2, width - bleed, height - bleed2)]
-            : [new SKRect(bleed, bleed2, width - bleed, height - bleed2)];
+            ? [new SKRect(bleedX, bleedY, width / 2f, height - bleedY), new SKRect(width / 2f, bleedY, width - bleedX, height - bleedY)]
+            : [new SKRect(bleedX, bleedY, width - bleedX, height - bleedY)];
 
         using var title = new SKPaint { Color = new SKColor(110, 102, 92), IsAntialias = true };
         using var setZone = new SKPaint
@@ -96,12 +96,11 @@ public static class PhotographerTemplates
         using var placement = new SKPaint { Color = new SKColor(180, 172, 160), IsStroke = true, StrokeWidth = 2, PathEffect = SKPathEffect.CreateDash([10, 8], 0) };
 
         var slot = 0;
-        var (pagePixelWidth, _) = sheet.Size;
         var stepNote = "Fotofelder durchsichtig lassen. Grau = Papierkante, gestrichelt = 3 mm Sicherheitsabstand" +
             $"{(sheet.Strip ? ", rot = Schnitt." : ".")}";
         string[] notes =
         [
-            $"{sheet.Title} · {pagePixelWidth} × {height} px · 300 dpi.",
+            $"{sheet.Title} · {width} × {height} px · 300 dpi.",
             stepNote,
             "Hilfslinien und Text vor dem Export übermalen, als PNG speichern.",
         ];
@@ -134,7 +133,7 @@ public static class PhotographerTemplates
 
         // Cut guides last: a grey line for the paper edge, red for the strip's cut.
         using var cutGuide = new SKPaint { Color = new SKColor(154, 148, 140), IsStroke = true, StrokeWidth = 2 };
-        canvas.DrawRect(new SKRect(bleed, bleed2, width - bleed, height - bleed2), cutGuide);
+        canvas.DrawRect(new SKRect(bleedX, bleedY, width - bleedX, height - bleedY), cutGuide);
         if (sheet.Strip)
         {
             using var middle = new SKPaint
@@ -147,7 +146,7 @@ public static class PhotographerTemplates
 
         using var image = surface.Snapshot();
         using var data = image.Encode(SKEncodedImageFormat.Png, 100);
-        return PngDpi.WithDpi(data.ToArray(), 300);
+        return PngDpi.WithDpi(data.ToArray(), PrintFormat.Dpi);
     }
 
     private static IEnumerable<string> Wrap(string text, SKFont font, float maxWidth)
@@ -175,7 +174,7 @@ public static class PhotographerTemplates
     public static string ReadMe()
     {
         var de = CultureInfo.GetCultureInfo("de-DE");
-        string Cm(int px) => (px / 300d * 2.54).ToString("0.0", de);
+        string Cm(int px) => (px / (double)PrintFormat.Dpi * 2.54).ToString("0.0", de);
 
         var sizes = new StringBuilder();
         foreach (var sheet in Sheets)

@@ -152,7 +152,7 @@ public sealed class PrintQueueService : IDisposable
         try
         {
             // Copies already waiting in the queue count as taken from the quota.
-            var granted = Take(Math.Clamp(copies, 1, 10), PendingCopies());
+            var granted = Take(Math.Clamp(copies, 1, PrintRun.MaxCopies), PendingCopies());
             if (granted <= 0)
             {
                 Report(
@@ -318,13 +318,13 @@ public sealed class PrintQueueService : IDisposable
 
             var folder = Path.GetDirectoryName(pending.Result.PrintPath);
             var target = folder is not null && Directory.Exists(folder) ? folder : _photoFolder();
-            var seal = await SendAsync(
+            var send = await SendAsync(
                 pending.Result,
                 granted,
                 settings,
                 () => target).ConfigureAwait(false);
 
-            if (seal.Sent)
+            if (send.Sent)
             {
                 Store.Remove(pending.Id);
                 Record(pending.Result, granted);
@@ -336,31 +336,30 @@ public sealed class PrintQueueService : IDisposable
                         : $"Über „Jetzt drucken“ gedruckt, um {Now():HH:mm} Uhr beim {attempt}. Versuch",
                     attempt);
                 Changed?.Invoke(this, EventArgs.Empty);
-                return (true, seal.Printed ? seal.Message : "An Windows übergeben: " + seal.Message);
+                return (true, send.Printed ? send.Message : "An Windows übergeben: " + send.Message);
             }
 
             Return(granted);
-            Store.RecordFailure(pending.Id, seal.Message);
+            Store.RecordFailure(pending.Id, send.Message);
             if (attempt >= MaxAutoAttempts)
                 Report(
                     FehlerSchwere.Fehler,
                     $"Druck nach {attempt} Versuchen aufgegeben: Admin › Drucker „Jetzt drucken“ oder „Verwerfen“",
-                    Path.GetFileName(pending.Result.PrintPath) + Environment.NewLine + seal.Message,
+                    Path.GetFileName(pending.Result.PrintPath) + Environment.NewLine + send.Message,
                     Key(pending.Id),
                     attempt);
             else
             {
-                var schwere = FehlerSchwere.Warnung;
                 Report(
-                    schwere,
+                    FehlerSchwere.Warnung,
                     $"{(automatic ? "Automatischer" : "Manueller")} Druckversuch {attempt} von höchstens {MaxAutoAttempts} fehlgeschlagen",
-                    seal.Message,
+                    send.Message,
                     Key(pending.Id),
                     attempt);
             }
 
             Changed?.Invoke(this, EventArgs.Empty);
-            return (false, seal.Message);
+            return (false, send.Message);
         }
         finally
         {

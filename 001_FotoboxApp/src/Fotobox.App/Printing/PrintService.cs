@@ -149,7 +149,7 @@ public sealed class PrintService
     public static string StripAdvice(AppSettings settings, IReadOnlyList<PrinterQueue> queues)
     {
         var regular = ResolvePrinter(settings, queues);
-        if (Model(regular) is { CutsStrips: false } owner) return $"{owner.StripNote}.";
+        if (Model(regular) is { CutsStrips: false } regularModel) return $"{regularModel.StripNote}.";
         var strip = ResolveStripPrinter(settings, queues);
         if (strip is not null)
         {
@@ -196,8 +196,8 @@ public sealed class PrintService
                     return Send(composedPath, stripPrinter, format, copyCount, stripPaper: true);
                 if (chosen is not null)
                 {
-                    var why = Model(chosen) is { CutsStrips: false } owner
-                        ? "Der " + owner.Name + " schneidet keine Fotostreifen:"
+                    var why = Model(chosen) is { CutsStrips: false } chosenModel
+                        ? "Der " + chosenModel.Name + " schneidet keine Fotostreifen:"
                         : stripPrinter is null ? "Ohne Streifen-Drucker" : "Weil „" + stripPrinter.Name + "“ offline ist,";
                     return Send(composedPath, chosen, format, copyCount,
                         why + " wird das Blatt nicht geschnitten.");
@@ -224,7 +224,7 @@ public sealed class PrintService
 
     /// <summary>The requested number of copies, otherwise the operator's default; always 1 to 10.</summary>
     private static int Copies(AppSettings settings, int? copies) =>
-        Math.Clamp(copies ?? settings.PrintCopies, 1, 10);
+        Math.Clamp(copies ?? settings.PrintCopies, 1, PrintRun.MaxCopies);
 
     /// <summary>
     /// Operator test print: a labeled calibration page, so a missing photo printer can
@@ -294,9 +294,9 @@ public sealed class PrintService
                     "Drucker „" + queue.Name + "“ ist offline. Der Druck wartet, bis er eingeschaltet und per USB verbunden ist." + notCut,
                     printFile)
                 { GuestMessage = GuestPrintLater, Spooled = true };
-            var gone = copies == 1 ? "Wird gedruckt …" : $"{copies} Abzüge werden gedruckt …";
-            return new PrintResult(true, gone + notCut, printFile)
-            { GuestMessage = notCut.Length > 0 ? gone : null };
+            var message = copies == 1 ? "Wird gedruckt …" : $"{copies} Abzüge werden gedruckt …";
+            return new PrintResult(true, message + notCut, printFile)
+            { GuestMessage = notCut.Length > 0 ? message : null };
         }
         catch (Exception ex)
         {

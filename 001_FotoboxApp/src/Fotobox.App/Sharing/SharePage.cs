@@ -91,7 +91,7 @@ internal static class SharePage
         var date = info.ShowDate ? day.ToString("dddd, d. MMMM yyyy", German) : "";
 
         var marker = info.Couple.Length > 0 ? info.Brand : "";
-        var title_ = head.Length > 0 ? $"{head} – euer {noun}" : fallback;
+        var pageTitle = head.Length > 0 ? $"{head} – euer {noun}" : fallback;
 
         // Die handschriftliche Schrift gilt nur für die Namen des Paares.
         var script = info.Font == "handschrift" && info.Couple.Length > 0;
@@ -128,7 +128,7 @@ internal static class SharePage
             <meta name="theme-color" content="#0E0C0B" media="(prefers-color-scheme: dark)">
             <meta name="theme-color" content="#F6F1E7" media="(prefers-color-scheme: light)">
             <meta name="format-detection" content="telephone=no">
-            <title>{{Encode(title_)}}</title>
+            <title>{{Encode(pageTitle)}}</title>
             <style>{{FontFace(script)}}{{Css}}</style></head>
             <body><main>
               <header>
@@ -192,13 +192,13 @@ internal static class SharePage
         if (script)
         {
             family = "Pinyon Script";
-            file = "pinyon-script.ttf";
+            file = ShareFonts.Script;
             weight = "";
         }
         else
         {
             family = "Cormorant Garamond";
-            file = "cormorant-garamond.ttf";
+            file = ShareFonts.Classic;
             weight = "font-weight:300 700;";
         }
 

@@ -169,13 +169,13 @@ public sealed class ShareServer : IDisposable
             }
         }
         // Das Logo der Veranstaltung.
-        if (segments is ["logo"] && info.Logo is { } logo && File.Exists(logo))
+        if (segments is [SharePage.LogoPath] && info.Logo is { } logo && File.Exists(logo))
         {
             await SendFile(stream, logo, range, null, head);
             return;
         }
         // Die Slideshow mit eigener Seite, ihren Daten und den Bildern.
-        if (segments[0] is "diashow" or "diashow.json")
+        if (segments[0] is SlideshowPage.PagePath or SlideshowPage.ListPath)
         {
             await RespondSlideshow(stream, segments, range, info, head);
             return;
@@ -215,14 +215,14 @@ public sealed class ShareServer : IDisposable
         {
             switch (segments)
             {
-                case ["diashow"]:
+                case [SlideshowPage.PagePath]:
                     await Send(stream, 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(SlideshowPage.Html(info)), head);
                     return;
-                case ["diashow.json"]:
+                case [SlideshowPage.ListPath]:
                     await Send(stream, 200, "application/json; charset=utf-8",
                         Encoding.UTF8.GetBytes(SlideshowPage.Json(slides, info, SlideshowSeconds, DateTime.Now)), head);
                     return;
-                case ["diashow", "bild", var id] when long.TryParse(id, out var fotoId):
+                case [SlideshowPage.PagePath, SlideshowPage.ImageSegment, var id] when long.TryParse(id, out var fotoId):
                     // Die Webversion des Fotos, nicht das Original.
                     if (slides.FirstOrDefault(e => e.Id == fotoId) is { } photo)
                     {
@@ -259,7 +259,7 @@ public sealed class ShareServer : IDisposable
     /// <summary>Dateiname aus Titel und Aufnahmezeit, z. B. Titel_2026-06-18_2119.jpg.</summary>
     public static string DownloadName(string file, string title)
     {
-        string NormalizeUnicode(string value)
+        string Slug(string value)
         {
             var builder = new StringBuilder();
             foreach (var c in value.Replace("&", " und ").Replace("+", " und "))
@@ -270,7 +270,7 @@ public sealed class ShareServer : IDisposable
             return builder.ToString().Trim('-');
         }
 
-        var name = NormalizeUnicode(title);
+        var name = Slug(title);
         if (name.Length > 40) name = name[..40].TrimEnd('-');
         if (name.Length == 0) name = "Fotobox";
         return $"{name}_{File.GetLastWriteTime(file):yyyy-MM-dd_HHmm}{Path.GetExtension(file).ToLowerInvariant()}";
@@ -310,8 +310,8 @@ public sealed class ShareServer : IDisposable
         // Unicode-Normalisierung: é (U+00E9) → e + U+0301 (kombinierender Akzent); das
         // erste ASCII-Zeichen wird genommen. Anderes als Buchstabe oder Ziffer wird gelöscht.
         var decomposed = c.ToString().Normalize(NormalizationForm.FormD);
-        foreach (var group in decomposed)
-            if (char.IsAsciiLetterOrDigit(group)) return group.ToString();
+        foreach (var part in decomposed)
+            if (char.IsAsciiLetterOrDigit(part)) return part.ToString();
         return "";
     }
 
@@ -354,23 +354,23 @@ public sealed class ShareServer : IDisposable
             }
         }
         var length = end - start + 1;
-        var heads = new StringBuilder()
+        var headers = new StringBuilder()
             .Append(partial ? "HTTP/1.1 206 Partial Content\r\n" : "HTTP/1.1 200 OK\r\n")
             .Append($"Content-Type: {ContentType(file)}\r\n")
             .Append($"Content-Length: {length}\r\n")
             .Append("Accept-Ranges: bytes\r\n")
             .Append("Cache-Control: private, max-age=3600\r\n")
             .Append("Connection: close\r\n");
-        if (partial) heads.Append($"Content-Range: bytes {start}-{end}/{total}\r\n");
+        if (partial) headers.Append($"Content-Range: bytes {start}-{end}/{total}\r\n");
         if (downloadName is not null)
         {
             // Der klassische filename=-Parameter braucht reines ASCII mit Umlautumschreibung
             // wie ae oe ue; der filename*=-Parameter ist die UTF-8-Form, moderne Browser
             // bevorzugen ihn.
-            heads.Append($"Content-Disposition: attachment; filename=\"{AsciiFileName(downloadName)}\"; filename*=UTF-8''{Uri.EscapeDataString(downloadName)}\r\n");
+            headers.Append($"Content-Disposition: attachment; filename=\"{AsciiFileName(downloadName)}\"; filename*=UTF-8''{Uri.EscapeDataString(downloadName)}\r\n");
         }
-        heads.Append("\r\n");
-        await stream.WriteAsync(Encoding.ASCII.GetBytes(heads.ToString()));
+        headers.Append("\r\n");
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(headers.ToString()));
         if (head) return;   // kein Body bei HEAD
         input.Position = start;
         var buffer = new byte[81920];

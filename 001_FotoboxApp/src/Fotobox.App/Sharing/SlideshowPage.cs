@@ -94,11 +94,11 @@ internal static class SlideshowPage
 
     private static string FontFace(bool script)
     {
-        (string Family, string File, string Weight) = script
-            ? ("Pinyon Script", "pinyon-script.ttf", "")
-            : ("Cormorant Garamond", "cormorant-garamond.ttf", "font-weight:300 700;");
-        return ShareFonts.Available(File)
-            ? $"@font-face{{font-family:\"{Family}\";src:url(\"/s/{File}\") format(\"truetype\");{Weight}font-display:swap}}\n"
+        (string family, string file, string weight) = script
+            ? ("Pinyon Script", ShareFonts.Script, "")
+            : ("Cormorant Garamond", ShareFonts.Classic, "font-weight:300 700;");
+        return ShareFonts.Available(file)
+            ? $"@font-face{{font-family:\"{family}\";src:url(\"/s/{file}\") format(\"truetype\");{weight}font-display:swap}}\n"
             : "";
     }
 
