@@ -289,8 +289,8 @@ public sealed class SettingsStore
         FotoboxDatabase.Execute(connection,
             "INSERT INTO einstellungen (schluessel, wert) VALUES ($key, $wert)\n" +
             "ON CONFLICT (schluessel) DO UPDATE SET wert = excluded.wert",
-            ("$key", (object)Key),
-            ("$wert", (object)JsonSerializer.Serialize(settings)));
+            ("$key", Key),
+            ("$wert", JsonSerializer.Serialize(settings)));
         transaction.Commit();
         return settings;
     }

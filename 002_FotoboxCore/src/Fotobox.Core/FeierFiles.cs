@@ -142,7 +142,7 @@ public static class FeierFiles
     }
 
     /// The photos a sitting threw away, which the `verworfen` folder keeps, in name order; empty when nothing was thrown away.
-    public static IReadOnlyList<string> DiscardedFiles(string folder) => MediaFiles(Path.Combine(folder, "verworfen"));
+    public static IReadOnlyList<string> DiscardedFiles(string folder) => MediaFiles(Path.Combine(folder, DiscardedPhotos.FolderName));
 
     internal static StringComparer PathComparer =>
         OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;

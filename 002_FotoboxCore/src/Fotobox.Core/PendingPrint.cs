@@ -66,7 +66,7 @@ public sealed class PendingPrintStore
     /// <returns>der neue Eintrag mit seiner Nummer</returns>
     public PendingPrint Add(ResultEntry result, int copies, string? error, DateTime now)
     {
-        copies = Math.Clamp(copies, 1, 10);
+        copies = Math.Clamp(copies, 1, PrintRun.MaxCopies);
         using var connection = _database.Open();
         using var command = FotoboxDatabase.Command(connection, """
             INSERT INTO druckwarteschlange (druck, anzeige, art, zusammengesetzt, streifen, ergebnis_zeit, abzuege, eingereiht, versuche, fehler)

@@ -159,13 +159,13 @@ public sealed class PhotoHandover
     {
         var path = Path.Combine(targetFolder, item.RelativeTarget.Replace('/', Path.DirectorySeparatorChar));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var source = Hash(item.Source, token);
+        var sourceHash = Hash(item.Source, token);
 
         var candidate = path;
         for (var n = 2; File.Exists(candidate); n++)
         {
             if (new FileInfo(candidate).Length == item.Size
-                && Hash(candidate, token).AsSpan().SequenceEqual(source))
+                && Hash(candidate, token).AsSpan().SequenceEqual(sourceHash))
                 return CopyOutcome.AlreadyThere;
             candidate = Path.Combine(Path.GetDirectoryName(path)!,
                 $"{Path.GetFileNameWithoutExtension(path)} ({n}){Path.GetExtension(path)}");
@@ -185,7 +185,7 @@ public sealed class PhotoHandover
             var copy = new FileInfo(temporary);
             if (copy.Length != item.Size)
                 throw new IOException($"Größe stimmt nicht ({copy.Length} statt {item.Size} Bytes).");
-            if (!Hash(temporary, token).AsSpan().SequenceEqual(source))
+            if (!Hash(temporary, token).AsSpan().SequenceEqual(sourceHash))
                 throw new IOException("Prüfsumme stimmt nicht; die Kopie ist beschädigt.");
 
             File.Move(temporary, candidate);
@@ -257,8 +257,8 @@ public sealed class PhotoHandover
         var line1 = string.IsNullOrWhiteSpace(design.Line1) ? title : design.Line1.Trim();
         var line2 = string.IsNullOrWhiteSpace(design.Line2)
             ? "" : "<p class=\"sub\">" + E(design.Line2.Trim()) + "</p>";
-        var d0 = design.EventDate ?? date;
-        var when = d0 is { } day ? "<p class=\"date\">" + E(day.ToString("d. MMMM yyyy", System.Globalization.CultureInfo.GetCultureInfo("de-DE"))) + "</p>" : "";
+        var eventDate = design.EventDate ?? date;
+        var when = eventDate is { } day ? "<p class=\"date\">" + E(day.ToString("d. MMMM yyyy", System.Globalization.CultureInfo.GetCultureInfo("de-DE"))) + "</p>" : "";
 
         var grid = new System.Text.StringBuilder();
         foreach (var item in plan.Items.Where(i => i.RelativeTarget.StartsWith(ResultsFolder + "/", StringComparison.Ordinal)))

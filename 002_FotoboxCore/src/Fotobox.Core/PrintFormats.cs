@@ -74,8 +74,8 @@ public static class PrintFormats
 
     private static int? Deviation(PrintFormat format, DriverPaper paper)
     {
-        (int short_, int long_) = paper.Width < paper.Height ? (paper.Width, paper.Height) : (paper.Height, paper.Width);
-        return Math.Max(Math.Abs(long_ - format.LongInch100), Math.Abs(short_ - format.ShortInch100));
+        (int shortSide, int longSide) = paper.Width < paper.Height ? (paper.Width, paper.Height) : (paper.Height, paper.Width);
+        return Math.Max(Math.Abs(longSide - format.LongInch100), Math.Abs(shortSide - format.ShortInch100));
     }
 
     private static int PreferredRank(PrintFormat format, string name)

@@ -43,7 +43,7 @@ public static class BelichtungsRegler
         if (!grenzen.MitBlitz && blendeDurchBlitz && Math.Abs(restWunsch) >= Unmerklich && Sekunden(jetzt.Zeit) is { } sekunden)
         {
             var ziel = sekunden * Math.Pow(2, restWunsch);
-            var laengste = Math.Max(1.0 / 30, sekunden);
+            var laengste = Math.Max(BelichtungsGrenzen.LaengsteZeitOhneBlitz, sekunden);
             var kandidaten = leitern.Zeit
                 .Select(l => (label: l, wert: Sekunden(l)))
                 .Where(k => k.wert is { } v && v <= laengste * 1.01)
@@ -68,8 +68,8 @@ public static class BelichtungsRegler
     private static BelichtungsSchritt PlaneKorrektur(
         BelichtungsStand jetzt, double wunschEv, BelichtungsLeitern leitern)
     {
-        double gibt = KorrekturEv(jetzt.Korrektur) ?? 0;
-        var ziel = Math.Clamp(gibt + wunschEv, -3, 3);
+        double jetztEv = KorrekturEv(jetzt.Korrektur) ?? 0;
+        var ziel = Math.Clamp(jetztEv + wunschEv, -BelichtungsGrenzen.GroessteKorrektur, BelichtungsGrenzen.GroessteKorrektur);
         var kandidaten = leitern.Korrektur
             .Select(l => (label: l, wert: KorrekturEv(l)))
             .Where(k => k.wert is { } v && Math.Abs(v) <= 3.01)
@@ -81,7 +81,7 @@ public static class BelichtungsRegler
         }
 
         var beste = kandidaten.MinBy(k => Math.Abs(k.wert - ziel));
-        var schritt = beste.wert - gibt;
+        var schritt = beste.wert - jetztEv;
         if (Math.Abs(schritt) < Unmerklich)
         {
             return new BelichtungsSchritt(jetzt, 0, Math.Abs(wunschEv) >= Unmerklich, "");

@@ -339,11 +339,11 @@ public sealed class EventStore
             }
         }
 
-        var fallback = document["Name"] is { } nameNode && nameNode.GetValueKind() == JsonValueKind.String
+        var storedName = document["Name"] is { } nameNode && nameNode.GetValueKind() == JsonValueKind.String
             ? (string?)nameNode
             : null;
-        var name = !string.IsNullOrWhiteSpace(fallback)
-            ? fallback
+        var name = !string.IsNullOrWhiteSpace(storedName)
+            ? storedName
             : Path.GetFileNameWithoutExtension(path);
         name = CleanName(name);
 

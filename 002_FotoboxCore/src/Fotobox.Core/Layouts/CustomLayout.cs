@@ -39,7 +39,7 @@ public sealed class CustomLayoutGraphic
     /// <summary>Vorsatz der Grafikdateien.</summary>
     public const string FilePrefix = "layout-grafik";
 
-    /// <summary>Dateiname im Ordner markpersonal, mit oder ohne Endung.</summary>
+    /// <summary>Dateiname im Ordner Layouts, mit oder ohne Endung.</summary>
     public string File { get; set; } = "";
 
     /// <summary>Linke Kante als Anteil der Blattbreite.</summary>
@@ -80,13 +80,13 @@ public sealed class CustomLayout
     /// <summary>Vorsatz der Kennung, damit die Bibliothek zweifelsfrei trennt.</summary>
     public const string IdPrefix = "eigen-";
 
-    /// <summary>Vorsatz der Hintergrunddatei in markpersonal.</summary>
+    /// <summary>Vorsatz der Hintergrunddatei im Ordner Layouts.</summary>
     public const string FilePrefix = "eigenes-layout";
 
     /// <summary>Kennung in der Bibliothek, beginnt immer mit <see cref="IdPrefix"/>, bleibt beim Bearbeiten erhalten.</summary>
     public string Id { get; set; } = "";
 
-    /// <summary>Dateiname des Hintergrunds im Ordner markpersonal, mit oder ohne Endung.</summary>
+    /// <summary>Dateiname des Hintergrunds im Ordner Layouts, mit oder ohne Endung.</summary>
     public string File { get; set; } = "";
 
     /// <summary>Kennung des Blattformats.</summary>
@@ -156,8 +156,8 @@ public sealed class CustomLayout
             }
 
             var (w, _) = CustomLayoutAnalyzer.Size(PrintFormat, Portrait);
-            double designing = area.Width * w;
-            return !(designing > 0) ? 0 : Width / (designing / 300d);
+            double designWidth = area.Width * w;
+            return !(designWidth > 0) ? 0 : Width / (designWidth / PrintFormat.Dpi);
         }
     }
 
@@ -182,7 +182,7 @@ public sealed class CustomLayout
 
     /// <summary>Mehr als sechs Felder gehen nur aufgeteilt.</summary>
     [JsonIgnore]
-    public bool StripRequired => Fields.Count > 6;
+    public bool StripRequired => Fields.Count > MaxPhotos;
 
     [JsonIgnore]
     public bool UsesStrip => StripPossible && (Strip || StripRequired);
@@ -235,7 +235,7 @@ public sealed class CustomLayout
         return Fields.Select(f => f.StripRow).ToList();
     }
 
-    /// <summary>Vorlage für den Aufbau, der Dateiname zeigt auf den Hintergrund in markpersonal.</summary>
+    /// <summary>Vorlage für den Aufbau, der Dateiname zeigt auf den Hintergrund im Ordner Layouts.</summary>
     public LayoutTemplate ToTemplate() => new(
         Id, Label, Label, Portrait,
         Fields.Select(f => f.ToRect()).ToList(),

@@ -63,26 +63,26 @@ public static class CustomLayoutAnalyzer
         }
 
         // Bei zwei Fotostreifen nebeneinander zählen die Felder je Streifen.
-        int[]? half = Portrait(width, height) && formats[0].Id == PrintFormats.Photo10x15.Id ? StripRows(fields, width, height) : null;
-        int rows = half is null || fields.Count <= 6 ? fields.Count : fields.Count / 2;
-        if (rows > 6)
+        int[]? stripRows = Portrait(width, height) && formats[0].Id == PrintFormats.Photo10x15.Id ? StripRows(fields, width, height) : null;
+        int rows = stripRows is null || fields.Count <= CustomLayout.MaxPhotos ? fields.Count : fields.Count / 2;
+        if (rows > CustomLayout.MaxPhotos)
         {
             throw new InvalidDataException(
                 $"{fields.Count} Fotofelder erkannt, aber höchstens 6 Fotos pro Runde gehen. "
                 + "Fasse Felder zusammen oder lass einige deckend (bei zwei gleichen Fotostreifen höchstens 6 je Streifen).");
         }
 
-        bool stripSuggested = half is not null && (fields.Count > 6 || HalvesAlike(rgba, width, height, fields, half));
+        bool stripSuggested = stripRows is not null && (fields.Count > CustomLayout.MaxPhotos || HalvesAlike(rgba, width, height, fields, stripRows));
 
         var warnings = new List<string>();
         PrintFormat first = formats[0];
         double dpi = Dpi(first, width, height);
         if (dpi < MinDpi)
         {
-            (int long_, int short_) = Size(first, Portrait(width, height));
+            (int idealWidth, int idealHeight) = Size(first, Portrait(width, height));
             warnings.Add(
                 $"Die Datei hat nur {dpi.ToString("0", German)} dpi für {CustomLayout.FormatLabel(first, Portrait(width, height))} "
-                + $"({width} × {height} Pixel) und wird im Druck etwas weich. Ideal sind {long_} × {short_} Pixel (300 dpi).");
+                + $"({width} × {height} Pixel) und wird im Druck etwas weich. Ideal sind {idealWidth} × {idealHeight} Pixel (300 dpi).");
         }
 
         return new CustomLayoutAnalysis
@@ -90,7 +90,7 @@ public static class CustomLayoutAnalyzer
             Width = width,
             Height = height,
             Fields = fields,
-            StripRows = half,
+            StripRows = stripRows,
             StripSuggested = stripSuggested,
             Formats = formats,
             Warnings = warnings,
@@ -131,7 +131,7 @@ public static class CustomLayoutAnalyzer
             .OrderBy(m => m.Item2 > best + 0.01)
                 .ThenBy(m => !ExactSize(m.Item1, width, height))
                 .ThenBy(m => m.Item1.Id != printerFormat || Dpi(m.Item1, width, height) < PreferPrinterDpi)
-                .ThenBy(m => Math.Abs(Math.Log(Dpi(m.Item1, width, height) / 300.0)))
+                .ThenBy(m => Math.Abs(Math.Log(Dpi(m.Item1, width, height) / PrintFormat.Dpi)))
             .Select(m => m.Item1)];
     }
 
@@ -141,7 +141,7 @@ public static class CustomLayoutAnalyzer
         bool Near(int file, int wanted) => Math.Abs(file - wanted) <= wanted * 0.015;
         (int large, int small) = Portrait(width, height) ? (height, width) : (width, height);
         return Near(large, format.LongPixels) && Near(small, format.ShortPixels)
-            || Near(large, format.LongInch100 * 300 / 100) && Near(small, format.ShortInch100 * 300 / 100);
+            || Near(large, format.LongInch100 * PrintFormat.Dpi / 100) && Near(small, format.ShortInch100 * PrintFormat.Dpi / 100);
     }
 
     /// <summary>Erklärtext zu den passenden Kantenlängen.</summary>
@@ -151,7 +151,7 @@ public static class CustomLayoutAnalyzer
             $"{f.ShortLabel} cm: {f.LongPixels} × {f.ShortPixels} Pixel ({Cm(f.LongPixels)} × {Cm(f.ShortPixels)} cm)"))
         + ", jeweils quer oder hoch.";
 
-    private static string Cm(int pixels) => (pixels / 300.0 * 2.54).ToString("0.0", German);
+    private static string Cm(int pixels) => ((double)pixels / PrintFormat.Dpi * 2.54).ToString("0.0", German);
 
     /// <summary>Findet die transparenten Fotofelder per Flood-Fill auf dem Alpha-Kanal.</summary>
     public static IReadOnlyList<PixelRect> DetectFields(ReadOnlySpan<byte> rgba, int width, int height)
@@ -307,7 +307,7 @@ public static class CustomLayoutAnalyzer
         if (left.Count != right.Count)
             return null;
 
-        double step = width * 0.015, meter = height * 0.015;
+        double toleranceX = width * 0.015, toleranceY = height * 0.015;
         int gap = right[0].X - left[0].X;
         if (gap < 0.4 * width || gap > 0.6 * width)
             return null;
@@ -315,9 +315,9 @@ public static class CustomLayoutAnalyzer
         for (int i = 0; i < left.Count; i++)
         {
             PixelRect a = left[i], b = right[i];
-            if (Math.Abs(a.Y - b.Y) > meter || Math.Abs(a.Height - b.Height) > meter
-                || Math.Abs(a.Width - b.Width) > step || Math.Abs(b.X - a.X - gap) > step
-                || a.Right > middle + step || b.X < middle - step)
+            if (Math.Abs(a.Y - b.Y) > toleranceY || Math.Abs(a.Height - b.Height) > toleranceY
+                || Math.Abs(a.Width - b.Width) > toleranceX || Math.Abs(b.X - a.X - gap) > toleranceX
+                || a.Right > middle + toleranceX || b.X < middle - toleranceX)
             {
                 return null;
             }

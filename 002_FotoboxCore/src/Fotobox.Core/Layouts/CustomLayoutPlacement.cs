@@ -125,7 +125,7 @@ public static class CustomLayoutPlacement
             // A single photo field is offered in EVERY configuration: it only defines the photo area of the frame.
             new(SingleId, "1 Foto", new[] { SingleField(format, portrait) }, false),
             // A design without cut areas: the photo fills the whole sheet.
-            new("einzel-randlos", "1 Foto randlos", new[] { new RelRect(0, 0, 1, 1) }, false),
+            new(LayoutPresets.SingleBorderlessId, "1 Foto randlos", new[] { new RelRect(0, 0, 1, 1) }, false),
         };
         foreach (var preset in LayoutPresets.All)
         {
@@ -209,10 +209,10 @@ public static class CustomLayoutPlacement
                 if (clipped != null && clipped.Width * clipped.Height >= 0.5 * rect.Width * rect.Height)
                     fieldRects.Add(clipped);
             }
-            if (fieldRects.Count > 6)
+            if (fieldRects.Count > CustomLayout.MaxPhotos)
             {
-                notes.Add($"{fieldRects.Count} durchsichtige Felder gefunden; übernommen sind die ersten {6}.");
-                fieldRects = fieldRects.Take(6).ToList();
+                notes.Add($"{fieldRects.Count} durchsichtige Felder gefunden; übernommen sind die ersten {CustomLayout.MaxPhotos}.");
+                fieldRects = fieldRects.Take(CustomLayout.MaxPhotos).ToList();
             }
         }
         bool noFields = fieldRects.Count == 0;
@@ -238,7 +238,7 @@ public static class CustomLayoutPlacement
         else
             UpdateStripRows(layout);
         double dpi = layout.DesignDpi;
-        if (dpi > 0 && dpi < 200)
+        if (dpi > 0 && dpi < CustomLayoutAnalyzer.MinDpi)
             notes.Add($"Das Design hat auf dem Druck nur {dpi.ToString("0", German)} dpi ({width} × {height} Pixel) und wird etwas weich. " +
                       $"Ideal sind {(strip ? (int)Math.Round(sheet.Width * designArea.Width) : sheet.Width)} × {sheet.Height} Pixel (300 dpi).");
         return new CustomLayoutSuggestion(layout, notes);

@@ -9,7 +9,7 @@ public static class LayoutPresets
     private const double Long = 1844, Short = 1240, Strip = 600;
 
     public static readonly LayoutTemplate SingleBorderless = new(
-        "einzel-randlos", "Einzelfoto randlos", "Foto", false,
+        SingleBorderlessId, "Einzelfoto randlos", "Foto", false,
         new[] { new RelRect(0, 0, 1, 1) }, null, FullBleedSingle: true);
 
     public static readonly LayoutTemplate SingleWithText = Landscape(

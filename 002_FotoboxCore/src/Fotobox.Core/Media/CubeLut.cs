@@ -121,7 +121,7 @@ public sealed class CubeLut
     {
         string? title = null;
         int size1D = 0, size3D = 0;
-        float[] min1D = [0, 0, 0], max1D = [1, 1, 1];
+        float[] domainMin = [0, 0, 0], domainMax = [1, 1, 1];
         float[]? range1D = null, range1DMax = null;
         float[]? range3D = null, range3DMax = null;
         float[]? values = null;
@@ -146,7 +146,7 @@ public sealed class CubeLut
                 // A color triple; three tokens.
                 values ??= size3D == 0 && size1D == 0
                     ? throw new InvalidDataException($"Zeile {lineNumber}: Farbwerte stehen vor der Größenangabe (LUT_3D_SIZE). Die Datei ist keine gültige .cube-Datei.")
-                    : new float[((long)size1D + (long)size3D * size3D * size3D) * 3];
+                    : new float[(size1D + (long)size3D * size3D * size3D) * 3];
                 int tokens = 0;
                 foreach (Range range in line.SplitAny(" \t"))
                 {
@@ -191,10 +191,10 @@ public sealed class CubeLut
                     size1D = Size(rest, lineNumber, keyword, MaxSize1D);
                     break;
                 case "DOMAIN_MIN":
-                    min1D = Triple(rest, lineNumber, keyword);
+                    domainMin = Triple(rest, lineNumber, keyword);
                     break;
                 case "DOMAIN_MAX":
-                    max1D = Triple(rest, lineNumber, keyword);
+                    domainMax = Triple(rest, lineNumber, keyword);
                     break;
                 case "LUT_1D_INPUT_RANGE":
                     (range1D, range1DMax) = Range(rest, lineNumber, keyword);
@@ -219,8 +219,8 @@ public sealed class CubeLut
             ? "Die Datei enthält keine Farbwerte. Bitte den Look neu exportieren."
             : $"Die Datei ist unvollständig: Für diese Größe braucht es {Entries(size1D, size3D):N0} Farbwerte, enthalten sind {count / 3:N0}. Bitte den Look neu exportieren.");
 
-        float[] inMin1 = range1D ?? min1D, inMax1 = range1DMax ?? max1D;
-        float[] inMin3 = range3D ?? min1D, inMax3 = range3DMax ?? max1D;
+        float[] inMin1 = range1D ?? domainMin, inMax1 = range1DMax ?? domainMax;
+        float[] inMin3 = range3D ?? domainMin, inMax3 = range3DMax ?? domainMax;
         for (int i = 0; i < 3; i++)
         {
             if (!(inMin1[i] < inMax1[i]) || !(inMin3[i] < inMax3[i]))

@@ -95,13 +95,13 @@ public static class GifEncoder
 
             var (from, to) = boxes[best];
             Array.Sort(colors, from, to - from, Comparer<int>.Create((x, y) => Channel(x, bestAxis) - Channel(y, bestAxis)));
-            long half = 0, seen = 0;
-            for (var i = from; i < to; i++) half += count[colors[i]];
+            long total = 0, seen = 0;
+            for (var i = from; i < to; i++) total += count[colors[i]];
             var split = from + 1;
             for (; split < to - 1; split++)
             {
                 seen += count[colors[split - 1]];
-                if (seen * 2 >= half) break;
+                if (seen * 2 >= total) break;
             }
             boxes[best] = (from, split);
             boxes.Add((split, to));

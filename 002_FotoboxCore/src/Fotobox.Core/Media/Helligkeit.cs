@@ -41,11 +41,11 @@ public static class Helligkeit
 
         for (var y = 0; y < height; y++)
         {
-            var twoRow = rgba.Slice(y * rowBytes, width * 4);
+            var row = rgba.Slice(y * rowBytes, width * 4);
             var innen = y >= y0 && y < y1;
             for (var x = 0; x < width; x++)
             {
-                int r = twoRow[x * 4], g = twoRow[x * 4 + 1], b = twoRow[x * 4 + 2];
+                int r = row[x * 4], g = row[x * 4 + 1], b = row[x * 4 + 2];
                 var ton = (54 * r + 183 * g + 19 * b) >> 8; // Helligkeit aus Rec.709
                 var wichtig = innen && x >= x0 && x < x1 ? 3.0 : 1.0;
                 gewicht[ton] += wichtig;

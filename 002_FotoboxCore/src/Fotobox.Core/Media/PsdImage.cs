@@ -44,24 +44,24 @@ public static class PsdReader
     {
         try { return ReadCore(data, maxPixels); }
         catch (Exception ex) when (ex is IndexOutOfRangeException or ArgumentException or OverflowException)
-        { throw new InvalidDataException("Die PSD-Datei ist unvollständig oder beschädigt. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).", ex); }
+        { throw new InvalidDataException($"Die PSD-Datei ist unvollständig oder beschädigt. {ExportHint}", ex); }
     }
 
     private static PsdImage ReadCore(byte[] data, long maxPixels)
     {
         var r = new Reader(data);
         if (data.Length < 26 || r.Ascii(4) != "8BPS")
-            throw new InvalidDataException("Das ist keine Photoshop-Datei. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
+            throw new InvalidDataException($"Das ist keine Photoshop-Datei. {ExportHint}");
         var version = r.UInt16();
-        if (version == 2) throw new InvalidDataException("Große Photoshop-Dokumente (PSB) kann die Fotobox nicht lesen. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
-        if (version != 1) throw new InvalidDataException("Diese Photoshop-Datei hat ein unbekanntes Format. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
+        if (version == 2) throw new InvalidDataException($"Große Photoshop-Dokumente (PSB) kann die Fotobox nicht lesen. {ExportHint}");
+        if (version != 1) throw new InvalidDataException($"Diese Photoshop-Datei hat ein unbekanntes Format. {ExportHint}");
         r.Skip(6); // reserved
         int channels = r.UInt16(), height = (int)r.UInt32(), width = (int)r.UInt32(), depth = r.UInt16(), mode = r.UInt16();
 
         if (width <= 0 || height <= 0 || channels is < 1 or > 56)
-            throw new InvalidDataException("Die PSD-Datei ist beschädigt. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
+            throw new InvalidDataException($"Die PSD-Datei ist beschädigt. {ExportHint}");
         if (depth != 8) throw new InvalidDataException($"Die PSD-Datei hat {depth} Bit je Kanal; die Fotobox liest nur 8 Bit. {ExportHint}");
-        if (mode is not (ColorModeGrayscale or ColorModeRgb)) throw new InvalidDataException("Die PSD-Datei ist nicht im RGB-Modus (z. B. CMYK). Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
+        if (mode is not (ColorModeGrayscale or ColorModeRgb)) throw new InvalidDataException($"Die PSD-Datei ist nicht im RGB-Modus (z. B. CMYK). {ExportHint}");
         if ((long)width * height > maxPixels) throw new InvalidDataException($"Die Datei ist mit {width} × {height} Pixeln zu groß. {ExportHint}");
 
         // Skip the three length-prefixed sections; we only need to know whether
@@ -85,20 +85,20 @@ public static class PsdReader
         r.Position = resourcesEnd;
 
         int miscLength = checked((int)r.UInt32()), miscEnd = r.Position + miscLength;
-        bool transparencyProtected = false;
+        bool mergedTransparency = false;
         if (miscLength >= 4)
         {
-            if (r.UInt32() >= 2) transparencyProtected = r.Int16() < 0;
+            if (r.UInt32() >= 2) mergedTransparency = r.Int16() < 0;
             // A negative layer count or a merged-transparency block means the
             // composite carries real transparency.
-            transparencyProtected |= Contains(data, r.Position, miscEnd, "8BIMMtrn") || Contains(data, r.Position, miscEnd, "8BIMMt16") || Contains(data, r.Position, miscEnd, "8BIMMt32");
+            mergedTransparency |= Contains(data, r.Position, miscEnd, "8BIMMtrn") || Contains(data, r.Position, miscEnd, "8BIMMt16") || Contains(data, r.Position, miscEnd, "8BIMMt32");
         }
         r.Position = miscEnd;
 
         // The first channels belong to the colors, the rest is alpha and masks.
         int colors = mode == ColorModeRgb ? 3 : 1;
-        if (channels < colors) throw new InvalidDataException("Die PSD-Datei ist beschädigt. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
-        bool hasAlpha = channels > colors && (transparencyProtected || alphaIdentifiers is null || alphaIdentifiers.Count == 0 || alphaIdentifiers.Any(v => v == 0));
+        if (channels < colors) throw new InvalidDataException($"Die PSD-Datei ist beschädigt. {ExportHint}");
+        bool hasAlpha = channels > colors && (mergedTransparency || alphaIdentifiers is null || alphaIdentifiers.Count == 0 || alphaIdentifiers.Any(v => v == 0));
 
         // Image data.
         int compression = r.UInt16();
@@ -129,7 +129,7 @@ public static class PsdReader
                 }
                 break;
             default:
-                throw new InvalidDataException("Das Gesamtbild der PSD-Datei ist ungewöhnlich komprimiert. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
+                throw new InvalidDataException($"Das Gesamtbild der PSD-Datei ist ungewöhnlich komprimiert. {ExportHint}");
         }
 
         // Planar → interleaved RGBA.
@@ -158,7 +158,7 @@ public static class PsdReader
             if (n >= 0) { int count = Math.Min(n + 1, targetLength - w); Array.Copy(source, i, target, targetOffset + w, count); i += n + 1; w += count; }
             else if (n != -128) { int count = Math.Min(1 - n, targetLength - w); var v = source[i++]; target.AsSpan(targetOffset + w, count).Fill(v); w += count; }
         }
-        if (w < targetLength) throw new InvalidDataException("Die PSD-Datei ist unvollständig. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
+        if (w < targetLength) throw new InvalidDataException($"Die PSD-Datei ist unvollständig. {ExportHint}");
     }
 
     private static bool Contains(byte[] data, int start, int end, string ascii)
@@ -192,7 +192,7 @@ public static class PsdReader
         }
         public void Skip(int count)
         {
-            if (count < 0 || Position + count > data.Length) throw new InvalidDataException("Die PSD-Datei ist unvollständig. Bitte in Photoshop als PNG exportieren (Datei › Exportieren › Exportieren als › PNG).");
+            if (count < 0 || Position + count > data.Length) throw new InvalidDataException($"Die PSD-Datei ist unvollständig. {ExportHint}");
             Position += count;
         }
     }

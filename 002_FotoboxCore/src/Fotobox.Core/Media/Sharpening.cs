@@ -38,7 +38,7 @@ public static class Sharpening
 
     /// <summary>True if the source is at least 25 % bigger than its final size.</summary>
     public static bool AfterResize(double sourceLongSide, double targetLongSide)
-        => sourceLongSide > 0 && targetLongSide > 0 && sourceLongSide / targetLongSide >= Threshold100Percent;
+        => sourceLongSide > 0 && targetLongSide > 0 && sourceLongSide / targetLongSide >= MinResizeRatio;
 
-    private const double Threshold100Percent = 1.25;
+    private const double MinResizeRatio = 1.25;
 }
